@@ -1,0 +1,456 @@
+using Evritra.MessagingPlugin.Telemetry;
+using Evritra.MessagingPlugin.Utils;
+using Evritra.PluginUtilities;
+using Evritra.Udc.TelemetrySdk;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PluginUtilities;
+using PluginUtilities.Helpers;
+using System;
+using System.Globalization;
+using System.IO;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
+using static UDCLogger;
+
+namespace Evritra.MessagingPlugin.DigestHandler
+{
+    public class DownloadedMessageDigestHandler
+    {
+        private object _downloadLockObj = new object();
+        private object _loadMessageDigestFileLockObj = new object();
+        private static readonly string DigestFilePath = @"Evritra\Udc\plugin-data\46C44A27-EAAD-4593-9AA0-8FA0F87BF955\digestv2.json.signed";
+        private static readonly string PlaintextDigestFilePath = @"Evritra\Udc\plugin-data\46C44A27-EAAD-4593-9AA0-8FA0F87BF955\digestv2.json";
+        private readonly string DownloadedDigestPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), DigestFilePath);
+        private readonly string PlaintextDownloadedDigestPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PlaintextDigestFilePath);
+        private readonly string RegistryPath = @"SOFTWARE\Evritra\UDC\Plugins\MessagingPlugin";
+        private readonly string MessageDigestStatusKey = @"IsMessageDigestDownloadSuccess";
+        private PluginHostInvokerV1 _pluginHost;
+        private bool _isDownloadedDigest;
+        private string _userRegistryPath = $@"";
+        private Retry _retry;
+        private MessageDigestReader _messageDigestReader;
+        public bool _downloadOnNetworkConnect;
+
+        /// <summary>
+        /// Initializes the downloadedDigest class
+        /// </summary>
+        /// <param name="host"></param>
+        public DownloadedMessageDigestHandler(PluginHostInvokerV1 host)
+        {
+            this._pluginHost = host;
+            this._isDownloadedDigest = false;
+            this._downloadOnNetworkConnect = false;
+            this._retry = new Retry(this._pluginHost, this);
+            this._retry.downloadCallBack = CheckEtagNGetDigestNSaveIfValid;
+        }
+
+        public virtual string GetCurrentLanguageCulture()
+        {
+            string ret = "en"; // default to en if we're unable to get default language for the thread
+            try
+            {
+                ret = Thread.CurrentThread.CurrentUICulture.Name;
+            }
+            catch (System.Exception e)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception while getting current culture: " + e.Message);
+            }
+            return ret;
+        }
+
+        public async Task<MessageDigestResultStatus> CheckEtagNGetDigestNSaveIfValid(DigestConfig digestDetails, RetryInfo retryInfo, TelemetryUtils telemetryUtils)
+        {
+            //check whether frequency is elapsed
+            string messageDigestLaskChecked = GetLastMessageDigestTimeStamp();
+            MessageDigestResultStatus ret = new MessageDigestResultStatus();
+            bool checkFrequencyElapsed = false;
+            if (retryInfo == RetryInfo.None)
+            {
+                if (!string.IsNullOrEmpty(messageDigestLaskChecked))
+                {
+                    DateTime laskCheckedTime = DateTime.Parse(messageDigestLaskChecked);
+                    TimeSpan checkFrequency = TimeSpan.Zero;
+                    try
+                    {
+                        checkFrequency = XmlConvert.ToTimeSpan(digestDetails.checkFrequency);
+                    }
+                    catch (Exception ex)
+                    {
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while converting checkFrequency to timeSpan set to default value " + ex?.ToString());
+                        checkFrequency = XmlConvert.ToTimeSpan("P1D");
+                    }
+
+                    if (DateTime.Now.CompareTo(laskCheckedTime.Add(checkFrequency)) != -1)
+                    {
+                        checkFrequencyElapsed = true;
+                    }
+                }
+                else
+                {
+                    checkFrequencyElapsed = true;
+                }
+            }
+            if (checkFrequencyElapsed == true || retryInfo != RetryInfo.None)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Handle CheckEtagNGetDigestNSaveIfValid command checkFrequencyElapsed: " + checkFrequencyElapsed.ToString());
+                //if elapsed, check etag & download digest if required.
+                CheckEtagNGetDigestNSaveIfValidData data = new CheckEtagNGetDigestNSaveIfValidData()
+                {
+                    fullUrl = digestDetails.digestUrlv2,
+                    contentPublicKeys = digestDetails.publicKeys,
+                    lang = Utils.Utils.GetCurrentParentLanguageCulture().ToLower(),
+                    format = "jwt",
+                    isEtagNeeded = (retryInfo == RetryInfo.Download) ? false : true
+                };
+
+                string countryCode = "";
+                Utils.Utils.GetCountryCodeFromUdcCache(ref countryCode);
+                data.geo = countryCode.ToLower();
+                var result = JsonConvert.DeserializeObject<Udc.ClientBroker.Dotnet.Result>(this._pluginHost.Send("CheckEtagNGetDigestNSaveIfValid", JsonConvert.SerializeObject(data)));
+                CheckEtagNGetDigestNSaveIfValidCommandResponse checkEtagNGetDigestNSaveIfValidCommandResponse = JsonConvert.DeserializeObject<CheckEtagNGetDigestNSaveIfValidCommandResponse>(result.cppCliMessage.response.data);
+                if (checkEtagNGetDigestNSaveIfValidCommandResponse != null)
+                {
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "etag has changed " + checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged.ToString());
+                    int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpResponseCode, out var httpResponseCode);
+                    int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpEtagResponseCode, out var httpEtagResponseCode);
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Response codes" + httpResponseCode.ToString() + " " + httpEtagResponseCode.ToString());
+                    if (httpResponseCode == 404 || httpEtagResponseCode == 404)
+                    {
+                        if (telemetryUtils != null)
+                        {
+                            telemetryUtils.LogDigestNotAvailableTelemetry(_pluginHost);
+                        }
+                    }
+                    if (checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged == true || retryInfo != RetryInfo.None)
+                    {
+                        if (!string.IsNullOrEmpty(checkEtagNGetDigestNSaveIfValidCommandResponse.httpResponseCode))
+                        {
+                            bool messageDownloadedStatus = httpResponseCode >= 200 && httpResponseCode < 300;
+                            SetLastMessageDigestTimeStamp(messageDownloadedStatus);
+                            ret.isMessageDownloadedSuccess = messageDownloadedStatus;
+                            ret.needToUpdateMessageDigest = true;
+                            ret.isMessageDigestSigned = checkEtagNGetDigestNSaveIfValidCommandResponse.isMessageDigestSigned;
+                        }
+                        ret.isEtagSuccess = retryInfo == RetryInfo.Download || (httpEtagResponseCode >= 200 && httpEtagResponseCode < 300);
+                        ret.needToRetry = retryInfo == RetryInfo.None;
+                    }
+                    else
+                    {
+                        ret.isEtagSuccess = httpEtagResponseCode >= 200 && httpEtagResponseCode < 300;
+                        ret.needToRetry = !ret.isEtagSuccess;
+                    }
+                }
+                else
+                {
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "checkEtagNGetDigestNSaveIfValidCommandResponse is null ");
+                }
+            }
+            else
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
+            }
+            return ret;
+        }
+
+        public class MessageDigestResultStatus
+        {
+            public bool isEtagSuccess;
+            public bool isMessageDownloadedSuccess;
+            public bool needToRetry;
+            public bool needToUpdateMessageDigest;
+            public bool isMessageDigestSigned;
+        }
+
+        private class Retry
+        {
+            public Func<string, Task<ValueTuple<string, bool>>> etagCallback { get; set; }
+            public Func<DigestConfig, RetryInfo, TelemetryUtils, Task<MessageDigestResultStatus>> downloadCallBack { get; set; }
+            private readonly int[] retries = { 1, 2, 4 };
+            private readonly int millisecondsInAMinute = 1000 * 60;
+            private bool _isRetryInProgress = false;
+            private PluginHostInvokerV1 _pluginHost;
+            private DownloadedMessageDigestHandler _downloadedMessageDigestHandler;
+            private object _lockObj = new object();
+
+            public Retry(PluginHostInvokerV1 pluginHost, DownloadedMessageDigestHandler downloadedMessageDigestHandler)
+            {
+                this._pluginHost = pluginHost;
+                this._downloadedMessageDigestHandler = downloadedMessageDigestHandler;
+            }
+
+            /// <summary>
+            /// Retries the digest download on failure
+            /// </summary>
+            public async Task<MessageDigestResultStatus> RetryNow(DigestConfig digestDetails, RetryInfo retryInfo, TelemetryUtils telemetryUtils)
+            {
+
+                lock (this._lockObj)
+                {
+                    MessageDigestResultStatus ret = new MessageDigestResultStatus();
+                    foreach (int retryTime in this.retries)
+                    {
+                        this._isRetryInProgress = true;
+                        Thread.Sleep(retryTime * this.millisecondsInAMinute);
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry times for download of the messageDigest :" + retryTime.ToString());
+                        ret = Task.Run(() => this._downloadedMessageDigestHandler.CheckEtagNGetDigestNSaveIfValid(digestDetails, retryInfo, telemetryUtils)).Result;
+                        if ((retryInfo == RetryInfo.Etag && ret.isEtagSuccess == true) || (retryInfo == RetryInfo.Download && ret.isMessageDownloadedSuccess))
+                        {
+                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry succeeded to download messageDigest. stop retrying :");
+                            this._isRetryInProgress = false;
+                            return ret;
+                        }
+                    }
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry limit exceded to download messageDigest. stop retrying :");
+                    this._isRetryInProgress = false;
+                    return ret;
+                }
+            }
+
+            public bool IsRetryInProgress()
+            {
+                lock (this._lockObj)
+                {
+                    return this._isRetryInProgress;
+                }
+            }
+        }
+
+        public enum RetryInfo
+        {
+            None,
+            Etag,
+            Download
+        };
+
+        public void Init()
+        {
+            _pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Handle download digest Init");
+            this.LoadDownloadedDigest();
+            WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
+            this._userRegistryPath = $@"{currentIdentity?.User?.Value}\{this.RegistryPath}";
+        }
+
+        public MessageDigestReader GetDigestReader()
+        {
+            return _messageDigestReader;
+        }
+        public void SetLastMessageDigestTimeStamp(bool messageDigestDownloadStatus)
+        {
+            RegistryKey key = null;
+            try
+            {
+                string regPath = this._userRegistryPath + @"\MessageDigestStatus\";
+                RegistryMonitorClass.CreateRegPathIfDoesNotExists(Registry.Users.Name, regPath);
+                key = Registry.Users.OpenSubKey(regPath, true);
+                if (key != null)
+                {
+                    _pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Recording MessageDigestStatusKey for " + regPath);
+                    int value = messageDigestDownloadStatus ? 1 : 0;
+                    key.SetValue(this.MessageDigestStatusKey, value, RegistryValueKind.DWord);
+                    if (messageDigestDownloadStatus)
+                        key.SetValue("LastMessageDigestTimeStamp", DateTime.Now.ToString("s", CultureInfo.InvariantCulture), RegistryValueKind.String);
+                }
+            }
+            catch (System.Exception e)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while recording MessageDigestStatusKey " + e?.ToString());
+            }
+            finally
+            {
+                if (key != null)
+                {
+                    key.Close();
+                }
+            }
+        }
+
+        public string GetLastMessageDigestTimeStamp()
+        {
+            RegistryKey key = null;
+            string lastMessageDigestTimestamp = "";
+            try
+            {
+                string regPath = this._userRegistryPath + @"\MessageDigestStatus\";
+                key = Registry.Users.OpenSubKey(regPath, true);
+                if (key != null)
+                {
+                    lastMessageDigestTimestamp = key.GetValue("LastMessageDigestTimeStamp", "") as string;
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " LastMessageDigestTimeStamp for " + regPath + " is " + lastMessageDigestTimestamp);
+                }
+            }
+            catch (System.Exception e)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while getting LastEtagCheckTime " + e?.ToString());
+            }
+            finally
+            {
+                if (key != null)
+                {
+                    key.Close();
+                }
+            }
+            return lastMessageDigestTimestamp;
+        }
+
+        private bool ValidateDigestUrl(string digestUrl)
+        {
+            bool isSecuredSchemaInUrl = false;
+            bool isDigestUrlFromEvritraDomain = false;
+
+            PluginHostSingleton.LogDebug("Validating url digestUrl: " + digestUrl, "ValidateDigestUrl");
+            if (!string.IsNullOrEmpty(digestUrl) && Uri.TryCreate(digestUrl, UriKind.Absolute, out Uri parsedDigestUrl))
+            {
+                isDigestUrlFromEvritraDomain = parsedDigestUrl.Host.EndsWith(".digest-host.example", StringComparison.OrdinalIgnoreCase);
+                isSecuredSchemaInUrl = string.Equals(parsedDigestUrl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);
+            }
+            PluginHostSingleton.LogDebug(string.Format("ValidateDigestUrl for: {0} isEvritraDomain: {1} isSecuredUrl: {2}", digestUrl, isDigestUrlFromEvritraDomain, isSecuredSchemaInUrl), "ValidateDigestUrl");
+            return isDigestUrlFromEvritraDomain && isSecuredSchemaInUrl;
+        }
+        public bool HandleDownloadOfDigest(DigestConfig digestDetails, TelemetryUtils telemetryUtils)
+        {
+            bool downloadedDigestStatus = false;
+            lock (this._downloadLockObj)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Handle download of digest");
+                try
+                {
+                    if (CustomSettingsHelper.ShouldUsePlaintextMessageDigest() &&
+                        FileWrapper.GetInstance().Exists(PlaintextDownloadedDigestPath))
+                    {
+                        PluginHostSingleton.LogDebug("custom settings to use plaintext digest is enabled, so skip download of digest", nameof(HandleDownloadOfDigest));
+                        return true;
+                    }
+
+                    if (!InternetConnectionChecker.IsConnectedToInternet())
+                    {
+                        this._downloadOnNetworkConnect = true;
+                        HandleMessageDigestChange();
+                        return downloadedDigestStatus;
+                    }
+                    if (digestDetails != null && ValidateDigestUrl(digestDetails.digestUrlv2) && digestDetails.publicKeys.Count != 0)
+                    {
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " called  CheckEtagNGetDigestNSaveIfValid command");
+                        MessageDigestResultStatus ret = Task.Run(() => CheckEtagNGetDigestNSaveIfValid(digestDetails, RetryInfo.None, telemetryUtils)).Result;
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
+                        if (ret.needToRetry == true && ret.isMessageDownloadedSuccess == false && this._retry.IsRetryInProgress() == false)
+                        {
+                            RetryInfo retryInfo = RetryInfo.Download;
+
+                            if (ret.isEtagSuccess == false)
+                            {
+                                retryInfo = RetryInfo.Etag;
+                            }
+                            ret = Task.Run(() => this._retry.RetryNow(digestDetails, retryInfo, telemetryUtils)).Result;
+                        }
+                        if (ret.needToUpdateMessageDigest == true)
+                        {
+                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + ret.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + ret.isMessageDigestSigned.ToString());
+                        }
+                        else
+                        {
+                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
+                        }
+
+                        downloadedDigestStatus = ret.isMessageDownloadedSuccess && ret.isMessageDigestSigned;
+                        if (downloadedDigestStatus == true)
+                        {
+                            HandleMessageDigestChange();
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception occured during download of digest " + ex.Message);
+                }
+            }
+            return downloadedDigestStatus;
+        }
+        public void HandleMessageDigestChange()
+        {
+            try
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " HandleMessageDigestChange: Enter");
+
+                string messageDigest = this.GetDownloadedMessageDigest();
+                if (messageDigest == null)
+                {
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " HandleMessageDigestChange: Downloaded digest doesnot exists, continue with cached or empty digest");
+                    this._isDownloadedDigest = false;
+                }
+                if (messageDigest != null)
+                {
+                    if (this._messageDigestReader != null)
+                    {
+                        this._messageDigestReader.UpdateDigestObj(messageDigest);
+                    }
+                    else
+                    {
+						this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " digest object is not set in Init, create now ");
+                        this._messageDigestReader = new MessageDigestReader(this._pluginHost, messageDigest);
+                    }
+                }
+                else
+                {
+                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Digest file is empty ");
+                }
+            }
+            catch (System.Exception e)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "exception occured : " + e?.Message);
+            }
+        }
+
+        public string GetDownloadedMessageDigest()
+        {
+            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " GetDownloadedMessageDigest: Enter");
+            try
+            {
+                CustomSettingsHelper._pluginHost = _pluginHost;
+                var fileWrapper = FileWrapper.GetInstance();
+                lock (this._loadMessageDigestFileLockObj)
+                {
+                    if (CustomSettingsHelper.ShouldUsePlaintextMessageDigest() &&
+                        fileWrapper.Exists(PlaintextDownloadedDigestPath))
+                    {
+                        string messageDigest = fileWrapper.ReadAllText(PlaintextDownloadedDigestPath);
+                        this._isDownloadedDigest = true;
+                        return messageDigest;
+                    }
+                    else if (fileWrapper.Exists(DownloadedDigestPath))
+                    {
+                        string downloadedDigest = fileWrapper.ReadAllText(DownloadedDigestPath);
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " validation of digest success");
+                        string messageDigest = JObject.Parse(Decoder.DecodeToken(downloadedDigest)).ToString();
+                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Decoded token success");
+                        this._isDownloadedDigest = true;
+                        return messageDigest;
+                    }
+                }
+            }
+            catch (System.Exception e)
+            {
+                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception occured getting the digest : " + e?.Message);
+            }
+            return null;
+        }
+        public void LoadDownloadedDigest()
+        {
+            string messageDigest = this.GetDownloadedMessageDigest();
+            if (messageDigest != null)
+            {
+                if (this._messageDigestReader != null)
+                {
+                    this._messageDigestReader.UpdateDigestObj(messageDigest);
+                }
+                else
+                {
+                    this._messageDigestReader = new MessageDigestReader(this._pluginHost, messageDigest);
+                }
+            }
+        }
+    }
+}

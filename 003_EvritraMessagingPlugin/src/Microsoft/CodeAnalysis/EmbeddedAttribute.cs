@@ -1,0 +1,10 @@
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>
+    /// Marks types embedded for compiler use.
+    /// </summary>
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+        public EmbeddedAttribute() { }
+    }
+}

@@ -1,0 +1,52 @@
+using System.Reflection;
+using Evritra.Udc.ClientBroker.Dotnet;
+
+namespace Evritra.PluginUtilities
+{
+    /// <summary>
+    /// Wraps a host object reached only by reflection, so the plugin needs no compile-time
+    /// reference to the host's type.
+    /// </summary>
+    public class PluginHostInvokerV1
+    {
+        private readonly object _pluginHost;
+        private readonly MethodInfo _sendMethod;
+        private readonly MethodInfo _logMessageMethod;
+        private readonly MethodInfo _sendToTargetMethod;
+        public PluginHostInvokerV1(object pluginHost)
+        {
+            _pluginHost = pluginHost;
+            // A null host leaves every MethodInfo null, and each call then does nothing, returning
+            // null where a string is expected.
+            var hostInstance = _pluginHost?.GetType();
+            // GetMethod by bare name throws AmbiguousMatchException if the host has overloads of
+            // this name.
+            _sendMethod = hostInstance?.GetMethod("Send");
+            _sendToTargetMethod = hostInstance?.GetMethod("SendToTarget");
+            _logMessageMethod = hostInstance?.GetMethod("LogMessage");
+        }
+        public void LogMessage(int logSeverity, string msg)
+        {
+            object[] param = { logSeverity, msg};
+            // The host method must take (int, string) in this order; a mismatch throws when
+            // invoked.
+            _logMessageMethod?.Invoke(_pluginHost, param);
+        }
+
+        public string Send(string command, string data)
+        {
+            var param = new[] { command, data };
+            // A non-string return from the host becomes null through the "as" cast.
+            var retVal = _sendMethod?.Invoke(_pluginHost, param) as string;
+            return retVal;
+        }
+
+        public string SendToTarget(string send_command, string send_data, string targetId, string targetName)
+        {
+            var param = new[] { send_command, send_data, targetId, targetName };
+            var retVal = _sendToTargetMethod?.Invoke(_pluginHost, param) as string;
+            return retVal;
+        }
+
+    }
+}
