@@ -29,13 +29,13 @@ namespace Evritra.SystemNotificationPlugin
 
         public string OnNotification(string command, string data)
         {
-            _pluginHost.LogMessage(LogLevel.Info, "Notification received : " + command + " " + data);
+            _pluginHost.LogMessage(LogSeverity.Info, "Notification received : " + command + " " + data);
             return "";
         }
 
         public void Stop()
         {
-            _pluginHost.LogMessage(LogLevel.Error, "Stop message received by SystemNotificationPlugin");
+            _pluginHost.LogMessage(LogSeverity.Error, "Stop message received by SystemNotificationPlugin");
         }
 
         private bool SetFirstRunTime()
@@ -59,7 +59,7 @@ namespace Evritra.SystemNotificationPlugin
                         {
                             if (subKey.OpenSubKey(folders[i], true) == null)
                             {
-                                _pluginHost.LogMessage(LogLevel.Error, "creating folder:" + folders[i]);
+                                _pluginHost.LogMessage(LogSeverity.Error, "creating folder:" + folders[i]);
                                 subKey.CreateSubKey(folders[i]);
                             }
                             subKey.Close();
@@ -70,7 +70,7 @@ namespace Evritra.SystemNotificationPlugin
                 catch (Exception ex)
                 {
                     // Any registry failure ends the walk, and no first-run date is written.
-                    _pluginHost.LogMessage(LogLevel.Info, "Exception occurred: " + ex.Message);
+                    _pluginHost.LogMessage(LogSeverity.Info, "Exception occurred: " + ex.Message);
                     return false;
                 }
             }
@@ -85,7 +85,7 @@ namespace Evritra.SystemNotificationPlugin
                 // DateTime.TryParse under a compatible culture.
                 subKey.SetValue("FirstRunDate", installedDate.ToString(), RegistryValueKind.String);
                 subKey.Close();
-                _pluginHost.LogMessage(LogLevel.Error, "Added first run date time for the plugin");
+                _pluginHost.LogMessage(LogSeverity.Error, "Added first run date time for the plugin");
                 return true;
             }
             return false;
@@ -109,14 +109,14 @@ namespace Evritra.SystemNotificationPlugin
                     // logged and returned as MinValue, not the current time.
                     if (freshstartTime != null && DateTime.TryParse(freshstartTime, out dt))
                     {
-                        _pluginHost.LogMessage(LogLevel.Error, "Plugin installed date : " + dt.ToString());
+                        _pluginHost.LogMessage(LogSeverity.Error, "Plugin installed date : " + dt.ToString());
                         return dt;
                     }
                 }
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LogLevel.Error, "Exception occurred: " + ex.Message);
+                _pluginHost.LogMessage(LogSeverity.Error, "Exception occurred: " + ex.Message);
             }
             finally
             {
@@ -125,7 +125,7 @@ namespace Evritra.SystemNotificationPlugin
                     regKey.Close();
                 }
             }
-            _pluginHost.LogMessage(LogLevel.Info, "Could not fetch first run time of plugin: " + dt.ToString());
+            _pluginHost.LogMessage(LogSeverity.Info, "Could not fetch first run time of plugin: " + dt.ToString());
             return dt;
         }
 

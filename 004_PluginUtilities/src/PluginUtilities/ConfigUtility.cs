@@ -40,12 +40,12 @@ namespace PluginUtilities
 				var status = Convert.ToBoolean(response["isApplicable"]);
 				if (evaluateTestApplicabilityRequest.id == filterId)
 				{
-					_pluginHostInvoker.LogMessage((int)LogSeverity.Informational, MethodBase.GetCurrentMethod().Name + "::the applicability filter for filterId: " + evaluateTestApplicabilityRequest.id + " status: " + status);
+					_pluginHostInvoker.LogMessage((int)LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the applicability filter for filterId: " + evaluateTestApplicabilityRequest.id + " status: " + status);
 					return status;
 				}
 				else
 				{
-					_pluginHostInvoker.LogMessage((int)LogSeverity.Informational, MethodBase.GetCurrentMethod().Name + "::the filterId:" + evaluateTestApplicabilityRequest.id + " is not same with the commandId:" + filterId);
+					_pluginHostInvoker.LogMessage((int)LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the filterId:" + evaluateTestApplicabilityRequest.id + " is not same with the commandId:" + filterId);
 				}
 
 			}
@@ -188,11 +188,11 @@ namespace PluginUtilities
         /// </summary>
         public static AppSetting GetAppSettingsFromConfig(string appID, PluginHostInvokerV1 _pluginHostInvoker, string configPolicy = null)
         {
-            _pluginHostInvoker.LogMessage((int)LogSeverity.Informational, "GetAppSettingsFromConfig.");
+            _pluginHostInvoker.LogMessage((int)LogSeverity.Info, "GetAppSettingsFromConfig.");
 
             if (string.IsNullOrEmpty(configPolicy))
             {
-                _pluginHostInvoker.LogMessage((int)LogSeverity.Informational, "GetAppSettingsFromConfig : Getting latest configPolicy.");
+                _pluginHostInvoker.LogMessage((int)LogSeverity.Info, "GetAppSettingsFromConfig : Getting latest configPolicy.");
                 configPolicy = GetParsedConfigPolicy(_pluginHostInvoker);
             }
           

@@ -33,6 +33,11 @@ namespace Evritra.PluginUtilities
             _logMessageMethod?.Invoke(_pluginHost, param);
         }
 
+        public void LogMessage(LogSeverity logSeverity, string msg)
+        {
+            LogMessage((int)logSeverity, msg);
+        }
+
         public string Send(string command, string data)
         {
             var param = new[] { command, data };

@@ -1,0 +1,37 @@
+// Stand-in for the UDC service (the host program that loads the plug-ins). Not the real service:
+// it loads the plug-in assemblies named on its command line and joins them to a console.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UdcHost
+{
+    public static class Program
+    {
+        /// <summary>
+        /// UdcHost.exe [--state DIR] PLUGIN.dll ...; then console lines "PLUGIN COMMAND [DATA]",
+        /// host verbs (see ConsoleCommand), and "quit".
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            string stateDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state");
+            var plugins = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--state" && i + 1 < args.Length) stateDir = args[++i];
+                else plugins.Add(args[i]);
+            }
+
+            var host = new Host(stateDir, Console.Out);
+            foreach (var path in plugins) host.Load(path);
+            host.InitAll();
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                if (line.Trim().Length > 0) host.Execute(line);
+            }
+            host.StopAll();
+            return 0;
+        }
+    }
+}
