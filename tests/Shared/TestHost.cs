@@ -49,6 +49,7 @@ namespace Evritra.Tests
         public void Dispose()
         {
             Host.StopAll();
+            try { Directory.Delete(StateDir, true); } catch (IOException) { }
         }
     }
 }
