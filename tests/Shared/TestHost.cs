@@ -20,6 +20,7 @@ namespace Evritra.Tests
             var root = Path.Combine(Path.GetTempPath(), "evritra-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(root, "eventlog"));
+            Environment.SetEnvironmentVariable("EVRITRA_TELEMETRY_DIR", Path.Combine(root, "telemetry"));
         }
 
         public TestHost(params Type[] pluginTypes)
