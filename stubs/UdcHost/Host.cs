@@ -21,6 +21,7 @@ namespace UdcHost
             StateDir = Path.GetFullPath(stateDir);
             _out = output;
             Current = this;
+            ToastCommands.Attach(this);
         }
 
         public void Print(string text)
