@@ -32,7 +32,7 @@ namespace Evritra.MessagingPlugin
 
         private OTATriggerManager _otaTriggerManager;
 
-        private readonly WarrantyChecker _warrantyChecker;
+        private readonly WarrantyChecker.WarrantyChecker _warrantyChecker;
         private readonly global::PluginUtilities.SmartMessageUtility _smartMessageHelper;
         private global::PluginUtilities.EventLogMonitor _eventLogMonitor;
 
@@ -76,7 +76,7 @@ namespace Evritra.MessagingPlugin
                 DpiUtility.SetPerMonitorV2Awareness(this._pluginHost);
                 _cancellationTokenSource = new CancellationTokenSource();
                 _digestManager = new DigestManager(_pluginHost);
-                _warrantyChecker = new WarrantyChecker();
+                _warrantyChecker = new WarrantyChecker.WarrantyChecker();
                 _smartMessageHelper = new global::PluginUtilities.SmartMessageUtility(_pluginHost);
             }
             catch (Exception ex)
@@ -91,7 +91,7 @@ namespace Evritra.MessagingPlugin
             {
                 // Capture the UI SynchronizationContext during initialization
                 _uiContext = SynchronizationContext.Current;
-                _pluginHost.LogMessage(Constants.DEBUG, "Captured UI SynchronizationContext: " + (_uiContext != null ? "Available" : "Null"));
+                _pluginHost.LogMessage(LogSeverity.Debug, "Captured UI SynchronizationContext: " + (_uiContext != null ? "Available" : "Null"));
 
                 int timeoutInMs = 5000;
 
@@ -188,7 +188,7 @@ namespace Evritra.MessagingPlugin
 
                 LcpResponse lcpResponse = new LcpResponse();
                 ToastMessageNotification toastMessageNotification = new ToastMessageNotification(version, deviceId, null, null, apiBaseUri, lcpResponse);
-                PopupMessageNotification popupMessageNotification = new PopupMessageNotification(null, lcpResponse);
+                PopupMessageNotification popupMessageNotification = new PopupMessageNotification(null, lcpResponse, null);
                 _messageProcessingOrchestrator = MessageProcessingOrchestrator.GetBuilder()
                     .AttachDataProvider(_messageDataProvider)
                     .AttachMessageScorer(this._messageScorer)
@@ -270,12 +270,12 @@ namespace Evritra.MessagingPlugin
             if (e.Reason == SessionSwitchReason.SessionLock)
             {
                 isScreenLocked = true;
-                PluginHostSingleton.LogMessage(Constants.DEBUG, "SystemEvents_SessionSwitch: Screen locked");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "SystemEvents_SessionSwitch: Screen locked");
             }
             else if (e.Reason == SessionSwitchReason.SessionUnlock)
             {
                 isScreenLocked = false;
-                PluginHostSingleton.LogMessage(Constants.DEBUG, "SystemEvents_SessionSwitch: Screen unlocked");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "SystemEvents_SessionSwitch: Screen unlocked");
             }
         }
 
@@ -290,12 +290,12 @@ namespace Evritra.MessagingPlugin
 
         private void ProcessMessages()
         {
-            PluginHostSingleton.LogMessage(Constants.DEBUG, "ProcessMessages triggered at " + DateTime.Now);
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "ProcessMessages triggered at " + DateTime.Now);
             // Checked before taking the lock, so a locked session skips the whole pass, including
             // the digest download and the warranty check. It does not wait for unlock.
             if (isScreenLocked)
             {
-                PluginHostSingleton.LogMessage(Constants.DEBUG, "Workstation is locked, skipping message processing.");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Workstation is locked, skipping message processing.");
                 return;
             }
 
@@ -328,7 +328,7 @@ namespace Evritra.MessagingPlugin
                             // If resume from sleep, check message expiration
                             if (_wasResumed)
                             {
-                                PluginHostSingleton.LogMessage(Constants.INFO, "System went to sleep/hibernate mode during 6 hr loop. checking digest expiry...");
+                                PluginHostSingleton.LogMessage(LogSeverity.Info, "System went to sleep/hibernate mode during 6 hr loop. checking digest expiry...");
                                 // The flag is cleared here because the download below already
                                 // covers the resume. A resume that happens later during
                                 // TriggerProcessRulesForMessages sets it again.
@@ -337,7 +337,7 @@ namespace Evritra.MessagingPlugin
 
                             TelemetryUtils telemetryUtils = UtilityProvider.Instance.Get<TelemetryUtils>();
                             bool isDigestExpired = this._digestManager.HandleDownloadOfDigest(appSetting.Settings.General.Digest, telemetryUtils);
-                            PluginHostSingleton.LogMessage(Constants.INFO, "isDigestExpired " + isDigestExpired);
+                            PluginHostSingleton.LogMessage(LogSeverity.Info, "isDigestExpired " + isDigestExpired);
                         }
 
                         if (this._digestManager != null)
@@ -346,7 +346,7 @@ namespace Evritra.MessagingPlugin
                         }
                         else
                         {
-                            PluginHostSingleton.LogMessage(Constants.FATAL, " _digestManager is null ");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, " _digestManager is null ");
                         }
                         // Message is sorted by its own comparison. The orchestrator receives the
                         // messages in that order.
@@ -356,7 +356,7 @@ namespace Evritra.MessagingPlugin
                     {
                         // reset etag, 
                         _smartMessageHelper.DeleteDigestAndEtagCommand("");
-                        PluginHostSingleton.LogMessage(Constants.DEBUG, "device not registered or digest v2 url empty, deleting etag and cached digest ");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, "device not registered or digest v2 url empty, deleting etag and cached digest ");
                     }
 
                     if (!string.IsNullOrEmpty(appSetting?.Settings?.General?.eServicesApiKey))
@@ -382,7 +382,7 @@ namespace Evritra.MessagingPlugin
                     {
                         if (_cancellationTokenSource.Token.IsCancellationRequested)
                         {
-                            PluginHostSingleton.LogMessage(Constants.DEBUG, "Service stop signalled, exiting loop.");
+                            PluginHostSingleton.LogMessage(LogSeverity.Debug, "Service stop signalled, exiting loop.");
                             break;
                         }
 
@@ -397,7 +397,7 @@ namespace Evritra.MessagingPlugin
                 }
                 catch (Exception ex)
                 {
-                    PluginHostSingleton.LogMessage(Constants.FATAL, "Exception during ProcessMessages " + ex.Message);
+                    PluginHostSingleton.LogMessage(LogSeverity.Error, "Exception during ProcessMessages " + ex.Message);
                 }
             }
         }
@@ -412,7 +412,7 @@ namespace Evritra.MessagingPlugin
 
             if (isScreenLocked)
             {
-                PluginHostSingleton.LogMessage(Constants.DEBUG, "Workstation is locked, skipping message processing");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Workstation is locked, skipping message processing");
                 return;
             }
 
@@ -437,7 +437,7 @@ namespace Evritra.MessagingPlugin
             // If resume from sleep, check message expiration
             if (_wasResumed)
             {
-                PluginHostSingleton.LogMessage(Constants.INFO, "System went to sleep/hibernate mode. Checking digest expiry...");
+                PluginHostSingleton.LogMessage(LogSeverity.Info, "System went to sleep/hibernate mode. Checking digest expiry...");
                 TelemetryUtils telemetryUtils = UtilityProvider.Instance.Get<TelemetryUtils>();
                 AppSetting appSetting = UtilityProvider.Instance.Get<AppSetting>();
 
@@ -445,7 +445,7 @@ namespace Evritra.MessagingPlugin
                 // null anywhere in that chain throws past the try above and is caught by
                 // ProcessMessages.
                 bool isDigestExpired = this._digestManager.HandleDownloadOfDigest(appSetting.Settings.General.Digest, telemetryUtils);
-                PluginHostSingleton.LogMessage(Constants.INFO, "isDigestExpired " + isDigestExpired);
+                PluginHostSingleton.LogMessage(LogSeverity.Info, "isDigestExpired " + isDigestExpired);
 
                 if (isDigestExpired)
                 {
@@ -474,12 +474,12 @@ namespace Evritra.MessagingPlugin
                         return;
                     }
 
-                    _pluginHost.LogMessage(Constants.DEBUG, "ProcessMessages calling for first time");
+                    _pluginHost.LogMessage(LogSeverity.Debug, "ProcessMessages calling for first time");
                     ProcessMessages();
                     _shouldWaitForAMinute = false;
                 }
 
-                _pluginHost.LogMessage(Constants.DEBUG, "ProcessMessages loop started");
+                _pluginHost.LogMessage(LogSeverity.Debug, "ProcessMessages loop started");
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     try
@@ -497,7 +497,7 @@ namespace Evritra.MessagingPlugin
                     }
                     catch (Exception ex)
                     {
-                        _pluginHost.LogMessage(Constants.FATAL, "Exception in message processing loop: " + ex.Message);
+                        _pluginHost.LogMessage(LogSeverity.Error, "Exception in message processing loop: " + ex.Message);
                     }
                 }
             }
@@ -518,7 +518,7 @@ namespace Evritra.MessagingPlugin
             if (CustomSettings.Instance.TryGetMessageProcessingInterval(
                 out int messageProcessingIntervalMinutes))
             {
-                _pluginHost.LogMessage(Constants.DEBUG, "Custom settings value of message_processing_interval - " + messageProcessingIntervalMinutes);
+                _pluginHost.LogMessage(LogSeverity.Debug, "Custom settings value of message_processing_interval - " + messageProcessingIntervalMinutes);
                 // Custom settings are given in minutes. For example, 30 becomes 30 × 60 × 1000 =
                 // 1,800,000 ms. Multiplying by 60L keeps the product in long.
                 durationOffsetInMs = messageProcessingIntervalMinutes * 60L * 1000;
@@ -538,7 +538,7 @@ namespace Evritra.MessagingPlugin
             // Only the log is truncated: 40 characters of data log as the first 32 followed by
             // "...". The full data is still passed on. A null data throws here.
             string truncated = data.Length <= maxLength ? data : data.Substring(0, maxLength) + "...";
-            _pluginHost.LogMessage(Constants.DEBUG, "Received Command: " + command + " Data: " + truncated);
+            _pluginHost.LogMessage(LogSeverity.Debug, "Received Command: " + command + " Data: " + truncated);
 
             // Process OnNotification logic directly without timeout
             return OnNotificationInternal(command, data);
@@ -551,7 +551,7 @@ namespace Evritra.MessagingPlugin
             // command. Blocks that fall through leave responseString as "".
             if (command.ToLower() == ReceiveConfigUpdate.ToLower())
             {
-                _pluginHost.LogMessage(Constants.DEBUG, "Received new config policy");
+                _pluginHost.LogMessage(LogSeverity.Debug, "Received new config policy");
                 try
                 {
                     JObject jsonRoot = JObject.Parse(data);
@@ -568,18 +568,18 @@ namespace Evritra.MessagingPlugin
                 }
                 catch (Exception ex)
                 {
-                    _pluginHost.LogMessage(Constants.DEBUG, "Exception on parsing config : " + ex.Message);
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Exception on parsing config : " + ex.Message);
                 }
             }
 
             if (command.ToLower() == ShowMessage.ToLower())
             {
-                _pluginHost.LogMessage(Constants.DEBUG, "Received Command: " + command + " Data: " + data);
+                _pluginHost.LogMessage(LogSeverity.Debug, "Received Command: " + command + " Data: " + data);
                 // Before Init finishes, the request is parked. The calling thread blocks in
                 // QueueShowMessageRequest until Init drains the queue or 15 s pass.
                 if (!_isInitialized)
                 {
-                    _pluginHost.LogMessage(Constants.DEBUG, "Plugin not yet initialized, processing in separate thread");
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Plugin not yet initialized, processing in separate thread");
                     return QueueShowMessageRequest(command, data);
                 }
                 if (_digestManager != null)
@@ -611,14 +611,14 @@ namespace Evritra.MessagingPlugin
 
             if (command.ToLower() == HideMessage.ToLower())
             {
-                _pluginHost.LogMessage(Constants.DEBUG, "Received Command: " + command + " Data: " + data);
+                _pluginHost.LogMessage(LogSeverity.Debug, "Received Command: " + command + " Data: " + data);
                 if (_onDemandMessageProcessor != null)
                 {
                     responseString = _onDemandMessageProcessor.ProcessHideMessage(data);
                 }
                 else
                 {
-                    _pluginHost.LogMessage(Constants.FATAL, "_onDemandMessageProcessor is null");
+                    _pluginHost.LogMessage(LogSeverity.Error, "_onDemandMessageProcessor is null");
                 }
             }
 
@@ -626,13 +626,13 @@ namespace Evritra.MessagingPlugin
             {
                 try
                 {
-                    _pluginHost.LogMessage(Constants.DEBUG, "Received package status");
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Received package status");
                     JObject jsonRoot = JObject.Parse(data);
                     var packageId = jsonRoot["packageId"]?.Value<string>();
                     var status = jsonRoot["status"]?.Value<string>();
                     if (status?.ToLower() == "installed" || status?.ToLower() == "uninstalled")
                     {
-                        _pluginHost.LogMessage(Constants.DEBUG, "Received package installed status, reload digests from repository folder");
+                        _pluginHost.LogMessage(LogSeverity.Debug, "Received package installed status, reload digests from repository folder");
 
                         // On the first install or uninstall event, the digests are reloaded right
                         // away and the trigger is marked processed. Later events go through the
@@ -642,12 +642,12 @@ namespace Evritra.MessagingPlugin
                             _otaTriggerManager = new OTATriggerManager(DateTime.Now, false);
                             _digestManager?.LoadMessagesFromRepository();
                             _otaTriggerManager.Processed = true;
-                            _pluginHost.LogMessage(Constants.DEBUG, " Created new OTATrigger (unprocessed).");
+                            _pluginHost.LogMessage(LogSeverity.Debug, " Created new OTATrigger (unprocessed).");
                         }
                         else if (!_otaTriggerManager.Processed)
                         {
                             // OTA trigger already created but not yet processed, don't refresh time
-                            _pluginHost.LogMessage(Constants.DEBUG, " OTATrigger already pending. No action taken.");
+                            _pluginHost.LogMessage(LogSeverity.Debug, " OTATrigger already pending. No action taken.");
                         }
                         else
                         {
@@ -657,14 +657,14 @@ namespace Evritra.MessagingPlugin
                             // CheckAndProcessTrigger performs it only once 5 minutes have passed
                             // since RefreshTime.
                             _otaTriggerManager.Processed = false;
-                            _pluginHost.LogMessage(Constants.DEBUG, " Refreshed OTATrigger and marked unprocessed.");
+                            _pluginHost.LogMessage(LogSeverity.Debug, " Refreshed OTATrigger and marked unprocessed.");
                         }
                         // Called right after arming, this normally just logs the remaining wait.
                         // The reload happens on a later showmessage or install event once 5
                         // minutes have elapsed; no timer fires it.
                         CheckAndProcessTrigger();
                     }
-                    _pluginHost.LogMessage(Constants.DEBUG, "package id : " + packageId + " Status : " + status);
+                    _pluginHost.LogMessage(LogSeverity.Debug, "package id : " + packageId + " Status : " + status);
                 }
                 catch (Exception ex)
                 {
@@ -690,7 +690,7 @@ namespace Evritra.MessagingPlugin
                 if (currentTime >= this._otaTriggerManager.RefreshTime.AddMinutes(5))
                 {
                     // Processing OTA Trigger: Reload plugin digests
-                    _pluginHost.LogMessage(Constants.DEBUG, " Processing OTATrigger: Reloading plugin digests...");
+                    _pluginHost.LogMessage(LogSeverity.Debug, " Processing OTATrigger: Reloading plugin digests...");
                     // The trigger is marked processed before reloading, so a concurrent caller
                     // does not reload too.
                     this._otaTriggerManager.Processed = true;
@@ -700,13 +700,13 @@ namespace Evritra.MessagingPlugin
                 else
                 {
                     var remainingTime = this._otaTriggerManager.RefreshTime.AddMinutes(5) - currentTime;
-                    _pluginHost.LogMessage(Constants.DEBUG, $" Waiting: {remainingTime.Minutes}m {remainingTime.Seconds}s left.");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $" Waiting: {remainingTime.Minutes}m {remainingTime.Seconds}s left.");
                 }
             }
             else
             {
                 // No OTA Trigger to Process or already processed
-                _pluginHost.LogMessage(Constants.DEBUG, " No trigger to process.");
+                _pluginHost.LogMessage(LogSeverity.Debug, " No trigger to process.");
             }
         }
 
@@ -720,7 +720,7 @@ namespace Evritra.MessagingPlugin
             lock (_queueLock)
             {
                 _pendingRequests.Enqueue(pendingRequest);
-                _pluginHost.LogMessage(Constants.DEBUG, $"Queued show message request. Queue size: {_pendingRequests.Count}");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"Queued show message request. Queue size: {_pendingRequests.Count}");
             }
 
             try
@@ -734,7 +734,7 @@ namespace Evritra.MessagingPlugin
                 // runs first. That exception is caught below and answered as "error".
                 if (!initCompleted && !_isInitialized)
                 {
-                    _pluginHost.LogMessage(Constants.WARNING, "Show message request timed out waiting for initialization");
+                    _pluginHost.LogMessage(LogSeverity.Warning, "Show message request timed out waiting for initialization");
                     // Completing the request's TaskCompletionSource here means a drain that runs
                     // later skips it. ProcessQueuedRequests filters out completed requests, and
                     // TrySetResult tolerates the loser of the race.
@@ -748,7 +748,7 @@ namespace Evritra.MessagingPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(Constants.FATAL, "Exception while waiting for queued request: " + ex.Message);
+                _pluginHost.LogMessage(LogSeverity.Error, "Exception while waiting for queued request: " + ex.Message);
                 return "{\"userAction\": \"error\"}";
             }
         }
@@ -758,7 +758,7 @@ namespace Evritra.MessagingPlugin
         /// </summary>
         private async Task ProcessQueuedRequests()
         {
-            _pluginHost.LogMessage(Constants.DEBUG, "Processing queued show message requests");
+            _pluginHost.LogMessage(LogSeverity.Debug, "Processing queued show message requests");
 
             var requestsToProcess = new List<PendingShowMessageRequest>();
 
@@ -776,7 +776,7 @@ namespace Evritra.MessagingPlugin
                 }
             }
 
-            _pluginHost.LogMessage(Constants.DEBUG, $"Processing {requestsToProcess.Count} queued requests");
+            _pluginHost.LogMessage(LogSeverity.Debug, $"Processing {requestsToProcess.Count} queued requests");
 
             foreach (var request in requestsToProcess)
             {
@@ -801,7 +801,7 @@ namespace Evritra.MessagingPlugin
                             }
                             catch (Exception ex)
                             {
-                                _pluginHost.LogMessage(Constants.FATAL, "Exception in UI thread processing: " + ex.Message);
+                                _pluginHost.LogMessage(LogSeverity.Error, "Exception in UI thread processing: " + ex.Message);
                                 completionSource.SetResult("{\"userAction\": \"error\"}");
                             }
                         }, null);
@@ -818,7 +818,7 @@ namespace Evritra.MessagingPlugin
                 }
                 catch (Exception ex)
                 {
-                    _pluginHost.LogMessage(Constants.FATAL, "Exception processing queued request: " + ex.Message);
+                    _pluginHost.LogMessage(LogSeverity.Error, "Exception processing queued request: " + ex.Message);
                     request.ResponseTask.TrySetResult("{\"userAction\": \"error\"}");
                 }
             }
@@ -847,7 +847,7 @@ namespace Evritra.MessagingPlugin
                 _eventLogMonitor = null;
             }
             SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
-            _pluginHost.LogMessage(Constants.DEBUG, "Stop message received by MessagingPlugin");
+            _pluginHost.LogMessage(LogSeverity.Debug, "Stop message received by MessagingPlugin");
             // The token is cancelled before the orchestrator stops, so the resume-rerun loop and
             // the timer exit instead of starting another pass.
             _cancellationTokenSource?.Cancel();

@@ -12,7 +12,6 @@ using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.ResponseManagers;
 using Evritra.MessagingPlugin.Telemetry;
 using Evritra.MessagingPlugin.Utils;
-using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PluginUtilities;

@@ -4,9 +4,9 @@ using Evritra.MessagingPlugin.GMA;
 using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.Telemetry;
 using Evritra.MessagingPlugin.Utils;
-using EvritraMessagingPlugin.Common;
 using PluginUtilities;
 using System;
+using NotDisplayReason = Evritra.MessagingPlugin.Telemetry.TelemetryUtils.NotDisplayReason;
 using System.Collections.Generic;
 using System.Xml;
 

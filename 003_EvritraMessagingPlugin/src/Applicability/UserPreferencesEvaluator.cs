@@ -4,6 +4,7 @@ using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.Telemetry;
 using PluginUtilities;
 using System;
+using NotDisplayReason = Evritra.MessagingPlugin.Telemetry.TelemetryUtils.NotDisplayReason;
 
 namespace Evritra.MessagingPlugin.Applicability
 {

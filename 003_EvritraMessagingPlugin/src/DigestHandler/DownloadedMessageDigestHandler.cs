@@ -14,7 +14,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using static UDCLogger;
 
 namespace Evritra.MessagingPlugin.DigestHandler
 {
@@ -57,7 +56,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception while getting current culture: " + e.Message);
+                this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception while getting current culture: " + e.Message);
             }
             return ret;
         }
@@ -80,7 +79,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     catch (Exception ex)
                     {
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while converting checkFrequency to timeSpan set to default value " + ex?.ToString());
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while converting checkFrequency to timeSpan set to default value " + ex?.ToString());
                         checkFrequency = XmlConvert.ToTimeSpan("P1D");
                     }
 
@@ -96,7 +95,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             if (checkFrequencyElapsed == true || retryInfo != RetryInfo.None)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Handle CheckEtagNGetDigestNSaveIfValid command checkFrequencyElapsed: " + checkFrequencyElapsed.ToString());
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Handle CheckEtagNGetDigestNSaveIfValid command checkFrequencyElapsed: " + checkFrequencyElapsed.ToString());
                 //if elapsed, check etag & download digest if required.
                 CheckEtagNGetDigestNSaveIfValidData data = new CheckEtagNGetDigestNSaveIfValidData()
                 {
@@ -114,10 +113,10 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 CheckEtagNGetDigestNSaveIfValidCommandResponse checkEtagNGetDigestNSaveIfValidCommandResponse = JsonConvert.DeserializeObject<CheckEtagNGetDigestNSaveIfValidCommandResponse>(result.cppCliMessage.response.data);
                 if (checkEtagNGetDigestNSaveIfValidCommandResponse != null)
                 {
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "etag has changed " + checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged.ToString());
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "etag has changed " + checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged.ToString());
                     int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpResponseCode, out var httpResponseCode);
                     int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpEtagResponseCode, out var httpEtagResponseCode);
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Response codes" + httpResponseCode.ToString() + " " + httpEtagResponseCode.ToString());
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "Response codes" + httpResponseCode.ToString() + " " + httpEtagResponseCode.ToString());
                     if (httpResponseCode == 404 || httpEtagResponseCode == 404)
                     {
                         if (telemetryUtils != null)
@@ -146,12 +145,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 }
                 else
                 {
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "checkEtagNGetDigestNSaveIfValidCommandResponse is null ");
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "checkEtagNGetDigestNSaveIfValidCommandResponse is null ");
                 }
             }
             else
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
             }
             return ret;
         }
@@ -195,16 +194,16 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         this._isRetryInProgress = true;
                         Thread.Sleep(retryTime * this.millisecondsInAMinute);
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry times for download of the messageDigest :" + retryTime.ToString());
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry times for download of the messageDigest :" + retryTime.ToString());
                         ret = Task.Run(() => this._downloadedMessageDigestHandler.CheckEtagNGetDigestNSaveIfValid(digestDetails, retryInfo, telemetryUtils)).Result;
                         if ((retryInfo == RetryInfo.Etag && ret.isEtagSuccess == true) || (retryInfo == RetryInfo.Download && ret.isMessageDownloadedSuccess))
                         {
-                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry succeeded to download messageDigest. stop retrying :");
+                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry succeeded to download messageDigest. stop retrying :");
                             this._isRetryInProgress = false;
                             return ret;
                         }
                     }
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Retry limit exceded to download messageDigest. stop retrying :");
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry limit exceded to download messageDigest. stop retrying :");
                     this._isRetryInProgress = false;
                     return ret;
                 }
@@ -228,10 +227,10 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         public void Init()
         {
-            _pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Handle download digest Init");
+            _pluginHost.LogMessage((int)LogSeverity.Debug, " Handle download digest Init");
             this.LoadDownloadedDigest();
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-            this._userRegistryPath = $@"{currentIdentity?.User?.Value}\{this.RegistryPath}";
+            this._userRegistryPath = $@"{UserIdentity.GetSid(currentIdentity)}\{this.RegistryPath}";
         }
 
         public MessageDigestReader GetDigestReader()
@@ -248,7 +247,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 key = Registry.Users.OpenSubKey(regPath, true);
                 if (key != null)
                 {
-                    _pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Recording MessageDigestStatusKey for " + regPath);
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Recording MessageDigestStatusKey for " + regPath);
                     int value = messageDigestDownloadStatus ? 1 : 0;
                     key.SetValue(this.MessageDigestStatusKey, value, RegistryValueKind.DWord);
                     if (messageDigestDownloadStatus)
@@ -257,7 +256,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while recording MessageDigestStatusKey " + e?.ToString());
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while recording MessageDigestStatusKey " + e?.ToString());
             }
             finally
             {
@@ -279,12 +278,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 if (key != null)
                 {
                     lastMessageDigestTimestamp = key.GetValue("LastMessageDigestTimeStamp", "") as string;
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " LastMessageDigestTimeStamp for " + regPath + " is " + lastMessageDigestTimestamp);
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " LastMessageDigestTimeStamp for " + regPath + " is " + lastMessageDigestTimestamp);
                 }
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Exception while getting LastEtagCheckTime " + e?.ToString());
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while getting LastEtagCheckTime " + e?.ToString());
             }
             finally
             {
@@ -315,7 +314,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             bool downloadedDigestStatus = false;
             lock (this._downloadLockObj)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "Handle download of digest");
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Handle download of digest");
                 try
                 {
                     if (CustomSettingsHelper.ShouldUsePlaintextMessageDigest() &&
@@ -333,9 +332,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     if (digestDetails != null && ValidateDigestUrl(digestDetails.digestUrlv2) && digestDetails.publicKeys.Count != 0)
                     {
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " called  CheckEtagNGetDigestNSaveIfValid command");
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " called  CheckEtagNGetDigestNSaveIfValid command");
                         MessageDigestResultStatus ret = Task.Run(() => CheckEtagNGetDigestNSaveIfValid(digestDetails, RetryInfo.None, telemetryUtils)).Result;
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
                         if (ret.needToRetry == true && ret.isMessageDownloadedSuccess == false && this._retry.IsRetryInProgress() == false)
                         {
                             RetryInfo retryInfo = RetryInfo.Download;
@@ -348,11 +347,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         if (ret.needToUpdateMessageDigest == true)
                         {
-                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + ret.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + ret.isMessageDigestSigned.ToString());
+                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + ret.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + ret.isMessageDigestSigned.ToString());
                         }
                         else
                         {
-                            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
+                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
                         }
 
                         downloadedDigestStatus = ret.isMessageDownloadedSuccess && ret.isMessageDigestSigned;
@@ -364,7 +363,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 }
                 catch (System.Exception ex)
                 {
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception occured during download of digest " + ex.Message);
+                    this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception occured during download of digest " + ex.Message);
                 }
             }
             return downloadedDigestStatus;
@@ -373,12 +372,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             try
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " HandleMessageDigestChange: Enter");
+                this._pluginHost.LogMessage((int)LogSeverity.Debug, " HandleMessageDigestChange: Enter");
 
                 string messageDigest = this.GetDownloadedMessageDigest();
                 if (messageDigest == null)
                 {
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " HandleMessageDigestChange: Downloaded digest doesnot exists, continue with cached or empty digest");
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " HandleMessageDigestChange: Downloaded digest doesnot exists, continue with cached or empty digest");
                     this._isDownloadedDigest = false;
                 }
                 if (messageDigest != null)
@@ -389,24 +388,24 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     else
                     {
-						this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " digest object is not set in Init, create now ");
+						this._pluginHost.LogMessage((int)LogSeverity.Debug, " digest object is not set in Init, create now ");
                         this._messageDigestReader = new MessageDigestReader(this._pluginHost, messageDigest);
                     }
                 }
                 else
                 {
-                    this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Digest file is empty ");
+                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " Digest file is empty ");
                 }
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "exception occured : " + e?.Message);
+                this._pluginHost.LogMessage((int)LogSeverity.Error, "exception occured : " + e?.Message);
             }
         }
 
         public string GetDownloadedMessageDigest()
         {
-            this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " GetDownloadedMessageDigest: Enter");
+            this._pluginHost.LogMessage((int)LogSeverity.Debug, " GetDownloadedMessageDigest: Enter");
             try
             {
                 CustomSettingsHelper._pluginHost = _pluginHost;
@@ -423,9 +422,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     else if (fileWrapper.Exists(DownloadedDigestPath))
                     {
                         string downloadedDigest = fileWrapper.ReadAllText(DownloadedDigestPath);
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " validation of digest success");
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " validation of digest success");
                         string messageDigest = JObject.Parse(Decoder.DecodeToken(downloadedDigest)).ToString();
-                        this._pluginHost.LogMessage((int)UDCLogger.LogLevel.DEBUG, " Decoded token success");
+                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " Decoded token success");
                         this._isDownloadedDigest = true;
                         return messageDigest;
                     }
@@ -433,7 +432,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)UDCLogger.LogLevel.ERROR, "Exception occured getting the digest : " + e?.Message);
+                this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception occured getting the digest : " + e?.Message);
             }
             return null;
         }

@@ -1,6 +1,7 @@
 using Evritra.MessagingPlugin.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;
@@ -71,7 +72,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         var initiativeToken = message["initiative"];
                         if (initiativeToken != null && initiativeToken.Type == JTokenType.Array)
                         {
-                            PluginHostSingleton.LogMessage(LogLevel.DEBUG, $"Initiative from digest: {initiativeToken}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Initiative from digest: {initiativeToken}");
                             foreach (var item in (JArray)initiativeToken)
                             {
                                 newMessage.Initiative.Add(item.ToString());
@@ -79,7 +80,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         else
                         {
-                            PluginHostSingleton.LogMessage(LogLevel.DEBUG, "[Digest] Initiative is null or not an array");
+                            PluginHostSingleton.LogMessage(LogSeverity.Debug, "[Digest] Initiative is null or not an array");
                         }
 
                         var visualVariants = message["visualVariants"];
@@ -93,7 +94,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                                 }
                                 catch (Exception)
                                 {
-                                    PluginHostSingleton.LogMessage(LogLevel.ERROR, string.Format("Failed to parse visual variant: {0}", visualVariant));
+                                    PluginHostSingleton.LogMessage(LogSeverity.Error, string.Format("Failed to parse visual variant: {0}", visualVariant));
                                     continue;
                                 }
 
@@ -112,7 +113,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(LogLevel.ERROR, "Invalid Json " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, "Invalid Json " + ex.Message);
                 return new MessageDigestRoot();
             }
         }

@@ -1,6 +1,7 @@
 using Evritra.MessagingPlugin.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;
@@ -157,7 +158,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (Exception)
             {
-                PluginHostSingleton.LogMessage(LogLevel.ERROR, string.Format("Failed to parse visual variant: {0}", visualVariant));
+                PluginHostSingleton.LogMessage(LogSeverity.Error, string.Format("Failed to parse visual variant: {0}", visualVariant));
                 return new VisualVariant().Copy();
             }
 

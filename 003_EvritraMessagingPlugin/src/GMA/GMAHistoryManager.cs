@@ -1,4 +1,3 @@
-using Microsoft.Toolkit.Uwp.Notifications;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;

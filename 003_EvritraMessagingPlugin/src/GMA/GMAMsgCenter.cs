@@ -9,6 +9,8 @@ using Newtonsoft.Json;
 
 namespace Evritra.MessagingPlugin.GMA
 {
+    using PluginUtilities = global::PluginUtilities;
+
     // these classes are used for sending the toast to Vantage
     public class AddNotificationRequest : Serialization<AddNotificationRequest>
     {

@@ -6,6 +6,8 @@ using Evritra.MessagingPlugin.Mcafee;
 
 namespace Evritra.MessagingPlugin.Mcafee
 {
+    using PluginUtilities = global::PluginUtilities;
+
     /// <summary>
     /// Loads the McAfee OEM SDK DLL by absolute path (same folder as this assembly), resolves only the required exports,
     /// reads protection status XML, and delegates parsing/mapping to <see cref="McafeeProtectionStatusXmlParser"/> — no C++/CLI.

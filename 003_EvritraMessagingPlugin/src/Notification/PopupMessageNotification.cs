@@ -12,6 +12,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Message = Evritra.MessagingPlugin.DigestHandler.Message;
 
 namespace Evritra.MessagingPlugin.Notification
 {
@@ -276,7 +277,7 @@ namespace Evritra.MessagingPlugin.Notification
                     _lcpResponse.NotifyLCP(message.Id.ToString(), selectedVisualVariant?.NotifyWithMqtt ?? false);
 
                     telemetryUtils?.SetDisplayResult(TelemetryUtils.DisplayResultType.Engaged);
-                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isResponseSent: true);
+                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isClearCache: true);
 
                     if (IsAsyncRequest(data))
                     {
@@ -302,7 +303,7 @@ namespace Evritra.MessagingPlugin.Notification
                     _userActionResponse?.SetUserAction(message.Id.ToString(), "hide");
 
                     telemetryUtils?.SetDisplayResult(TelemetryUtils.DisplayResultType.Dismissed);
-                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isResponseSent: true);
+                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isClearCache: true);
 
                     _toastNotificationActionResponse?.Set();
 
@@ -335,7 +336,7 @@ namespace Evritra.MessagingPlugin.Notification
                     _lcpResponse.SetValue(message.Id.ToString(), _userActionResponse?.GetUserAction(message.Id.ToString()) ?? "buttonIdNone");
 
                     telemetryUtils?.SetDisplayResult(TelemetryUtils.DisplayResultType.Timeout);
-                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isResponseSent: true);
+                    telemetryUtils?.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.Completed, message, isClearCache: true);
 
                     _toastNotificationActionResponse?.Set();
                     _lcpResponse.NotifyLCP(message.Id.ToString(), selectedVisualVariant?.NotifyWithMqtt ?? false);

@@ -13,13 +13,11 @@ using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.ResponseManagers;
 using Evritra.MessagingPlugin.Telemetry;
 using Evritra.MessagingPlugin.Utils;
-using Evritra.Vantage.RpcClient.Shared.Json;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using PluginUtilities;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
-using DebugHelper = Evritra.MessagingPlugin.DigestHandler.DebugHelper;
 using XmlDocument = Windows.Data.Xml.Dom.XmlDocument;
 
 namespace Evritra.MessagingPlugin.Notification

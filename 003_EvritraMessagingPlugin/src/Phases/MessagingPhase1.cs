@@ -1,6 +1,5 @@
 using Evritra.MessagingPlugin.Applicability;
 using Evritra.MessagingPlugin.Common;
-using Evritra.MessagingPlugin.Constants;
 using Evritra.MessagingPlugin.DigestHandler;
 using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.ResponseManagers;
@@ -11,6 +10,8 @@ using System.Linq;
 
 namespace Evritra.MessagingPlugin.Phases
 {
+    using PluginUtilities = global::PluginUtilities;
+
     /// <summary>
     /// Builds the display queue: evaluates incoming messages, scores the eligible ones and persists
     /// them for the show phase.

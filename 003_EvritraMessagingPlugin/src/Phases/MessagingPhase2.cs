@@ -1,8 +1,6 @@
 using Evritra.MessagingPlugin.Applicability;
 using Evritra.MessagingPlugin.Common;
-using Evritra.MessagingPlugin.Constants;
 using Evritra.MessagingPlugin.DigestHandler;
-using Evritra.MessagingPlugin.Handlers;
 using Evritra.MessagingPlugin.Notification;
 using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.ResponseManagers;
@@ -17,6 +15,8 @@ using System.Threading.Tasks;
 
 namespace Evritra.MessagingPlugin.Phases
 {
+    using PluginUtilities = global::PluginUtilities;
+
     /// <summary>
     /// Represents the second phase of the messaging process, responsible for showing 
     /// the top-priority message in the queue that was created by the MessageProcessingOrchestrator.

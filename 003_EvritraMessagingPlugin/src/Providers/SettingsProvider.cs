@@ -20,7 +20,7 @@ namespace Evritra.MessagingPlugin.Providers
                 return appNotificationSettings;
             }
 
-            var settingKey = WindowsIdentity.GetCurrent()?.User?.Value + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + pathWithExt.Replace("\\", "/");
+            var settingKey = UserIdentity.GetSid(WindowsIdentity.GetCurrent()) + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + pathWithExt.Replace("\\", "/");
             if (RegistryUtility.GetValue("Enabled", settingKey, "USER") != 0)
             {
                 appNotificationSettings = "enabled";
@@ -38,7 +38,7 @@ namespace Evritra.MessagingPlugin.Providers
         {
             var globalNotificationSettings = "disabled";
 
-            var settingKey = WindowsIdentity.GetCurrent()?.User?.Value + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\PushNotifications";
+            var settingKey = UserIdentity.GetSid(WindowsIdentity.GetCurrent()) + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\PushNotifications";
             int toastEnabled = RegistryUtility.GetValue("ToastEnabled", settingKey, "USER");
 
             if (toastEnabled == -1)

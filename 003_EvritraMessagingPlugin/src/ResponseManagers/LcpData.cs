@@ -1,8 +1,6 @@
-using Evritra.VantageService.Utilities;
 using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
-using Evritra.MessagingPlugin.Aggregator;
 
 namespace Evritra.MessagingPlugin.ResponseManagers
 {

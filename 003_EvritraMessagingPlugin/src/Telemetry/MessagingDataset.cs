@@ -1,6 +1,7 @@
 using Evritra.Udc.Common;
 using Evritra.Udc.TelemetrySdk;
 using Evritra.Udc.TelemetrySdk.datasets;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System.ComponentModel;
 using System;

@@ -1,5 +1,4 @@
 using Evritra.MessagingPlugin.DigestHandler;
-using Evritra.MessagingPlugin.Perception;
 using Evritra.MessagingPlugin.Providers;
 using Evritra.MessagingPlugin.Utils;
 using Evritra.PluginUtilities;
@@ -43,6 +42,8 @@ namespace Evritra.MessagingPlugin.Telemetry
             Queued,
             Displayed,
             Completed,
+            Enqueue,
+            Failure,
         };
 
         private MessageStatusType _messageStatus = MessageStatusType.None;
@@ -157,6 +158,7 @@ namespace Evritra.MessagingPlugin.Telemetry
             public const string AppSettingDisabled = "appSettingDisabled";
             public const string Paused = "paused";
             public const string Revoked = "revoked";
+            public const string CategoryPolicy = "categoryPolicy";
         }
 
         private string _notDisplayReason = NotDisplayReason.None;
@@ -198,15 +200,15 @@ namespace Evritra.MessagingPlugin.Telemetry
         public void UpdateTelemetryParams(string configPolicy)
         {
             _configPolicy = configPolicy;
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Update telemetry params with config policy");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "Update telemetry params with config policy");
             _telemetryScope = GetTelemetryScope();
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "telemetryScope : " + _telemetryScope);
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "telemetryScope : " + _telemetryScope);
             _isTelemetryEnabled = IsTelemetryEnabled();
         }
 
         private string GetTelemetryScope()
         {
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "GetTelemetryScope enter");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "GetTelemetryScope enter");
             try
             {
                 // Gives null when any level is missing and an empty string when parsing fails;
@@ -215,7 +217,7 @@ namespace Evritra.MessagingPlugin.Telemetry
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Error, "Error parsing config data: " + ex.ToString());
+                PluginHostSingleton.LogMessage(LogSeverity.Error, "Error parsing config data: " + ex.ToString());
                 return "";
             }
         }
@@ -254,25 +256,25 @@ namespace Evritra.MessagingPlugin.Telemetry
                             // non-boolean value counts as disabled.
                             if (messagingDatasetEnable?.ToLower() == "true")
                             {
-                                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Smart messaging : " + messagingDatasetEnable);
+                                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Smart messaging : " + messagingDatasetEnable);
                                 isDatasetEnabled = true;
                                 break;
                             }
                             else
                             {
-                                PluginHostSingleton.LogMessage(LogLevelPlugin.Information, "SmartMessaging value is null or disabled for dataset_id: " + datasetId);
+                                PluginHostSingleton.LogMessage(LogSeverity.Info, "SmartMessaging value is null or disabled for dataset_id: " + datasetId);
                             }
                         }
                     }
                 }
                 else
                 {
-                    PluginHostSingleton.LogMessage(LogLevelPlugin.Information, "Telemetry array not found.");
+                    PluginHostSingleton.LogMessage(LogSeverity.Info, "Telemetry array not found.");
                 }
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Error, "Error parsing config data: " + ex.ToString());
+                PluginHostSingleton.LogMessage(LogSeverity.Error, "Error parsing config data: " + ex.ToString());
             }
             return isDatasetEnabled;
         }
@@ -306,7 +308,7 @@ namespace Evritra.MessagingPlugin.Telemetry
                 {
                     if (nonCommercialOrgIds.Contains(id, StringComparer.OrdinalIgnoreCase))
                     {
-                        PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Non-commercial org id found in device_subscription_list: " + id);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, "Non-commercial org id found in device_subscription_list: " + id);
                         return false;
                     }
                 }
@@ -328,19 +330,19 @@ namespace Evritra.MessagingPlugin.Telemetry
 
         private void LogMessagingTelemetry(Message messageDigest)
         {
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "LogMessagingTelemetry enter");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "LogMessagingTelemetry enter");
             try
             {
                 // Skip telemetry if nothing needs to be logged:
                 if (string.IsNullOrEmpty(_telemetryScope) || _telemetryScope.ToLower() == "none")
                 {
-                    PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Telemetry scope is none");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, "Telemetry scope is none");
                     return;
                 }
 
                 if (!_isTelemetryEnabled)
                 {
-                    PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Telemetry is not enabled");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, "Telemetry is not enabled");
                     return;
                 }
 
@@ -349,14 +351,14 @@ namespace Evritra.MessagingPlugin.Telemetry
                 UpdateTelemetryData(messageDigest, ref messagingActionItemData);
 
                 _messagingTelemetryLogger.LogTelemetryEventWithDigestDetails(messagingActionItemData);
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "LogMessagingTelemetry exit");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "LogMessagingTelemetry exit");
             }
             catch (Exception ex)
             {
                 // Exceptions are only logged, so a failed send never reaches the caller.
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Exception occured when LogMessagingTelemetry " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Exception occured when LogMessagingTelemetry " + ex.Message);
             }
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "LogMessagingTelemetry exit");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "LogMessagingTelemetry exit");
         }
 
         /// <summary>
@@ -381,7 +383,7 @@ namespace Evritra.MessagingPlugin.Telemetry
         {
             if (messageDigest != null)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, MethodBase.GetCurrentMethod().Name + ":Logging Telemetry for message id-" + messageDigest.Id.ToString() + ", status -" + messageStatusType.ToString());
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":Logging Telemetry for message id-" + messageDigest.Id.ToString() + ", status -" + messageStatusType.ToString());
                 if (isOneTimeRecord)
                 {
                     if (!_messagingTelemetryLogger.RecordFoundInDB(GetMessageStatusAsString(messageStatusType), messageDigest.Id.ToString()))
@@ -453,7 +455,7 @@ namespace Evritra.MessagingPlugin.Telemetry
                 if (initiativeData.Length > _maxInitiativeLength)
                 {
                     int originalLength = initiativeData.Length;
-                    PluginHostSingleton.LogMessage(LogLevelPlugin.Information, $"Truncation occurred for message {messageDigest.Id}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Info, $"Truncation occurred for message {messageDigest.Id}");
 
                     // Cuts at the last comma at or before index 1024, so only whole entries are
                     // kept. Example: with entries ending at 1000 and 1030, the result is the first
@@ -470,14 +472,14 @@ namespace Evritra.MessagingPlugin.Telemetry
                         initiativeData = initiativeData.Substring(0, _maxInitiativeLength);
                     }
 
-                    PluginHostSingleton.LogMessage(LogLevelPlugin.Information, $"Initiative truncated for message {messageDigest.Id}. Original length: {originalLength}, Truncated length: {initiativeData.Length}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Info, $"Initiative truncated for message {messageDigest.Id}. Original length: {originalLength}, Truncated length: {initiativeData.Length}");
                 }
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Telemetry will be updated with Initiative: " + initiativeData);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Telemetry will be updated with Initiative: " + initiativeData);
                 return initiativeData;
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Error, $"Exception in ProcessInitiativeData for message {messageDigest?.Id}. Error: {ex.Message}");
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception in ProcessInitiativeData for message {messageDigest?.Id}. Error: {ex.Message}");
                 // Returns whatever was built before the failure, which may be empty or the
                 // untruncated join.
                 return initiativeData;
@@ -528,7 +530,7 @@ namespace Evritra.MessagingPlugin.Telemetry
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Exception occured when UpdateTelemetryData " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Exception occured when UpdateTelemetryData " + ex.Message);
             }
         }
 
@@ -555,24 +557,24 @@ namespace Evritra.MessagingPlugin.Telemetry
             // Skip telemetry if nothing needs to be logged:
             if (string.IsNullOrEmpty(_telemetryScope) || _telemetryScope.ToLower() == "none")
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Telemetry scope is none");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Telemetry scope is none");
                 return;
             }
 
             if (!_isTelemetryEnabled)
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Telemetry is not enabled");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "Telemetry is not enabled");
                 return;
             }
 
             // The not-available event is sent at most once, as recorded by the dataset.
             if (_messagingTelemetryLogger.IsDigestNotAvailableEventLogged())
             {
-                PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "DigestNotAvailable event already logged, skipping.");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, "DigestNotAvailable event already logged, skipping.");
                 return;
             }
             
-            PluginHostSingleton.LogMessage(LogLevelPlugin.Debug, "Logging telemetry due to 404");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, "Logging telemetry due to 404");
             _messagingTelemetryLogger.LogTelemetryWhenDigestNotAvailable();
         }
 

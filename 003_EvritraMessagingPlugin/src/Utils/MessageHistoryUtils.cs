@@ -1,5 +1,4 @@
 using Evritra.MessagingPlugin.Telemetry;
-using Evritra.MessagingPlugin.TelemetryLogging;
 using Evritra.Udc.TelemetrySdk.datasets;
 using PluginUtilities;
 using System;

@@ -35,8 +35,8 @@ namespace Evritra.MessagingPlugin.Utils
         public MessagingRegistryManager()
         {
             var currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
-            _userMessagingPluginRegistryPath = currentUser?.User?.Value + "\\" + MessagingPluginRegistryPath;
-            _userWarrantyRegistryPath = currentUser?.User?.Value + "\\" + WarrantyRegistryPath;
+            _userMessagingPluginRegistryPath = UserIdentity.GetSid(currentUser) + "\\" + MessagingPluginRegistryPath;
+            _userWarrantyRegistryPath = UserIdentity.GetSid(currentUser) + "\\" + WarrantyRegistryPath;
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace Evritra.MessagingPlugin.Utils
             {
                 
                 var currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
-                string userMessagingPluginRegistryPath = currentUser?.User?.Value + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
+                string userMessagingPluginRegistryPath = UserIdentity.GetSid(currentUser) + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
                 RegistryUtility.SetKeyValueString("SystemBootTime", bootTime.ToUniversalTime().ToString("s"), userMessagingPluginRegistryPath, "USER");
                 return true;
             }
@@ -74,7 +74,7 @@ namespace Evritra.MessagingPlugin.Utils
             try
             {
                 var currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
-                string userMessagingPluginRegistryPath = currentUser?.User?.Value + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
+                string userMessagingPluginRegistryPath = UserIdentity.GetSid(currentUser) + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
                 var timeValue = RegistryUtility.GetStringValue("SystemBootTime", userMessagingPluginRegistryPath, "USER");
                 if (!string.IsNullOrEmpty(timeValue) && DateTime.TryParse(timeValue, out DateTime storedTime))
                 {

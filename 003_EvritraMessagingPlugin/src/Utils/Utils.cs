@@ -12,13 +12,14 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using Evritra.MessagingPlugin.DeviceInfo;
 using System.IO;
 
 namespace Evritra.MessagingPlugin.Utils
 {
-    internal class Utils
+    internal static class Utils
     {
         // P/Invoke declarations
         [DllImport("kernel32.dll")]
@@ -355,7 +356,7 @@ namespace Evritra.MessagingPlugin.Utils
         /// <summary>
         /// Parses a value from a JSON object with a default fallback.
         /// </summary>
-        public static T ParseValue<T>(JToken obj, string key, T defaultValue)
+        public static T ParseValue<T>(this JToken obj, string key, T defaultValue)
         {
             // A missing key returns the default without logging. A JSON null token is not C# null,
             // so it goes on to ToObject, which may return null or default(T) instead of

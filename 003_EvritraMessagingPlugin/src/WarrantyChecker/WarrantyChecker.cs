@@ -4,6 +4,7 @@ using Evritra.MessagingPlugin.Utils;
 using Evritra.Udc.ClientBroker.Dotnet;
 using Newtonsoft.Json;
 using PluginUtilities;
+using Helpers = PluginUtilities.Helpers;
 using System;
 using System.Linq;
 

@@ -15,6 +15,7 @@ namespace PluginUtilities
         RequestInvalid = 1,
         ValidWarrantyCannotBeParsed = 2,
         RegistryUpdateFailed = 3,
-        RequestFailed =4
+        RequestFailed =4,
+        InvalidOrEmptyResponse = 5
     }
 }

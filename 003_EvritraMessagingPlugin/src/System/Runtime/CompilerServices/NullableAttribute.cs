@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices;
     AllowMultiple = false, Inherited = false)]
 internal sealed partial class NullableAttribute : Attribute
 {
+    public readonly byte[] NullableFlags;
+
     /// <summary>
     /// Single flag shorthand, stored as a one-element array.
     /// </summary>

@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices;
     AllowMultiple = false, Inherited = false)]
 internal sealed partial class NullableContextAttribute : Attribute
 {
+    public readonly byte Flag;
+
     /// <summary>
     /// Default nullability flag for the annotated scope.
     /// </summary>
