@@ -22,6 +22,7 @@ namespace UdcHost
             _out = output;
             Current = this;
             ToastCommands.Attach(this);
+            VantageCommands.Attach(this);
         }
 
         public void Print(string text)
