@@ -367,7 +367,7 @@ namespace Evritra.MessagingPlugin.Notification
 
             // The popup has already been handled synchronously by the time this returns, so the
             // returned task only signals completion and carries no work.
-            return Task.Run(() => { });
+            return Task.CompletedTask;
         }
 
         public string HideMessage(string data)
