@@ -11,7 +11,11 @@ namespace UdcHost
     public static class ServiceCommands
     {
         [Command("Get-UdcStatus")]
-        public static string GetUdcStatus(CommandContext context) => context.ReadState("udcStatus.json");
+        public static string GetUdcStatus(CommandContext context)
+        {
+            TelemetryCommands.PushStatusAfterReply(context);
+            return context.ReadState("udcStatus.json");
+        }
 
         [Command("Get-DeviceConfig")]
         public static string GetDeviceConfig(CommandContext context) =>

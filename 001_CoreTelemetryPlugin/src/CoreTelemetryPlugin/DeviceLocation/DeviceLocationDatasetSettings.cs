@@ -162,7 +162,7 @@ namespace CoreTelemetryPlugin.DeviceLocation
                 HasDPKey = false;
             }
             // The log message shows the trigger settings and HasDPKey only, never the key values.
-            Evritra.CoreTelemetryPlugin.CoreTelemetryPlugin.LogMessage((int)Severity.Debug, MethodBase.GetCurrentMethod().Name + " " +
+            Evritra.CoreTelemetryPlugin.CoreTelemetryPlugin.LogMessage((int)Evritra.PluginUtilities.LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + " " +
                 $"Triggers: EventTriggerStartup = {this.EventTriggerStartup}, " +
                 $"EventTriggerTimerInterval = " + this.EventTriggerTimerInterval + ", " +
                 $"HasDPKey = {this.HasDPKey}, " +

@@ -141,7 +141,7 @@ namespace Evritra.CoreTelemetryPlugin
 
             // Compare the User SID from the token with the LocalSystem SID
             SecurityIdentifier systemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-            SecurityIdentifier userSid = currentIdentity.User;
+            SecurityIdentifier userSid = new SecurityIdentifier(UserIdentity.GetSid(currentIdentity));
 
             // If the identity's SID equals the LocalSystem SID, the process is running under SYSTEM
             return userSid != null && systemSid != null && userSid.Equals(systemSid);
@@ -160,12 +160,12 @@ namespace Evritra.CoreTelemetryPlugin
         public void Init()
         {
 
-            _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::Init : ");
+            _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::Init : ");
             try
             {
                 if (!IsSystemUser())
                 {
-                    _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::user level : ");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::user level : ");
 
                     string configPolicy = JObject.Parse(Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.Udc.ClientBroker.Dotnet.Result>(_pluginHost.Send("Get-DeviceConfig", "")).cppCliMessage.response.data).Value<string>("configPolicy");
 
@@ -183,7 +183,7 @@ namespace Evritra.CoreTelemetryPlugin
                 }
                 else if (IsSystemUser())
                 {
-                    _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::system level : ");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::system level : ");
 
                     _pluginHost.Send("Get-UdcStatus", "");
 
@@ -195,7 +195,7 @@ namespace Evritra.CoreTelemetryPlugin
                     // Telemetry logger that uses independent upload logic (no dependency on loggingProvider)
                     _telemetryLogger = new UtillizationMetricsTelemetryLogger(_pluginHost);
 
-                    _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::Starting HwMonitor : ");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::Starting HwMonitor : ");
 
                     /* Retreive device configuration */
                     string configPolicy = JObject.Parse(Newtonsoft.Json.JsonConvert.DeserializeObject<Evritra.Udc.ClientBroker.Dotnet.Result>(_pluginHost.Send("Get-DeviceConfig", "")).cppCliMessage.response.data).Value<string>("configPolicy");
@@ -210,12 +210,12 @@ namespace Evritra.CoreTelemetryPlugin
                         }
                         else
                         {
-                           _pluginHost?.LogMessage(LoggingLevel.Error, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
+                           _pluginHost?.LogMessage(LogSeverity.Error, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
                         }
                     }
                     else
                     {
-                        _pluginHost.LogMessage(LoggingLevel.Info, $"{MethodBase.GetCurrentMethod().Name}::OdometerDataset not enabled in conf. ");
+                        _pluginHost.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name}::OdometerDataset not enabled in conf. ");
                     }
 
                    // Start DeviceLocation telemetry Location Collector
@@ -228,7 +228,7 @@ namespace Evritra.CoreTelemetryPlugin
                     }
                     else
                     {
-                        _pluginHost.LogMessage(LoggingLevel.Info, $"{MethodBase.GetCurrentMethod().Name}::LocationDataset not enabled.");
+                        _pluginHost.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name}::LocationDataset not enabled.");
                     }
 
                     // start HwMonitor task
@@ -236,7 +236,7 @@ namespace Evritra.CoreTelemetryPlugin
                     if (!TryCreateHwMonitorConfigSignature(configPolicy, out var initialSignature))
                     {
                         initialSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Info, "Init::failed to compute HW monitor config signature - proceeding with restart");
+                        _pluginHost.LogMessage(LogSeverity.Info, "Init::failed to compute HW monitor config signature - proceeding with restart");
                     }
 
                     StartHwMonitorTask(configPolicy, initialSignature, "Init");
@@ -244,14 +244,14 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
 
         }
 
         public string OnNotification(string command, string data)
         {
-            _pluginHost.LogMessage(LoggingLevel.Verbose, "onNotification command: " + command);
+            _pluginHost.LogMessage(LogSeverity.Debug, "onNotification command: " + command);
             string action_response = "";
 
             try
@@ -268,7 +268,7 @@ namespace Evritra.CoreTelemetryPlugin
                         // handle config update for the plugin
                         string configPolicy = JObject.Parse(data).Value<string>("configPolicy");
                         OnConfigChangeSystemContext(configPolicy);
-                        Odometer.ConfigUpdate(configPolicy, OdometerHandler, _pluginHost);
+                        Odometer.ConfigUpdate(configPolicy, ref OdometerHandler, _pluginHost);
 
                         // handle event location telemetry configUpdate
                         if (IsDeviceLocationEnabled(configPolicy))
@@ -346,12 +346,12 @@ namespace Evritra.CoreTelemetryPlugin
                             string packageTypes = udcTable["udc-message"]["action"]["cmd_param"]["packageTypes"].Value<string>();
                             if (string.IsNullOrEmpty(packageTypes) || packageTypes.ToLowerInvariant().Contains("windows-legacy"))
                             {
-                                _pluginHost.LogMessage(LoggingLevel.Verbose, $"{MethodBase.GetCurrentMethod().Name} mqtt request to collect the appList");
+                                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} mqtt request to collect the appList");
                                 isEnableToTransmitInfo = true;
                             }
                             else
                             {
-                                _pluginHost.LogMessage(LoggingLevel.Verbose, $"{MethodBase.GetCurrentMethod().Name} pacageTypes doesn't contains  windows-legacy parameter");
+                                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} pacageTypes doesn't contains  windows-legacy parameter");
                                 NotifyLCPData notifyData = new NotifyLCPData();
                                 notifyData.notify = "deviceactionstate";
                                 DateTime localTime = DateTime.Now;
@@ -363,7 +363,7 @@ namespace Evritra.CoreTelemetryPlugin
                         }
                         else
                         {
-                            _pluginHost.LogMessage(LoggingLevel.Verbose, $"{MethodBase.GetCurrentMethod().Name} mqtt request to collect the appList default");
+                            _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} mqtt request to collect the appList default");
                             isEnableToTransmitInfo = true;
                         }
 
@@ -378,14 +378,14 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
                 return action_response;
             }
         }
 
         public void Stop()
         {
-            _pluginHost.LogMessage(LoggingLevel.Verbose, " Stop : Enter");
+            _pluginHost.LogMessage(LogSeverity.Debug, " Stop : Enter");
 
             if (OdometerHandler != null)
             {
@@ -402,6 +402,7 @@ namespace Evritra.CoreTelemetryPlugin
                 _applicationListAgent.Stop();
             }
 
+            _powerModeChangeObserver?.Stop();
             _stopEvent.Set();
 
             _cancellationTokenSource?.Cancel();
@@ -414,7 +415,7 @@ namespace Evritra.CoreTelemetryPlugin
                 StopDrivers();
             }
 
-            _pluginHost.LogMessage(LoggingLevel.Verbose, "Stop message received by CoreTelemetryPlugin");
+            _pluginHost.LogMessage(LogSeverity.Debug, "Stop message received by CoreTelemetryPlugin");
         }
 
         private void StopDrivers()
@@ -447,16 +448,16 @@ namespace Evritra.CoreTelemetryPlugin
                     string error = process.StandardError.ReadToEnd();
                     process.WaitForExit();
 
-                    _pluginHost.LogMessage(LoggingLevel.Verbose, $"Command Output for {driverName}: {output}");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $"Command Output for {driverName}: {output}");
                     if (!string.IsNullOrEmpty(error))
                     {
-                        _pluginHost.LogMessage(LoggingLevel.Verbose, $"Error for {driverName}: {error}");
+                        _pluginHost.LogMessage(LogSeverity.Debug, $"Error for {driverName}: {error}");
                     }
                 }
             }
             catch (Exception e)
             {
-                _pluginHost.LogMessage(LoggingLevel.Verbose, $"An error occurred while stopping {driverName}: {e.Message}");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"An error occurred while stopping {driverName}: {e.Message}");
             }
         }
 
@@ -476,7 +477,7 @@ namespace Evritra.CoreTelemetryPlugin
                     _ctsHwMonitorTask = newCts;
                     _currentHwMonitorConfigSignature = signature;
                     _hwMonitorTask = Task.Run(() => StartHwMonitor(newCts, configPolicy));
-                    _pluginHost.LogMessage(LoggingLevel.Verbose, $"StartHwMonitorTask::{reason} - started HW monitor task");
+                    _pluginHost.LogMessage(LogSeverity.Debug, $"StartHwMonitorTask::{reason} - started HW monitor task");
                     return;
                 }
 
@@ -486,7 +487,7 @@ namespace Evritra.CoreTelemetryPlugin
                 _pendingHwMonitorConfigPolicy = configPolicy;
                 _pendingHwMonitorConfigSignature = signature;
 
-                _pluginHost.LogMessage(LoggingLevel.Verbose,
+                _pluginHost.LogMessage(LogSeverity.Debug,
                     $"{MethodBase.GetCurrentMethod().Name}::{reason} - cancelling existing HW monitor task (status: {activeTask.Status})");
                 activeCts?.Cancel();
             }
@@ -517,7 +518,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Verbose,
+                        _pluginHost.LogMessage(LogSeverity.Debug,
                             $"StartHwMonitorTask::{reason} - restart skipped, pending policy cleared");
                         return;
                     }
@@ -527,7 +528,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Info,
+                        _pluginHost.LogMessage(LogSeverity.Info,
                             $"StartHwMonitorTask::{reason} - missing pending signature, skipping restart");
                         return;
                     }
@@ -538,7 +539,7 @@ namespace Evritra.CoreTelemetryPlugin
                     _hwMonitorTask = Task.Run(() => StartHwMonitor(newCts, policyToApply));
                 }
 
-                _pluginHost.LogMessage(LoggingLevel.Verbose, $"StartHwMonitorTask::{reason} - restarted HW monitor task");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"StartHwMonitorTask::{reason} - restarted HW monitor task");
                 return;
             }
 
@@ -566,7 +567,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Verbose,
+                        _pluginHost.LogMessage(LogSeverity.Debug,
                             $"StartHwMonitorTask::{reason} - pending restart cancelled");
                         return;
                     }
@@ -576,7 +577,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Info,
+                        _pluginHost.LogMessage(LogSeverity.Info,
                             $"StartHwMonitorTask::{reason} - missing pending signature, skipping restart");
                         return;
                     }
@@ -585,7 +586,7 @@ namespace Evritra.CoreTelemetryPlugin
                     _ctsHwMonitorTask = newCts;
                     _currentHwMonitorConfigSignature = signatureToApply.Value;
                     _hwMonitorTask = Task.Run(() => StartHwMonitor(newCts, policyToApply));
-                    _pluginHost.LogMessage(LoggingLevel.Verbose,
+                    _pluginHost.LogMessage(LogSeverity.Debug,
                         $"StartHwMonitorTask::{reason} - restarted HW monitor task after pending shutdown");
                 }
             }, TaskScheduler.Default);
@@ -606,7 +607,7 @@ namespace Evritra.CoreTelemetryPlugin
                     _ctsHwMonitorTask?.Dispose();
                     _ctsHwMonitorTask = null;
                     _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                    _pluginHost.LogMessage(LoggingLevel.Verbose,
+                    _pluginHost.LogMessage(LogSeverity.Debug,
                         $"StopHwMonitorTask::{reason} - no active HW monitor task");
                     return;
                 }
@@ -614,7 +615,7 @@ namespace Evritra.CoreTelemetryPlugin
                 activeTask = _hwMonitorTask;
                 activeCts = _ctsHwMonitorTask;
 
-                _pluginHost.LogMessage(LoggingLevel.Verbose,
+                _pluginHost.LogMessage(LogSeverity.Debug,
                     $"{MethodBase.GetCurrentMethod().Name}::{reason} - cancelling HW monitor task (status: {activeTask.Status})");
                 activeCts?.Cancel();
             }
@@ -633,7 +634,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Verbose,
+                        _pluginHost.LogMessage(LogSeverity.Debug,
                             $"StopHwMonitorTask::{reason} - HW monitor task stopped");
                     }
                 }
@@ -651,7 +652,7 @@ namespace Evritra.CoreTelemetryPlugin
                         _hwMonitorTask = null;
                         _ctsHwMonitorTask = null;
                         _currentHwMonitorConfigSignature = HwMonitorConfigSignature.Empty;
-                        _pluginHost.LogMessage(LoggingLevel.Verbose,
+                        _pluginHost.LogMessage(LogSeverity.Debug,
                             $"StopHwMonitorTask::{reason} - HW monitor task stopped after timeout");
                     }
                 }
@@ -675,7 +676,7 @@ namespace Evritra.CoreTelemetryPlugin
             {
                 if (!monitorTask.Wait(HwMonitorShutdownTimeout))
                 {
-                    _pluginHost.LogMessage(LoggingLevel.Info,
+                    _pluginHost.LogMessage(LogSeverity.Info,
                         $"{MethodBase.GetCurrentMethod().Name}::{reason} - timeout waiting for HW monitor task to stop ({HwMonitorShutdownTimeout.TotalMilliseconds} ms)");
                     return false;
                 }
@@ -686,14 +687,14 @@ namespace Evritra.CoreTelemetryPlugin
             {
                 foreach (Exception inner in agg.Flatten().InnerExceptions)
                 {
-                    _pluginHost.LogMessage(LoggingLevel.Debug,
+                    _pluginHost.LogMessage(LogSeverity.Debug,
                         $"WaitForHwMonitorTask::{reason} - exception during HW monitor shutdown: {inner.Message}");
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Debug,
+                _pluginHost.LogMessage(LogSeverity.Debug,
                     $"WaitForHwMonitorTask::{reason} - unexpected wait exception: {ex.Message}");
                 return true;
             }
@@ -701,16 +702,16 @@ namespace Evritra.CoreTelemetryPlugin
 
         private void StartHwMonitor(CancellationTokenSource ctsHwTask, string configPolicy)
         {
-            _pluginHost.LogMessage(LoggingLevel.Verbose, "Enter::" + MethodBase.GetCurrentMethod().Name);
+            _pluginHost.LogMessage(LogSeverity.Debug, "Enter::" + MethodBase.GetCurrentMethod().Name);
             if (ctsHwTask == null)
             {
-                _pluginHost.LogMessage(LoggingLevel.Info, $"{MethodBase.GetCurrentMethod().Name}::Cancellation token source not supplied");
+                _pluginHost.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name}::Cancellation token source not supplied");
                 return;
             }
 
             if (ctsHwTask.IsCancellationRequested)
             {
-                _pluginHost.LogMessage(LoggingLevel.Verbose, $"{MethodBase.GetCurrentMethod().Name}::Cancellation requested before monitor start");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::Cancellation requested before monitor start");
                 return;
             }
             
@@ -741,20 +742,20 @@ namespace Evritra.CoreTelemetryPlugin
                                     // If this is the first telemetry after config change, log it directly and update cache
                                     if (isFirstTelemetryAfterConfigChange)
                                     {
-                                        _pluginHost.LogMessage(LoggingLevel.Error, "Logging FIRST telemetry after config change");
+                                        _pluginHost.LogMessage(LogSeverity.Error, "Logging FIRST telemetry after config change");
                                      
                                         // Update cache with the first reading
                                         if (newDel != null && newDel.Metrics != null)
                                         {
-                                            foreach (var del in newDel.Metrics)
+                                            foreach (var del in newDel.Metrics.Where(m => !float.IsNaN(m.Avg)))
                                             {
-                                                _pluginHost.LogMessage(LoggingLevel.Error, "Updating Cache with the latest avg values");
+                                                _pluginHost.LogMessage(LogSeverity.Error, "Updating Cache with the latest avg values");
                                                 sensitivityAnalyzer.UpdateCache(del.Name, del.Avg);
                                             }
                                         }
                                         
                                         // Log telemetry directly without sensitivity filter
-                                        _telemetryLogger.LogTelemetry(newDel);
+                                        if (newDel != null) _telemetryLogger.LogTelemetry(newDel);
 
                                         // No longer the first telemetry
                                         isFirstTelemetryAfterConfigChange = false;
@@ -764,18 +765,18 @@ namespace Evritra.CoreTelemetryPlugin
                                         // Normal telemetry collection with sensitivity filter
                                         Dictionary<string, MetricFilterConfig> filterByMetricsFromConfig = MetricFilterConfig.GetMetricsFilterDict(configPolicy);
                                         newDel = sensitivityAnalyzer.GetEventsApplicableToLog(newDel, filterByMetricsFromConfig);
-                                        _telemetryLogger.LogTelemetry(newDel);
+                                        if (newDel != null) _telemetryLogger.LogTelemetry(newDel);
                                     }
                                 }
                             }
                             catch (ObjectDisposedException ode)
                             {
-                                _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}:: Object disposed exception thrown: {ode.Message}");
+                                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}:: Object disposed exception thrown: {ode.Message}");
                                 break;
                             }
                             catch (Exception ex)
                             {
-                                _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown: {ex.Message}");
+                                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::exception thrown: {ex.Message}");
 
                                 // Optional backoff before retrying
                                 if (ctsHwTask.Token.WaitHandle.WaitOne(Convert.ToInt32(RequirementsProvider.SampleWindow.TotalMilliseconds)))
@@ -787,19 +788,19 @@ namespace Evritra.CoreTelemetryPlugin
                     }
                     catch (ObjectDisposedException ode)
                     {
-                        _pluginHost.LogMessage(LoggingLevel.Debug, $"{MethodBase.GetCurrentMethod().Name}:: Object disposed exception thrown: {ode.Message}");
+                        _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}:: Object disposed exception thrown: {ode.Message}");
                     }
                 }
             }
             else
             {
-                _pluginHost.LogMessage(LoggingLevel.Verbose, $"{MethodBase.GetCurrentMethod().Name}::device utilization dataset not enabled in config policy");
+                _pluginHost.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name}::device utilization dataset not enabled in config policy");
             }
-            _pluginHost.LogMessage(LoggingLevel.Verbose, "Exit::" + MethodBase.GetCurrentMethod().Name);
+            _pluginHost.LogMessage(LogSeverity.Debug, "Exit::" + MethodBase.GetCurrentMethod().Name);
         }
         private void OnConfigChangeSystemContext(string configPolicy)
         {
-            _pluginHost.LogMessage(LoggingLevel.Verbose,
+            _pluginHost.LogMessage(LogSeverity.Debug,
                 $"{MethodBase.GetCurrentMethod().Name}: enter");
 
             try
@@ -811,7 +812,7 @@ namespace Evritra.CoreTelemetryPlugin
                 {
                     if (!TryCreateHwMonitorConfigSignature(configPolicy, out var newSignature))
                     {
-                        _pluginHost.LogMessage(LoggingLevel.Info,
+                        _pluginHost.LogMessage(LogSeverity.Info,
                             $"{MethodBase.GetCurrentMethod().Name}: unable to compute HW monitor config signature - forcing restart");
                         newSignature = HwMonitorConfigSignature.Empty;
                     }
@@ -820,31 +821,31 @@ namespace Evritra.CoreTelemetryPlugin
                         if (IsHwMonitorActive() && !_currentHwMonitorConfigSignature.IsEmpty &&
                             _currentHwMonitorConfigSignature.Equals(newSignature))
                         {
-                            _pluginHost.LogMessage(LoggingLevel.Verbose,
+                            _pluginHost.LogMessage(LogSeverity.Debug,
                                 $"{MethodBase.GetCurrentMethod().Name}: DUMetrics config unchanged - skipping HW monitor restart");
                             return;
                         }
                     }
 
-                    _pluginHost.LogMessage(LoggingLevel.Verbose,
+                    _pluginHost.LogMessage(LogSeverity.Debug,
                         $"{MethodBase.GetCurrentMethod().Name}: DUMetrics enabled - ensuring HW monitor restart");
 
                     StartHwMonitorTask(configPolicy, newSignature, "ConfigUpdate");
                 }
                 else
                 {
-                    _pluginHost.LogMessage(LoggingLevel.Verbose,
+                    _pluginHost.LogMessage(LogSeverity.Debug,
                         $"{MethodBase.GetCurrentMethod().Name}: DUMetrics disabled - stopping HW monitor task");
                     StopHwMonitorTask("ConfigDisabled");
                 }
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Debug,
+                _pluginHost.LogMessage(LogSeverity.Debug,
                     $"{MethodBase.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
 
-            _pluginHost.LogMessage(LoggingLevel.Verbose,
+            _pluginHost.LogMessage(LogSeverity.Debug,
                 $"{MethodBase.GetCurrentMethod().Name}::OnConfigChange exit");
         }
 
@@ -901,7 +902,7 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Info,
+                _pluginHost.LogMessage(LogSeverity.Info,
                     $"TryCreateHwMonitorConfigSignature::exception thrown while computing signature: {ex.Message}");
                 return false;
             }
@@ -933,7 +934,7 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost.LogMessage(LoggingLevel.Info,
+                _pluginHost.LogMessage(LogSeverity.Info,
                     $"TryGetDeviceUtilizationDataset::failed to parse config policy: {ex.Message}");
             }
 

@@ -53,14 +53,12 @@ namespace Evritra.CoreTelemetryPlugin
             return true;
         }
 
-        public static void ConfigUpdate(string configPolicy, EvritraOdometerHandler odometerHandler, PluginHostInvokerV1 _pluginHost)
+        public static void ConfigUpdate(string configPolicy, ref EvritraOdometerHandler odometerHandler, PluginHostInvokerV1 _pluginHost)
         {
             if (ConfigUtility.IsDatasetEnabledInConfig(configPolicy, Guid.Parse(datasetId), _pluginHost))
             {
                 if (IsOdometerWMIAvailable(_pluginHost))
                 {
-                    // The new handler is assigned only to the parameter, so the caller's reference
-                    // stays null and each call with null builds and starts a separate handler.
                     if (odometerHandler == null) odometerHandler = new EvritraOdometerHandler(_pluginHost);
                     odometerHandler.Start();
                 }
@@ -97,8 +95,8 @@ namespace Evritra.CoreTelemetryPlugin
             {
                 odometerStarted = true;
                 _pluginHost?.LogMessage(3, MethodBase.GetCurrentMethod().Name);
-                // The token source is created once in the constructor and never replaced, so after
-                // Stop cancels it a later Start sees it cancelled and the loop exits at once.
+                // After Stop cancelled the token source, a later Start needs a new one.
+                if (cancellationTokenSource.IsCancellationRequested) cancellationTokenSource = new CancellationTokenSource();
                 CollectAndSendTelemetryData(cancellationTokenSource);
             }
             else
@@ -151,11 +149,11 @@ namespace Evritra.CoreTelemetryPlugin
                         catch (Exception e)
                         {
                             _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + received UDC stop? - collection wait error :{e.Message}");
-                            // Any failure while waiting ends the loop for good, so a Start after
-                            // this needs a new token and handler.
+                            // Any failure while waiting ends the loop; a later Start begins a new one.
                             break;
                         }
 
+                        bool logged = false;
                         try
                         {
                             List<OdometerReadingItem> odometerTelemetryData = CollectOdometerData();
@@ -170,6 +168,7 @@ namespace Evritra.CoreTelemetryPlugin
                                 if (telemetryLogger != null)
                                 {
                                     telemetryLogger.LogTelemetry(OdometerData);
+                                    logged = true;
                                 }
                             }
                             else
@@ -181,6 +180,8 @@ namespace Evritra.CoreTelemetryPlugin
                         {
                             _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + OdometerData pull&log exception e :{e.Message}");
                         }
+                        // Nothing logged: wait the interval before collecting again, as after a reading.
+                        if (!logged && cancellationTokenSource.Token.WaitHandle.WaitOne(TimeSpan.FromDays(1))) break;
                     }
                 }, cancellationTokenSource.Token);
             }
