@@ -171,6 +171,7 @@ namespace LibreHardwareMonitor.Hardware
                 // Load between two reads of the "cpu" line: busy share of the ticks that passed.
                 var now = ReadLines("/proc/stat").First(l => l.StartsWith("cpu ")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                     .Skip(1).Select(long.Parse).ToArray();
+                if (last != null && now.Sum() == last.Sum()) return; // no tick passed yet
                 if (last != null)
                 {
                     long total = now.Sum() - last.Sum();

@@ -60,7 +60,7 @@ namespace UdcHost
         }
 
         /// <summary>
-        /// After answering Get-UdcStatus the service pushes the registration and network states
+        /// After answering Get-UdcStatus the service pushes the network and registration states
         /// to the plug-in that asked.
         /// </summary>
         public static void PushStatusAfterReply(CommandContext context)
@@ -69,8 +69,8 @@ namespace UdcHost
             Task.Run(async () =>
             {
                 await Task.Delay(100);
-                Push(context.Host, context.Plugin, "registerUDCStatusUpdate", (string)status["registrationStatus"]);
                 Push(context.Host, context.Plugin, "networkUDCStatusUpdate", (string)status["networkStatus"]);
+                Push(context.Host, context.Plugin, "registerUDCStatusUpdate", (string)status["registrationStatus"]);
             });
         }
 
