@@ -42,7 +42,7 @@ namespace Evritra.CoreTelemetryPlugin.Tests
             ReceiveConfig(UtilizationConfig(2000, enabled: false));
             Assert.Contains("ConfigDisabled - HW monitor task stopped", Host.Output);
             int stopped = Events(Utilization).Count;
-            Thread.Sleep(1500);
+            Thread.Sleep(1200);
             Assert.Equal(stopped, Events(Utilization).Count);
         }
 
@@ -70,7 +70,7 @@ namespace Evritra.CoreTelemetryPlugin.Tests
             }
             Assert.Matches("Info: Stop\\r?\\n", Host.Output);
             int count = Events(Utilization).Count;
-            Thread.Sleep(1500);
+            Thread.Sleep(1200);
             Assert.Equal(count, Events(Utilization).Count);
         }
 

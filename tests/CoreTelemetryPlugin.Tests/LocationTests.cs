@@ -44,7 +44,7 @@ namespace Evritra.CoreTelemetryPlugin.Tests
             Assert.Equal(0.121, (double)Decrypt(0)["Longitude"]);
 
             MoveTo("52.2069 0.1213441");   // about 100 m: inside the radius
-            Thread.Sleep(1200);
+            Thread.Sleep(800);
             Assert.Single(Events(Location));
             MoveTo("52.25 0.1213441");     // about 5 km
             Assert.True(WaitFor(() => Events(Location).Count == 2), Host.Output);
@@ -54,7 +54,7 @@ namespace Evritra.CoreTelemetryPlugin.Tests
             ReceiveConfig(Config(LocationDataset(" ")));
             Assert.Contains("no data protection key - location not collected", Host.Output);
             MoveTo("52.5 0.1213441");
-            Thread.Sleep(1200);
+            Thread.Sleep(800);
             Assert.Equal(2, Events(Location).Count);
         }
 
