@@ -23,6 +23,7 @@ namespace UdcHost
             Current = this;
             ToastCommands.Attach(this);
             VantageCommands.Attach(this);
+            MessagingCommands.Attach(this);
         }
 
         public void Print(string text)
