@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace UdcHost
 {
@@ -26,10 +27,16 @@ namespace UdcHost
             foreach (var path in plugins) host.Load(path);
             host.InitAll();
             string line;
+            var commands = Task.CompletedTask;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                if (line.Trim().Length > 0) host.Execute(line);
+                // Console verbs run at once; plug-in commands run one after another in the
+                // background, so a verb (a toast clicked) can answer a command waiting for the user.
+                var text = line.Trim();
+                if (text.Length == 0 || Commands.RunConsoleVerb(host, text.Split(' ')[0], text.Substring(text.Split(' ')[0].Length).Trim())) continue;
+                commands = commands.ContinueWith(_ => host.Execute(text));
             }
+            commands.Wait();
             host.StopAll();
             return 0;
         }
