@@ -27,16 +27,17 @@ namespace UdcHost
             foreach (var path in plugins) host.Load(path);
             host.InitAll();
             string line;
-            var commands = Task.CompletedTask;
+            var commands = new List<Task>();
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                // Console verbs run at once; plug-in commands run one after another in the
-                // background, so a verb (a toast clicked) can answer a command waiting for the user.
+                // Console verbs run at once; plug-in commands run in the background, as the service
+                // delivers them, so a verb (a toast clicked) or another command (HideMessage) can
+                // answer a command waiting for the user.
                 var text = line.Trim();
                 if (text.Length == 0 || Commands.RunConsoleVerb(host, text.Split(' ')[0], text.Substring(text.Split(' ')[0].Length).Trim())) continue;
-                commands = commands.ContinueWith(_ => host.Execute(text));
+                commands.Add(Task.Run(() => host.Execute(text)));
             }
-            commands.Wait();
+            Task.WaitAll(commands.ToArray());
             host.StopAll();
             return 0;
         }
