@@ -10,12 +10,16 @@ using Xunit;
 namespace Evritra.MessagingPlugin.Tests
 {
     /// <summary>
-    /// A UdcHost with the messaging plug-in loaded, over the sample state, and the machine folders
-    /// the plug-in reads (the plug-in repository and the downloaded digest) emptied first.
+    /// A UdcHost with the messaging plug-in loaded, over the sample state; UdcHost installs the
+    /// sample plug-in repository (other test runs' hosts too, so it is left in place), and the
+    /// folders and the downloaded digest a test adds are removed.
     /// </summary>
     public sealed class MessagingHost : IDisposable
     {
         public const string PopupId = "aaaaaaaa-0000-4000-8000-000000000001";
+        /// <summary>The sample repository's plug-in folder and its popup message (state/plugin-repository).</summary>
+        public const string SamplePlugin = "7e5d0b93-4c1a-4f2b-8e6d-3a9c1b2d4e5f";
+        public const string SamplePopupId = "8d2b6f47-1e3c-4a5d-b6e7-9f0a1b2c3d02";
         private static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         public static readonly string Repository = Path.Combine(CommonData, "Evritra", "Udc", "plugin-repository");
         public static readonly string DownloadedDigest = Path.Combine(CommonData, "Evritra", "Udc", "plugin-data",
@@ -23,14 +27,18 @@ namespace Evritra.MessagingPlugin.Tests
 
         public TestHost Test { get; }
 
+        private const string TestPlugin = "test-plugin";
+
         public MessagingHost()
         {
-            if (Directory.Exists(Repository)) Directory.Delete(Repository, true);
-            File.Delete(DownloadedDigest);
+            RemoveTestFiles();
             Test = new TestHost(typeof(global::Evritra.MessagingPlugin.MessagingPlugin));
         }
 
         public string Output => Test.Output;
+
+        /// <summary>Init as UdcHost calls it: on a thread with no SynchronizationContext.</summary>
+        public void Init() => System.Threading.Tasks.Task.Run(() => Test.Host.InitAll()).Wait();
 
         public string ShowMessage(string messageId) =>
             Test.Notify("MessagingPlugin", "showmessage", new JObject { ["message_id"] = messageId, ["requestId"] = "req-1" }.ToString());
@@ -46,6 +54,32 @@ namespace Evritra.MessagingPlugin.Tests
         public static string Token(JObject payload) =>
             Base64Url("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "." + Base64Url(payload.ToString()) + ".c2ln";
 
+        /// <summary>
+        /// The sample plug-in's signed digest with one message id changed and the signature kept,
+        /// so the signature no longer matches.
+        /// </summary>
+        public static string TamperedSampleToken(string oldId, string newId)
+        {
+            var parts = File.ReadAllText(Path.Combine(Repository, SamplePlugin, "messages.json.signed")).Trim().Split('.');
+            var payload = Encoding.UTF8.GetString(Convert.FromBase64String(Pad(parts[1].Replace('-', '+').Replace('_', '/'))));
+            return parts[0] + "." + Base64Url(payload.Replace(oldId, newId)) + "." + parts[2];
+        }
+
+        /// <summary>A second plug-in folder of the repository, holding the token.</summary>
+        public static void WriteRepositoryDigest(string token)
+        {
+            Directory.CreateDirectory(Path.Combine(Repository, TestPlugin));
+            File.WriteAllText(Path.Combine(Repository, TestPlugin, "messages.json.signed"), token);
+        }
+
+        private static void RemoveTestFiles()
+        {
+            if (Directory.Exists(Path.Combine(Repository, TestPlugin))) Directory.Delete(Path.Combine(Repository, TestPlugin), true);
+            File.Delete(DownloadedDigest);
+        }
+
+        private static string Pad(string base64) => base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
+
         public static void WriteDownloadedDigest(string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DownloadedDigest));
@@ -58,8 +92,7 @@ namespace Evritra.MessagingPlugin.Tests
         public void Dispose()
         {
             Test.Dispose();
-            if (Directory.Exists(Repository)) Directory.Delete(Repository, true);
-            File.Delete(DownloadedDigest);
+            RemoveTestFiles();
         }
     }
 }
