@@ -52,8 +52,6 @@ namespace Evritra.MessagingPlugin.Notification
             _titleLabel.Font = new Font(Font.FontFamily, 13f, FontStyle.Bold);
             _titleLabel.SetBounds(20, 16, 400, 30);
             _textLabel.SetBounds(20, 54, 400, 100);
-            _firstButton.SetBounds(200, 170, 105, 32);
-            _secondButton.SetBounds(315, 170, 105, 32);
 
             _firstButton.Click += (sender, e) => CloseWith(UserAction.FristButtonClicked);
             _secondButton.Click += (sender, e) => CloseWith(UserAction.SecondButtonClicked);
@@ -93,6 +91,15 @@ namespace Evritra.MessagingPlugin.Notification
             _secondButton.Visible = !string.IsNullOrEmpty(variant.Button2Text);
             firstButtonId = variant.Button1Action;
             secondButtonId = variant.Button2Action;
+            // The buttons sit at the bottom right, the first to the left of the second, each as
+            // wide as its text.
+            int right = ClientSize.Width - 20;
+            foreach (var button in new[] { _secondButton, _firstButton })
+            {
+                int width = Math.Max(105, TextRenderer.MeasureText(button.Text, button.Font).Width + 24);
+                button.SetBounds(right - width, 170, width, 32);
+                right = string.IsNullOrEmpty(button.Text) ? right : button.Left - 10;
+            }
 
             TimeSpan expiration = Utils.Utils.TryConvertToTimeSpan(variant.Expiration, TimeSpan.FromSeconds(60), "expirationFromDigest");
             _expirationTimer.Interval = (int)Math.Max(1, Math.Min(int.MaxValue, expiration.TotalMilliseconds));
