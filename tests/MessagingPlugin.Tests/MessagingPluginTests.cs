@@ -102,13 +102,18 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
-        public void Stop_SetsPendingLcpValuesAndReleasesTheDatabase()
+        public void Stop_WhileAReplayedToastShows_SetsItsPendingLcpValueToButtonIdNone_AndReleasesTheDatabase()
         {
             using (var host = new MessagingHost())
             {
+                // A toast suppressed while offline is replayed when the network is back.
+                Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\SuppressedNotifications\" + MessagingHost.SampleToastId).Dispose();
                 host.Init();
+                host.Test.Notify("MessagingPlugin", "networkUDCStatusUpdate", "connected");
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[toast] shown"), 30000));
+
                 host.Test.Host.StopAll();
-                Assert.Contains("SetAllValue completed", host.Output);
+                Assert.Contains("SetAllValue completed: 1 updated", host.Output);
                 Assert.Contains("MessageDataProvider disposed successfully", host.Output);
             }
         }

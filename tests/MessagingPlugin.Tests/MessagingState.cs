@@ -20,6 +20,7 @@ namespace Evritra.MessagingPlugin.Tests
         /// <summary>The sample repository's plug-in folder and its popup message (state/plugin-repository).</summary>
         public const string SamplePlugin = "7e5d0b93-4c1a-4f2b-8e6d-3a9c1b2d4e5f";
         public const string SamplePopupId = "8d2b6f47-1e3c-4a5d-b6e7-9f0a1b2c3d02";
+        public const string SampleToastId = "3c9a5e21-7b44-4e0a-9d61-2f8c0b7a1e01";
         private static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         public static readonly string Repository = Path.Combine(CommonData, "Evritra", "Udc", "plugin-repository");
         public static readonly string DownloadedDigest = Path.Combine(CommonData, "Evritra", "Udc", "plugin-data",
@@ -29,9 +30,15 @@ namespace Evritra.MessagingPlugin.Tests
 
         private const string TestPlugin = "test-plugin";
 
+        /// <summary>The plug-in's per-user key (display history, suppressed toasts, boot time).</summary>
+        public static readonly string UserKey = global::PluginUtilities.UserIdentity.GetSid(System.Security.Principal.WindowsIdentity.GetCurrent())
+            + @"\SOFTWARE\Evritra\UDC\Plugins\MessagingPlugin";
+
         public MessagingHost()
         {
             RemoveTestFiles();
+            // The registry outlives a test run: start with no display history.
+            Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false);
             Test = new TestHost(typeof(global::Evritra.MessagingPlugin.MessagingPlugin));
         }
 
