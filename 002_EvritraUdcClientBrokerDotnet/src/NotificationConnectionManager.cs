@@ -1104,11 +1104,12 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                     // Clean up temporary connection
                     if (connection != null)
                     {
-                        // Stop runs on every exit path once the wrapper exists, including when
-                        // Start fails.
+                        // Stop and Dispose run on every exit path once the wrapper exists,
+                        // including when Start fails.
                         try
                         {
                             connection.Stop();
+                            connection.Dispose();
                         }
                         catch (Exception ex)
                         {
@@ -1190,7 +1191,8 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             if (_persistentThread != null && _persistentThread.IsAlive)
             {
                 LogWithTimestamp("[Close] Waiting for worker thread to exit...");
-                // After 10000 ms the join gives up, and the rest of Close runs either way.
+                // After 10000 ms the join gives up, and the rest of Close runs either way, except
+                // that the events stay for the thread that still runs.
                 if (!_persistentThread.Join(10000))  // 10 second timeout in milliseconds
                 {
                     LogWithTimestamp("[Close] WARNING - persistent thread did not exit within timeout");
@@ -1208,9 +1210,12 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             _applicationCallback = null;
 
             // Dispose synchronization objects
-            if (_workEvent != null) { _workEvent.Dispose(); _workEvent = null; }
-            if (_retryEvent != null) { _retryEvent.Dispose(); _retryEvent = null; }
-            if (_connectionReadyEvent != null) { _connectionReadyEvent.Dispose(); _connectionReadyEvent = null; }
+            if (!_persistentThread.IsAlive)
+            {
+                if (_workEvent != null) { _workEvent.Dispose(); _workEvent = null; }
+                if (_retryEvent != null) { _retryEvent.Dispose(); _retryEvent = null; }
+                if (_connectionReadyEvent != null) { _connectionReadyEvent.Dispose(); _connectionReadyEvent = null; }
+            }
 
             // Cleanup any remaining connection (should be null if thread cleaned up properly)
             if (_persistentConnection != null)

@@ -9,22 +9,25 @@ namespace UdcHost
     public static class Program
     {
         /// <summary>
-        /// UdcHost.exe [--state DIR] PLUGIN.dll ...; then console lines "PLUGIN COMMAND [DATA]",
+        /// UdcHost.exe [--state DIR] [--socket PATH] PLUGIN.dll ...; then console lines "PLUGIN COMMAND [DATA]",
         /// host verbs (see ConsoleCommand), and "quit".
         /// </summary>
         public static int Main(string[] args)
         {
             string stateDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state");
+            string socketPath = null;
             var plugins = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--state" && i + 1 < args.Length) stateDir = args[++i];
+                else if (args[i] == "--socket" && i + 1 < args.Length) socketPath = args[++i];
                 else plugins.Add(args[i]);
             }
 
             var host = new Host(stateDir, Console.Out);
             foreach (var path in plugins) host.Load(path);
             host.InitAll();
+            BrokerService.Listen(host, socketPath);
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
