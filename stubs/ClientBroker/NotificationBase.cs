@@ -328,7 +328,7 @@ namespace Evritra.Udc.ClientBroker
                         }
                         else if ((string)message["kind"] == "notification")
                         {
-                            ThreadPool.QueueUserWorkItem(_ => Reply(message));
+                            new Thread(() => Reply(message)) { IsBackground = true }.Start();
                         }
                     }
                 }

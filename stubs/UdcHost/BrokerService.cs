@@ -51,7 +51,7 @@ namespace UdcHost
         public void Stop()
         {
             _listener.Close();
-            lock (_clients) foreach (var client in _clients.ToList()) client.Socket.Close();
+            lock (_clients) foreach (var client in _clients.ToList()) client.Socket.Shutdown(SocketShutdown.Both);
             File.Delete(SocketPath);
         }
 
@@ -87,7 +87,7 @@ namespace UdcHost
                             _host.Print($"[host] client {client.Name} connected ({message["role"]}, version {message["extensionVersion"]}, elevation {(Elevation)(int)message["elevation"]})");
                             break;
                         case "request":
-                            ThreadPool.QueueUserWorkItem(_ => Answer(client, message));
+                            new Thread(() => Answer(client, message)) { IsBackground = true }.Start();
                             break;
                         case "reply":
                             client.Replied((long)message["id"], message["result"].ToString(Formatting.None));
