@@ -25,7 +25,7 @@ namespace Evritra.ClientBroker.Tests
         private readonly TestHost _host = new TestHost(typeof(SystemNotificationPlugin.SystemNotificationPlugin), typeof(GatePlugin));
         private readonly string _socket = Path.Combine(Path.GetTempPath(), "evritra-udc-" + Guid.NewGuid().ToString("N") + ".sock");
         private BrokerService _service;
-        private readonly NotificationConnectionManager _manager;
+        private NotificationConnectionManager _manager;
 
         public ClientBrokerTests()
         {
@@ -50,8 +50,8 @@ namespace Evritra.ClientBroker.Tests
 
         private void Listen() => _service = BrokerService.Listen(_host.Host, _socket);
 
-        private Result Send(string command, string target = null, NotificationConnectionManager manager = null) =>
-            (manager ?? _manager).SendCommandAsync(new Notification { command = command, data = "{}", target = target }, 5000).Result;
+        private Result Send(string command, string target = null) =>
+            _manager.SendCommandAsync(new Notification { command = command, data = "{}", target = target }, 5000).Result;
 
         private int Count(string text) => _host.Output.Split('\n').Count(l => l.Contains(text));
 
@@ -64,22 +64,21 @@ namespace Evritra.ClientBroker.Tests
         [Fact]
         public void Connects_WithRetryWhenTheServiceStartsLater_AndAnswersHostAndPluginCommands()
         {
+            // One manager at a time: two in one process can hang in GC.WaitForPendingFinalizers under Mono.
             _service.Stop();
-            using (var late = NewManager("LateApp"))
-            {
-                // SendCommandAsync waits for the connection before it returns its task.
-                var early = Task.Run(() => late.SendCommandAsync(new Notification { command = "Get-UdcStatus", data = "" }).Result);
-                Thread.Sleep(300);
-                Listen();
-                Assert.True(early.Wait(10000));
-                Assert.True(early.Result.isSuccess);
-                Assert.Contains("deviceId", early.Result.cppCliMessage.response.data);
-                Assert.Contains("client LateApp connected", _host.Output);
+            _manager.Dispose();
+            _manager = NewManager("LateApp");
+            // SendCommandAsync waits for the connection before it returns its task.
+            var early = Task.Run(() => _manager.SendCommandAsync(new Notification { command = "Get-UdcStatus", data = "" }).Result);
+            Thread.Sleep(300);
+            Listen();
+            Assert.True(early.Wait(10000));
+            Assert.True(early.Result.isSuccess);
+            Assert.Contains("deviceId", early.Result.cppCliMessage.response.data);
+            Assert.Contains("client LateApp connected", _host.Output);
 
-                var reply = Send("Receive-DeviceConfig", "SystemNotificationPlugin", late);
-                Assert.True(reply.isSuccess);
-                Assert.Contains("Notification received : Receive-DeviceConfig {}", _host.Output);
-            }
+            Assert.True(Send("Receive-DeviceConfig", "SystemNotificationPlugin").isSuccess);
+            Assert.Contains("Notification received : Receive-DeviceConfig {}", _host.Output);
         }
 
         [Fact]

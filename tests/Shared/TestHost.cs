@@ -20,6 +20,7 @@ namespace Evritra.Tests
             var root = Path.Combine(Path.GetTempPath(), "evritra-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(root, "eventlog"));
+            Environment.SetEnvironmentVariable("EVRITRA_TELEMETRY_DIR", Path.Combine(root, "telemetry"));
         }
 
         public TestHost(params Type[] pluginTypes)
@@ -49,6 +50,7 @@ namespace Evritra.Tests
         public void Dispose()
         {
             Host.StopAll();
+            try { Directory.Delete(StateDir, true); } catch (IOException) { }
         }
     }
 }
