@@ -282,6 +282,7 @@ namespace Evritra.Udc.ClientBroker
             public IntPtr Callback, CallbackResult;
             private readonly Dictionary<long, TaskCompletionSource<JObject>> _pending = new Dictionary<long, TaskCompletionSource<JObject>>();
             private long _nextId;
+            private int _delivering;
 
             public void Write(JObject message)
             {
@@ -341,19 +342,26 @@ namespace Evritra.Udc.ClientBroker
 
             private void Reply(JObject message)
             {
-                var result = Deliver(this, message);
+                Interlocked.Increment(ref _delivering);
                 try
                 {
+                    var result = Deliver(this, message);
                     Write(new JObject { ["kind"] = "reply", ["id"] = message["id"], ["result"] = result });
                 }
                 catch (Exception)
                 {
                     // The connection ended before the result could go back.
                 }
+                finally
+                {
+                    Interlocked.Decrement(ref _delivering);
+                }
             }
 
+            /// <summary>Lets callbacks that are running send their results first (up to a second).</summary>
             public void Close()
             {
+                SpinWait.SpinUntil(() => _delivering == 0, 1000);
                 Connected = false;
                 try
                 {

@@ -104,7 +104,7 @@ namespace Evritra.ClientBroker.Tests
         public void StopAppExtension_Reconnects_AndTheNextCommandSucceeds()
         {
             Assert.True(Send("Get-UdcStatus").isSuccess);
-            _service.Push("StopAppExtension", "");
+            Assert.Contains("got StopAppExtension", _service.Push("StopAppExtension", "").Single());
             WaitFor(() => Count("client TestApp connected") == 2);
             Assert.True(Send("Get-UdcStatus").isSuccess);
         }
