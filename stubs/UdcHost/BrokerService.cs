@@ -31,10 +31,21 @@ namespace UdcHost
 
         /// <summary>
         /// Starts listening on socketPath; null means EVRITRA_UDC_SOCKET, else
-        /// &lt;temp&gt;/evritra-udc.sock (where the clients look by default).
+        /// &lt;temp&gt;/evritra-udc.sock (where the clients look by default). When it can't (the
+        /// path taken by another user), the host goes on without clients.
         /// </summary>
-        public static BrokerService Listen(Host host, string socketPath) =>
-            Current = new BrokerService(host, socketPath ?? Evritra.Udc.ClientBroker.NotificationBase.SocketPath);
+        public static BrokerService Listen(Host host, string socketPath)
+        {
+            try
+            {
+                return Current = new BrokerService(host, socketPath ?? Evritra.Udc.ClientBroker.NotificationBase.SocketPath);
+            }
+            catch (Exception ex)
+            {
+                host.Print($"[host] not listening for client-broker connections: {ex.Message}");
+                return null;
+            }
+        }
 
         private BrokerService(Host host, string socketPath)
         {
@@ -154,6 +165,7 @@ namespace UdcHost
         {
             var parts = rest.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) throw new ArgumentException("usage: push COMMAND [DATA]");
+            if (Current == null) throw new InvalidOperationException("not listening for client-broker connections");
             Current.Push(parts[0], parts.Length > 1 ? parts[1] : "");
         }
 
