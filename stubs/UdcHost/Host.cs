@@ -21,6 +21,9 @@ namespace UdcHost
             StateDir = Path.GetFullPath(stateDir);
             _out = output;
             Current = this;
+            ToastCommands.Attach(this);
+            VantageCommands.Attach(this);
+            MessagingCommands.Attach(this);
         }
 
         public void Print(string text)

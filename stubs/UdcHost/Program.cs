@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace UdcHost
 {
@@ -29,10 +30,17 @@ namespace UdcHost
             host.InitAll();
             BrokerService.Listen(host, socketPath);
             string line;
+            var commands = new List<Task>();
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                if (line.Trim().Length > 0) host.Execute(line);
+                // Console verbs run at once; plug-in commands run in the background, as the service
+                // delivers them, so a verb (a toast clicked) or another command (HideMessage) can
+                // answer a command waiting for the user.
+                var text = line.Trim();
+                if (text.Length == 0 || Commands.RunConsoleVerb(host, text.Split(' ')[0], text.Substring(text.Split(' ')[0].Length).Trim())) continue;
+                commands.Add(Task.Run(() => host.Execute(text)));
             }
+            Task.WaitAll(commands.ToArray());
             host.StopAll();
             return 0;
         }

@@ -62,7 +62,7 @@ namespace Evritra.ClientBroker.Tests
         }
 
         [Fact]
-        public void Connects_WithRetryWhenTheServiceStartsLater_AndAnswersHostAndPluginCommands()
+        public async Task Connects_WithRetryWhenTheServiceStartsLater_AndAnswersHostAndPluginCommands()
         {
             // One manager at a time: two in one process can hang in GC.WaitForPendingFinalizers under Mono.
             _service.Stop();
@@ -72,9 +72,9 @@ namespace Evritra.ClientBroker.Tests
             var early = Task.Run(() => _manager.SendCommandAsync(new Notification { command = "Get-UdcStatus", data = "" }).Result);
             Thread.Sleep(300);
             Listen();
-            Assert.True(early.Wait(10000));
-            Assert.True(early.Result.isSuccess);
-            Assert.Contains("deviceId", early.Result.cppCliMessage.response.data);
+            Assert.Same(early, await Task.WhenAny(early, Task.Delay(10000)));
+            Assert.True((await early).isSuccess);
+            Assert.Contains("deviceId", (await early).cppCliMessage.response.data);
             Assert.Contains("client LateApp connected", _host.Output);
 
             Assert.True(Send("Receive-DeviceConfig", "SystemNotificationPlugin").isSuccess);
@@ -121,7 +121,7 @@ namespace Evritra.ClientBroker.Tests
         }
 
         [Fact]
-        public void SendWhileTheSlotIsBusy_GoesThroughATemporaryConnection()
+        public async Task SendWhileTheSlotIsBusy_GoesThroughATemporaryConnection()
         {
             Assert.True(Send("Get-UdcStatus").isSuccess);
             GatePlugin.Gate.Reset();
@@ -131,7 +131,7 @@ namespace Evritra.ClientBroker.Tests
             Assert.True(Send("Get-UdcStatus").isSuccess);
             WaitFor(() => Count("client TestApp connected") == 2 && Count("client TestApp disconnected") == 1);
             GatePlugin.Gate.Set();
-            Assert.Equal("opened", held.Result.cppCliMessage.response.data);
+            Assert.Equal("opened", (await held).cppCliMessage.response.data);
         }
 
         [Fact]
