@@ -61,10 +61,11 @@ namespace UdcHost
 
         /// <summary>
         /// After answering Get-UdcStatus the service pushes the network and registration states
-        /// to the plug-in that asked.
+        /// to the plug-in that asked (a client-broker request has no plug-in to push to).
         /// </summary>
         public static void PushStatusAfterReply(CommandContext context)
         {
+            if (context.Plugin == null) return;
             var status = Status(context);
             Task.Run(async () =>
             {

@@ -13,6 +13,7 @@ namespace Evritra.Tests
         public Host Host { get; }
         public string StateDir { get; }
         private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _writer;
 
         static TestHost()
         {
@@ -27,14 +28,16 @@ namespace Evritra.Tests
         {
             StateDir = Path.Combine(Path.GetTempPath(), "evritra-state-" + Guid.NewGuid().ToString("N"));
             CopyDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state"), StateDir);
-            Host = new Host(StateDir, TextWriter.Synchronized(_output));
+            _writer = TextWriter.Synchronized(_output);
+            Host = new Host(StateDir, _writer);
             foreach (var type in pluginTypes)
             {
                 Host.Load(type.Assembly.Location);
             }
         }
 
-        public string Output => _output.ToString();
+        // The synchronized writer locks on itself while writing; reading takes the same lock.
+        public string Output { get { lock (_writer) return _output.ToString(); } }
 
         public string Notify(string plugin, string command, string data) => Host.Notify(Host.Find(plugin), command, data);
 
