@@ -36,7 +36,7 @@ namespace Evritra.Tests
             }
         }
 
-        /// <summary>Read under the writer's lock (its methods are synchronized), as plug-in threads write.</summary>
+        // The synchronized writer locks on itself while writing; reading takes the same lock.
         public string Output { get { lock (_writer) return _output.ToString(); } }
 
         public string Notify(string plugin, string command, string data) => Host.Notify(Host.Find(plugin), command, data);
