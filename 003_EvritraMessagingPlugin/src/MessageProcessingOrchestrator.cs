@@ -132,13 +132,10 @@ namespace Evritra.MessagingPlugin
                 List<Message> messages = new List<Message>();
                 foreach (string suppressedNotification in suppressedNotifications)
                 {
-                    // FindMessage yields null when no DigestManager is registered, and that null
-                    // is still added to the list.
+                    // An id no digest holds (FindMessage yields null) is dropped, not replayed.
                     Message message = UtilityProvider.Instance.Get<DigestManager>()?.FindMessage(suppressedNotification, null);
-                    // Each entry is removed from the registry before its message is added, so a
-                    // failure later in the loop leaves earlier entries already removed.
+                    if (message != null) messages.Add(message);
                     messagingRegistryManager.RemoveSuppressedToastFromRegistry(suppressedNotification);
-                    messages.Add(message);
                 }
 
                 // Sort uses Message's own comparison, so replay order follows it rather than the

@@ -37,7 +37,9 @@ namespace Evritra.MessagingPlugin.Tests
         public MessagingHost()
         {
             RemoveTestFiles();
-            // The registry outlives a test run: start with no display history.
+            // The registry outlives a test run: start with no display history. Mono writes a key's
+            // values a few seconds after they change: flushed first, they are not written back.
+            using (var key = Microsoft.Win32.Registry.Users.OpenSubKey(UserKey)) Flush(key);
             Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false);
             Test = new TestHost(typeof(global::Evritra.MessagingPlugin.MessagingPlugin));
         }
@@ -83,6 +85,19 @@ namespace Evritra.MessagingPlugin.Tests
         {
             if (Directory.Exists(Path.Combine(Repository, TestPlugin))) Directory.Delete(Path.Combine(Repository, TestPlugin), true);
             File.Delete(DownloadedDigest);
+            // The display queue a pass left behind.
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evritra", "UDC", "plugin-data",
+                global::Evritra.MessagingPlugin.MessagingPlugin.MessagePluginGuid, "messagedata.db"));
+        }
+
+        private static void Flush(Microsoft.Win32.RegistryKey key)
+        {
+            if (key == null) return;
+            key.Flush();
+            foreach (var name in key.GetSubKeyNames())
+            {
+                using (var subKey = key.OpenSubKey(name)) Flush(subKey);
+            }
         }
 
         private static string Pad(string base64) => base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');

@@ -64,21 +64,19 @@ namespace Evritra.MessagingPlugin.AVStatusChecker
                     {
                         PluginHostSingleton.LogDebug("norton is installed", "UpdateAVStatus");
                         _InstalledAVs[AvNortonInstalledTag] = true;
-                        // Add throws on a second Norton entry; the catch below then ends the loop,
-                        // leaving later products unread.
-                        _InstalledAVs.Add(AvNortonActiveTag, isActive);
+                        _InstalledAVs[AvNortonActiveTag] = isActive;
                     }
                     else if (!string.IsNullOrEmpty(avName) && avName.ToLower().Contains("mcafee"))
                     {
                         PluginHostSingleton.LogDebug("mcafee is installed", "UpdateAVStatus");
                         _InstalledAVs[AvMcafeeInstalledTag] = true;
-                        _InstalledAVs.Add(AvMcafeeActiveTag, isActive);
+                        _InstalledAVs[AvMcafeeActiveTag] = isActive;
                     }
                     else if (!string.IsNullOrEmpty(avName) && avName.ToLower().Contains("windows defender"))
                     {
                         PluginHostSingleton.LogDebug("windows defender is installed", "UpdateAVStatus");
                         // Defender has no installed tag, only an active one.
-                        _InstalledAVs.Add(AvWindowsDefenderActiveTag, isActive);
+                        _InstalledAVs[AvWindowsDefenderActiveTag] = isActive;
                     }
                     // Detects if known freeware av brands are installed and sets value as freeware
                     else if (!string.IsNullOrEmpty(avName) && (avName.ToLower().Contains("bitdefender") ||

@@ -24,7 +24,6 @@ namespace Evritra.MessagingPlugin.Notification
 {
     public class ToastMessageNotification : INotification
     {
-        private string _temporaryFilePath;
         private readonly string _udcVersion;
         private readonly string _deviceId;
         private readonly ManualResetEvent _toastNotificationActionResponse;
@@ -295,6 +294,8 @@ namespace Evritra.MessagingPlugin.Notification
         {
             try
             {
+                // Each toast's clean-up deletes its own image.
+                string temporaryFilePath = null;
                 XmlDocument toastXmlString = new XmlDocument();
                 toastXmlString.LoadXml(visualVariant.WindowsToastXml);
                 var imageElements = toastXmlString.GetElementsByTagName("image");
@@ -317,7 +318,7 @@ namespace Evritra.MessagingPlugin.Notification
                                     System.IO.Path.GetTempPath(),
                                     $"toast-image-{Guid.NewGuid()}.jpg");
 
-                                _temporaryFilePath = tempFilePath;
+                                temporaryFilePath = tempFilePath;
 
                                 PluginHostSingleton.LogDebug(
                                     "Saving image to temporary path " + tempFilePath,
@@ -354,13 +355,13 @@ namespace Evritra.MessagingPlugin.Notification
 
                 toast.Activated += (sender, args) =>
                 {
-                    Utils.Utils.CleanupImage(_temporaryFilePath);
+                    Utils.Utils.CleanupImage(temporaryFilePath);
                 };
                 toast.Dismissed += (sender, args) =>
                 {
-                    Utils.Utils.CleanupImage(_temporaryFilePath);
+                    Utils.Utils.CleanupImage(temporaryFilePath);
                 };
-                toast.Failed += (sender, args) => { Utils.Utils.CleanupImage(_temporaryFilePath); };
+                toast.Failed += (sender, args) => { Utils.Utils.CleanupImage(temporaryFilePath); };
                 return toast;
             }
             catch (Exception ex)
@@ -946,7 +947,7 @@ namespace Evritra.MessagingPlugin.Notification
             _lcpResponse.SetActionParam(message.Id.ToString(), requestId);
             VisualVariant visualVariant = message.GetVisualVariant();
             TimeSpan expirationTime = Utils.Utils.TryConvertToTimeSpan(
-                visualVariant.Expiration,
+                visualVariant?.Expiration,
                 TimeSpan.FromSeconds(60),
                 "expirationFromDigest");
 

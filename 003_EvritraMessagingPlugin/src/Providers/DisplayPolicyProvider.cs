@@ -41,8 +41,6 @@ namespace Evritra.MessagingPlugin.Providers
                 // Check global OOBE observation period with XML-compliant conversion
                 var globalDisplayPolicy = UtilityProvider.Instance.Get<AppSetting>()?.Settings?.General?.DisplayPolicy?.Global;
 
-                // This branch only logs. A null policy then throws at the call below and is
-                // caught, which returns false.
                 if (globalDisplayPolicy == null || string.IsNullOrEmpty(globalDisplayPolicy.oobeObservationPeriod))
                 {
                     PluginHostSingleton.LogDebug("Global OOBE observation period not configured, using default global policy", nameof(IsWithinOobePeriod));
@@ -52,7 +50,7 @@ namespace Evritra.MessagingPlugin.Providers
                 var minPeriod = XmlConvert.ToTimeSpan(GlobalDisplayPolicy.MinOobeObservationPeriod);
                 var maxPeriod = XmlConvert.ToTimeSpan(GlobalDisplayPolicy.MaxOobeObservationPeriod);
                 var globalOobePeriod = Utils.Utils.TryConvertToTimeSpanWithBounds(
-                    globalDisplayPolicy.oobeObservationPeriod, 
+                    globalDisplayPolicy?.oobeObservationPeriod, 
                     XmlConvert.ToTimeSpan(GlobalDisplayPolicy.DefaultOobeObservationPeriod), 
                     minPeriod, 
                     maxPeriod, 

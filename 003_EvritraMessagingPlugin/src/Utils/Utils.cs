@@ -177,10 +177,8 @@ namespace Evritra.MessagingPlugin.Utils
             // Entries with no '=' are dropped.
             foreach (var keyValuePair in args.Split(delimiter).Select(pair => pair.Split(new[] { '=' }, 2)))
             {
-                // The duplicate check uses the untrimmed key while Add uses the trimmed one. So "
-                // a=1;a=2" passes the check twice and Add throws ArgumentException on the second
-                // entry. Among exact duplicates, the first value is kept.
-                if (keyValuePair.Length == 2 && !string.IsNullOrWhiteSpace(keyValuePair[0]) && !result.ContainsKey(keyValuePair[0]))
+                // Among duplicate keys (after trimming), the first value is kept.
+                if (keyValuePair.Length == 2 && !string.IsNullOrWhiteSpace(keyValuePair[0]) && !result.ContainsKey(keyValuePair[0].Trim()))
                 {
                     result.Add(keyValuePair[0].Trim(), keyValuePair[1].Trim());
                 }
