@@ -39,8 +39,20 @@ namespace Evritra.MessagingPlugin.Tests
             RemoveTestFiles();
             // The registry outlives a test run: start with no display history. Mono writes a key's
             // values a few seconds after they change: flushed first, they are not written back.
-            using (var key = Microsoft.Win32.Registry.Users.OpenSubKey(UserKey)) Flush(key);
-            Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false);
+            // A status push UdcHost sends the last host's plug-in late may still add a key: again then.
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using (var key = Microsoft.Win32.Registry.Users.OpenSubKey(UserKey)) Flush(key);
+                    Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false);
+                    break;
+                }
+                catch (InvalidOperationException) when (attempt < 10)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
             Test = new TestHost(typeof(global::Evritra.MessagingPlugin.MessagingPlugin));
         }
 

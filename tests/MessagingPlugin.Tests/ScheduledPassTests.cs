@@ -16,8 +16,10 @@ namespace Evritra.MessagingPlugin.Tests
     /// timer's first pass comes a minute after Init, so each pass is started by calling the
     /// plug-in's private ProcessMessages, the method the timer calls.
     /// </summary>
-    public class ScheduledPassTests
+    public class ScheduledPassTests : IDisposable
     {
+        private readonly System.Collections.Generic.List<System.Threading.Tasks.Task> _passes = new System.Collections.Generic.List<System.Threading.Tasks.Task>();
+
         private const string SampleDownloadedToastId = "5f4e3d2c-1b0a-4987-a6b5-c4d3e2f1a003";
         private const string DigestUrl = "https://messages.digest-host.example/v2/digest";
         private static readonly string EtagFile = Path.Combine(Path.GetDirectoryName(MessagingHost.DownloadedDigest), "digestv2.etag.json");
@@ -34,11 +36,12 @@ namespace Evritra.MessagingPlugin.Tests
 
         /// <summary>
         /// A pass on a thread of its own, for one whose phase 2 waits out the global spacing (a
-        /// minute at least) after it has shown a toast: Stop ends that wait.
+        /// minute at least) after it has shown a toast: Stop ends that wait, and the next test
+        /// starts once the pass has returned.
         /// </summary>
-        private static void PassUntil(MessagingHost host, string output, int count = 1)
+        private void PassUntil(MessagingHost host, string output, int count = 1)
         {
-            System.Threading.Tasks.Task.Run(() => Pass(host));
+            _passes.Add(System.Threading.Tasks.Task.Run(() => Pass(host)));
             Assert.True(SpinWait.SpinUntil(() => Count(host.Output, output) >= count, 20000), "no " + output);
         }
 
@@ -55,7 +58,7 @@ namespace Evritra.MessagingPlugin.Tests
                 'notifyWithMqtt':true,'expiration':'PT30S','type':'toast',
                 'windowsToastXml':'<toast launch=""actionId=body&amp;actionIntent=engaged&amp;actionType=protocol&amp;protocol=https://www.evritra.example/" + id + @"""><visual><binding template=""ToastGeneric""><text>${title}</text></binding></visual><actions><action content=""Open"" arguments=""actionId=open&amp;actionIntent=engaged&amp;actionType=protocol&amp;protocol=https://www.evritra.example/open"" activationType=""foreground""/><action content=""No"" arguments=""actionId=no&amp;actionIntent=decline&amp;actionType=none"" activationType=""foreground""/></actions></toast>',
                 'resources':[{'key':'title','values':[{'lang':'en','value':'Title of " + id + @"'}]}]}]}");
-            ((JObject)message["criteria"]).Merge(JObject.Parse(criteria));
+            ((JObject)message["criteria"]).Merge(JObject.Parse(criteria), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
             return message;
         }
 
@@ -107,5 +110,94 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.Contains("\"warranty_expiry_date\":\"2027-03-31T00:00:00\"", host.Output);
             }
         }
+    
+        [Fact]
+        public void Phase1_LeavesOutEachMessageFailingACriterion_AnswersLcp_AndQueuesTheEligibleByScore_Phase2ShowsTheFirstAndDelaysTheRest()
+        {
+            const string low = "e1000000-0000-4000-8000-000000000001", high = "e2000000-0000-4000-8000-000000000002";
+            var failing = new[]
+            {
+                Tuple.Create("f1000000-0000-4000-8000-000000000001", "{'supportedGeos':['de']}", "supportedGeos"),
+                Tuple.Create("f2000000-0000-4000-8000-000000000002", "{'schemaVersion':'9.0'}", "schemaVersion"),
+                Tuple.Create("f3000000-0000-4000-8000-000000000003", "{'baseFilter':[{'device_manufacturer':'othermaker'}]}", "baseFilter"),
+                Tuple.Create("f4000000-0000-4000-8000-000000000004", "{'displayDateStop':'01/01/2020'}", (string)null),
+                Tuple.Create("f5000000-0000-4000-8000-000000000005", "{}", "revoked"),
+            };
+            var digest = Digest(failing.Select(f => Toast(f.Item1, criteria: f.Item2)).Concat(new[] { Toast(low, priority: 2), Toast(high, priority: 7) }).ToArray());
+            using (var host = HostWithCachedDigest(digest))
+            {
+                host.Test.WriteState("deviceConfig.json", File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json"))
+                    .Replace("\"revokeList\": []", "\"revokeList\": [\"" + failing[4].Item1 + "\"]"));
+                PassUntil(host, "Waiting for global spacing");
+
+                foreach (var f in failing)
+                {
+                    Assert.Contains("Message " + f.Item1 + " is not applicable", host.Output);
+                    if (f.Item3 != null) Assert.Contains("Logging NotDisplayReason " + f.Item3 + " for message " + f.Item1, host.Output);
+                }
+                Assert.Equal(failing.Length, Count(host.Output, "[server] Notify-LCP received: {\"notify\":\"deviceactionstate\""));
+                // Score = 1000 x display count + (1000 - priority): the lower score is queued and shown first.
+                Assert.True(host.Output.IndexOf("Queue Item: MessageId=" + high) < host.Output.IndexOf("Queue Item: MessageId=" + low));
+                Assert.Matches(@"\[toast\] shown #\d+ tag " + high, host.Output);
+                Assert.DoesNotMatch(@"\[toast\] shown #\d+ tag " + low, host.Output);
+                Assert.Contains("Logging DelayedByPolicy for message " + low, host.Output);
+            }
+        }
+
+        [Fact]
+        public void Offline_Phase2RecordsTheToastAsSuppressed_AndConnectedReplaysIt_LeavingOutAnIdNoDigestHolds()
+        {
+            const string id = "a0000000-0000-4000-8000-000000000001", stale = "a0000000-0000-4000-8000-0000000000ff";
+            var suppressed = MessagingHost.UserKey + @"\SuppressedNotifications";
+            using (var host = HostWithCachedDigest(Digest(Toast(id))))
+            {
+                // UdcHost pushes the status it answered Init with a moment later: let it arrive first.
+                Thread.Sleep(500);
+                host.Test.Host.Execute("network disconnected");
+                Pass(host);
+                Assert.Contains("Not connected to network, supressing message " + id, host.Output);
+                Assert.DoesNotContain("[toast] shown", host.Output);
+                Registry.Users.CreateSubKey(suppressed + @"\" + stale).Dispose();
+                using (var key = Registry.Users.OpenSubKey(suppressed)) Assert.Contains(id, key.GetSubKeyNames());
+                // The download waits for the network too.
+                Assert.Equal(1, Count(host.Output, "Handle download of digest"));
+
+                host.Test.Host.Execute("network connected");
+                Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(host.Output, @"\[toast\] shown #\d+ tag " + id), 20000));
+                using (var key = Registry.Users.OpenSubKey(suppressed)) Assert.Empty(key.GetSubKeyNames());
+                Assert.True(SpinWait.SpinUntil(() => Count(host.Output, "Handle download of digest") == 2, 5000));
+            }
+        }
+
+        [Fact]
+        public void DisplayHistory_KeepsAMessageFromShowingPastItsCount_WithinItsSpacing_OrWithinItsCategorySpacing()
+        {
+            const string counted = "b1000000-0000-4000-8000-000000000001", spaced = "b2000000-0000-4000-8000-000000000002", category = "b3000000-0000-4000-8000-000000000003";
+            var digest = Digest(Toast(counted), Toast(spaced, criteria: "{'minTimespanBetween':'PT1H'}"), Toast(category, "informational"));
+            using (var host = HostWithCachedDigest(digest))
+            {
+                var status = MessagingHost.UserKey + @"\ToastStatus\";
+                var recent = DateTime.Now.AddMinutes(-10).ToString("s", CultureInfo.InvariantCulture);
+                foreach (var id in new[] { counted, spaced })
+                {
+                    using (var key = Registry.Users.CreateSubKey(status + id))
+                    {
+                        key.SetValue("ToastDisplayCount", id == counted ? 3 : 1, RegistryValueKind.DWord);
+                        key.SetValue("LastShownTime", recent);
+                    }
+                }
+                using (var key = Registry.Users.CreateSubKey(status + "informational")) key.SetValue("LastShownTime", recent);
+
+                // Phase 1 leaves out the one shown its count; phase 2 re-evaluates the others first.
+                PassUntil(host, "Waiting for global spacing");
+                Assert.Contains("Toast shown required times. Toast display count: 3 and Max Display Count 3", host.Output);
+                Assert.DoesNotContain("Queue Item: MessageId=" + counted, host.Output);
+                Assert.Contains("Not displaying toast since spacing hasn't elapsed. Message id: " + spaced, host.Output);
+                Assert.Contains("Logging NotDisplayReason categoryPolicy for message " + category, host.Output);
+                Assert.DoesNotContain("[toast] shown", host.Output);
+            }
+        }
+
+        public void Dispose() => System.Threading.Tasks.Task.WaitAll(_passes.ToArray(), 10000);
     }
 }
