@@ -69,9 +69,10 @@ namespace Evritra.MessagingPlugin.Tests
         /// A host whose cached downloaded digest is the given one, checked a moment ago (so the
         /// pass does not download it again), and Init called.
         /// </summary>
-        private static MessagingHost HostWithCachedDigest(JObject digest)
+        private static MessagingHost HostWithCachedDigest(JObject digest, Func<string, string> deviceConfig = null)
         {
             var host = new MessagingHost();
+            if (deviceConfig != null) host.Test.WriteState("deviceConfig.json", deviceConfig(File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json"))));
             MessagingHost.WriteDownloadedDigest(MessagingHost.Token(digest));
             using (var key = Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\MessageDigestStatus"))
             {
@@ -195,6 +196,72 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.Contains("Not displaying toast since spacing hasn't elapsed. Message id: " + spaced, host.Output);
                 Assert.Contains("Logging NotDisplayReason categoryPolicy for message " + category, host.Output);
                 Assert.DoesNotContain("[toast] shown", host.Output);
+            }
+        }
+
+        [Fact]
+        public void ToastActions_ADeclineClickAnswersLcpWithItsAction_AndAnExpiredPromotionalToastGoesToVantage()
+        {
+            const string id = "c1000000-0000-4000-8000-000000000001", promotional = "c2000000-0000-4000-8000-000000000002";
+            using (var host = HostWithCachedDigest(Digest(Toast(id))))
+            {
+                Pass(host);
+                host.Test.Host.Execute("toast-click " + id + " 2");
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[server] Notify-LCP received: {\"notify\":\"deviceactionstate\",\"param\":\"{\\\"action_cmd\\\":\\\"showmessage\\\",\\\"value\\\":\\\"no\\\""), 10000));
+            }
+            var promo = Toast(promotional, "promotional");
+            promo["visualVariants"][0]["windowsToastXml"] = promo["visualVariants"][0]["windowsToastXml"].ToString().Replace("protocol=https://www.evritra.example/" + promotional, "protocol=evritra-vantage3:offers");
+            Registry.ClassesRoot.CreateSubKey("evritra-vantage3").Dispose();
+            try
+            {
+                using (var host = HostWithCachedDigest(Digest(promo)))
+                {
+                    Pass(host);
+                    host.Test.Host.Execute("toast-expire " + promotional);
+                    Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[vantage] request to product"), 10000));
+                    Assert.Contains("\\\"id\\\":\\\"" + promotional, host.Output.Substring(host.Output.IndexOf("[vantage] request to product")));
+                }
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKeyTree("evritra-vantage3", false);
+            }
+        }
+
+        [Fact]
+        public void Telemetry_IsLoggedOnlyWithATelemetryScope_AndReceiveDeviceConfigReloadsItAndClearsTheDigest()
+        {
+            const string id = "d1000000-0000-4000-8000-000000000001";
+            Func<string, string> scopeNone = config => config.Replace("\"telemetry_scope\": \"full\"", "\"telemetry_scope\": \"none\"");
+            using (var host = HostWithCachedDigest(Digest(Toast(id)), scopeNone))
+            {
+                Pass(host);
+                Assert.Matches(@"\[toast\] shown #\d+ tag " + id, host.Output);
+                Assert.Contains("Telemetry scope is none", host.Output);
+                Assert.Empty(Events(id));
+
+                var config = File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json"));
+                host.Test.WriteState("deviceConfig.json", config.Replace("\"telemetry_scope\": \"none\"", "\"telemetry_scope\": \"full\""));
+                host.Test.Notify("MessagingPlugin", "receive-deviceconfig", new JObject { ["configPolicy"] = File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json")) }.ToString());
+                Assert.Contains("[host] downloaded digest and etag deleted", host.Output);
+                Assert.False(File.Exists(MessagingHost.DownloadedDigest));
+                Assert.Contains("telemetryScope : full", host.Output);
+            }
+        }
+
+        [Fact]
+        public void PowerResume_MakesTheNextPassRecheckTheDigest_AndUnregisteredDeletesIt()
+        {
+            using (var host = HostWithCachedDigest(Digest(Toast("e0000000-0000-4000-8000-000000000001"))))
+            {
+                host.Test.Host.Execute("power-resume");
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("power resume entry from"), 10000));
+                Pass(host);
+                Assert.Contains("System went to sleep/hibernate mode during 6 hr loop. checking digest expiry...", host.Output);
+
+                host.Test.Host.Execute("registration unregistered");
+                PassUntil(host, "device not registered or digest v2 url empty, deleting etag and cached digest");
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists(MessagingHost.DownloadedDigest), 5000));
             }
         }
 
