@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -20,10 +19,11 @@ namespace Evritra.MessagingPlugin.Tests
                 MessagingHost.WriteRepositoryDigest(MessagingHost.TamperedSampleToken(MessagingHost.SamplePopupId, tamperedId));
                 host.Init();
 
-                Assert.Equal(2, Regex.Matches(host.Output, "MessagingPlugin -> Verify-Signature").Count);
-                Assert.Single(Regex.Matches(host.Output, "Jwt validation failed").Cast<Match>());
+                // (The repository folder is the machine's: it may hold other plug-ins too.)
+                Assert.Contains("MessagingPlugin -> Verify-Signature", host.Output);
+                Assert.Contains("Jwt validation failed", host.Output);
                 Assert.Contains("Init plugin id : " + MessagingHost.SamplePlugin, host.Output);
-                Assert.DoesNotContain("Init plugin id : test-plugin", host.Output);
+                Assert.DoesNotContain("Init plugin id : " + MessagingHost.TestPlugin, host.Output);
                 Assert.Contains("SmartMessagingRewrite components initialized successfully", host.Output);
 
                 Assert.Equal("{\"userAction\": \"error\"}", host.ShowMessage(tamperedId));

@@ -28,7 +28,7 @@ namespace Evritra.MessagingPlugin.Tests
 
         public TestHost Test { get; }
 
-        private const string TestPlugin = "test-plugin";
+        public const string TestPlugin = "messaging-tests-plugin";
 
         /// <summary>The plug-in's per-user key (display history, suppressed toasts, boot time).</summary>
         public static readonly string UserKey = global::PluginUtilities.UserIdentity.GetSid(System.Security.Principal.WindowsIdentity.GetCurrent())
@@ -37,8 +37,13 @@ namespace Evritra.MessagingPlugin.Tests
         public MessagingHost()
         {
             RemoveTestFiles();
-            // The registry outlives a test run: start with no display history.
-            Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false);
+            // The registry outlives a test run: start with no display history (retried, as the
+            // previous test's plug-in may still be writing there).
+            for (int attempt = 0; ; attempt++)
+            {
+                try { Microsoft.Win32.Registry.Users.DeleteSubKeyTree(UserKey, false); break; }
+                catch (Exception ex) when ((ex is IOException || ex is InvalidOperationException) && attempt < 20) { System.Threading.Thread.Sleep(100); }
+            }
             Test = new TestHost(typeof(global::Evritra.MessagingPlugin.MessagingPlugin));
         }
 

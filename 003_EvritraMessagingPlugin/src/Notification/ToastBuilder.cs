@@ -34,6 +34,7 @@ namespace Evritra.MessagingPlugin.Notification
         private readonly Button _secondButton = new Button();
         private readonly System.Windows.Forms.Timer _expirationTimer = new System.Windows.Forms.Timer();
         private bool _expired;
+        private volatile bool _hideRequested;
 
         public ToastBuilder(ManualResetEvent actionResponseEvent)
         {
@@ -62,7 +63,18 @@ namespace Evritra.MessagingPlugin.Notification
                 PluginHostSingleton.LogDebug("popup expired", "ToastBuilder");
                 Close();
             };
-            Shown += (sender, e) => _expirationTimer.Start();
+            Shown += (sender, e) =>
+            {
+                // A hide asked for before the window was up closes it at once.
+                if (_hideRequested)
+                {
+                    CloseWith(UserAction.Hide);
+                }
+                else
+                {
+                    _expirationTimer.Start();
+                }
+            };
             FormClosing += (sender, e) =>
             {
                 _expirationTimer.Stop();
@@ -107,17 +119,21 @@ namespace Evritra.MessagingPlugin.Notification
         }
 
         /// <summary>
-        /// Closes the window as hidden; safe from any thread.
+        /// Closes the window as hidden; safe from any thread, also before the window is shown.
         /// </summary>
         public void HideMessage()
         {
-            if (IsHandleCreated && InvokeRequired)
+            _hideRequested = true;
+            try
             {
-                BeginInvoke(new Action(() => CloseWith(UserAction.Hide)));
+                if (IsHandleCreated)
+                {
+                    BeginInvoke(new Action(() => CloseWith(UserAction.Hide)));
+                }
             }
-            else
+            catch (InvalidOperationException)
             {
-                CloseWith(UserAction.Hide);
+                // The window is already gone.
             }
         }
 
