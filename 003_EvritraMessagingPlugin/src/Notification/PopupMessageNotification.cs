@@ -130,7 +130,8 @@ namespace Evritra.MessagingPlugin.Notification
         }
 
         /// <summary>
-        /// True only when "isAsync" is present and equals "true" ignoring case. An empty payload, a
+        /// True only when "async" (or, when that is missing or empty, "isAsync") equals "true"
+        /// ignoring case, as OnDemandMessageProcessor.ParseRequest reads it. An empty payload, a
         /// missing field, any other value or bad JSON all give false.
         /// </summary>
         public bool IsAsyncRequest(string data)
@@ -143,7 +144,11 @@ namespace Evritra.MessagingPlugin.Notification
                     return false;
                 }
                 var jsonObj = JObject.Parse(data);
-                string isAsync = (string)jsonObj["isAsync"];
+                string isAsync = (string)jsonObj["async"];
+                if (string.IsNullOrEmpty(isAsync))
+                {
+                    isAsync = (string)jsonObj["isAsync"];
+                }
                 if (string.IsNullOrEmpty(isAsync))
                 {
                     PluginHostSingleton.LogDebug("isAsync is not provided :");

@@ -971,9 +971,37 @@ namespace Evritra.MessagingPlugin.Notification
             }
         }
 
+        /// <summary>
+        /// A toast is not taken off the screen on request: one that the toast state holds as
+        /// showing, or that the notification history still keeps, answers "cannot be closed";
+        /// any other id answers "not found". A payload that is no JSON gives "".
+        /// </summary>
         public string HideMessage(string data)
         {
-            return "";
+            string sendResponse = "";
+            try
+            {
+                string hideMsgId = (string)Newtonsoft.Json.Linq.JObject.Parse(data)["message_id"];
+                PluginHostSingleton.LogDebug("Hide : " + hideMsgId, "HideMessage");
+                bool isShowing = _currentToastState.IsShowingMessage &&
+                                 string.Equals(_currentToastState.MessageId, hideMsgId, StringComparison.OrdinalIgnoreCase);
+                if (isShowing || IsToastPresentInTray(hideMsgId))
+                {
+                    sendResponse = "{\"action\": \"cannot be closed\"}";
+                    PluginHostSingleton.LogDebug(hideMsgId + " is shown as a toast and cannot be closed", "HideMessage");
+                }
+                else
+                {
+                    sendResponse = "{\"action\": \"not found\"}";
+                    PluginHostSingleton.LogDebug("Message id sent is not being displayed as toast: " + hideMsgId, "HideMessage");
+                }
+            }
+            catch (Exception ex)
+            {
+                PluginHostSingleton.LogDebug("HideMessage::Exception: " + ex.Message, "HideMessage");
+            }
+
+            return sendResponse;
         }
 
         public bool IsShowingMessage()
