@@ -83,8 +83,7 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.True(reply.Wait(30000));
                 Assert.Equal("{\"userAction\": \"notNow\"}", reply.Result);
 
-                // request_id stands in for requestId.
-                reply = Show(host, new JObject { ["message_id"] = MessagingHost.SamplePopupId, ["request_id"] = "req-2" });
+                reply = Show(host, Request(MessagingHost.SamplePopupId));
                 OnPopup(popup => popup.Close());
                 Assert.True(reply.Wait(30000));
                 Assert.Equal("{\"userAction\": \"hide\"}", reply.Result);
@@ -132,8 +131,8 @@ namespace Evritra.MessagingPlugin.Tests
 
                 Assert.Equal("{\"userAction\": \"error\"}", host.ShowMessage("aaaaaaaa-0000-4000-8000-0000000000ff"));
                 Assert.DoesNotContain("Notify-LCP", host.Output);
-                var request = Request("aaaaaaaa-0000-4000-8000-0000000000ff", "req-9");
-                request["isMqttNotification"] = "True";
+                // request_id stands in for requestId.
+                var request = new JObject { ["message_id"] = "aaaaaaaa-0000-4000-8000-0000000000ff", ["request_id"] = "req-9", ["isMqttNotification"] = "True" };
                 Assert.Equal("{\"userAction\": \"error\"}", Show(host, request).Result);
                 Assert.Contains("\\\"action_param\\\": \\\"req-9\\\",\\\"failure_reason\\\": \\\"unknown messageId\\\"", host.Output);
 
