@@ -212,6 +212,8 @@ namespace Evritra.MessagingPlugin.Tests
             var promo = Toast(promotional, "promotional");
             promo["visualVariants"][0]["windowsToastXml"] = promo["visualVariants"][0]["windowsToastXml"].ToString().Replace("protocol=https://www.evritra.example/" + promotional, "protocol=evritra-vantage3:offers");
             Registry.ClassesRoot.CreateSubKey("evritra-vantage3").Dispose();
+            // A drop folder of this run's own, which no other UdcHost on the machine watches.
+            Environment.SetEnvironmentVariable("VANTAGE_RPC_DIR", Path.Combine(Path.GetTempPath(), "vantage-rpc-" + Guid.NewGuid().ToString("N")));
             try
             {
                 using (var host = HostWithCachedDigest(Digest(promo)))
@@ -265,6 +267,12 @@ namespace Evritra.MessagingPlugin.Tests
             }
         }
 
-        public void Dispose() => System.Threading.Tasks.Task.WaitAll(_passes.ToArray(), 10000);
+        public void Dispose()
+        {
+            System.Threading.Tasks.Task.WaitAll(_passes.ToArray(), 10000);
+            // The toasts a test left shown are taken down, so the next test's are numbered from 1.
+            var history = Microsoft.Toolkit.Uwp.Notifications.ToastNotificationManagerCompat.History;
+            foreach (var group in history.GetHistory().Select(t => t.Group).Distinct().ToList()) history.RemoveGroup(group);
+        }
     }
 }
