@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -253,7 +252,7 @@ namespace UdcHost
                 {
                     using (var rsa = new RSACryptoServiceProvider())
                     {
-                        rsa.ImportParameters(ReadRsaPublicKey(key));
+                        rsa.ImportParameters(RsaPublicKey.Read(key));
                         if (rsa.VerifyData(signedPart, signature, hash, RSASignaturePadding.Pkcs1)) return SignatureValid;
                     }
                 }
@@ -269,46 +268,6 @@ namespace UdcHost
         {
             var base64 = text.Replace('-', '+').Replace('_', '/');
             return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
-        }
-
-        /// <summary>The modulus and exponent of a DER SubjectPublicKeyInfo (or PKCS#1 RSAPublicKey).</summary>
-        private static RSAParameters ReadRsaPublicKey(string text)
-        {
-            var der = Convert.FromBase64String(Regex.Replace(text, "-----[^-]+-----|\\s", ""));
-            int pos = 0;
-            ReadHeader(der, ref pos, 0x30);
-            if (der[pos] == 0x30)
-            {
-                int algorithmLength = ReadHeader(der, ref pos, 0x30);
-                pos += algorithmLength; // AlgorithmIdentifier, skipped
-                ReadHeader(der, ref pos, 0x03);
-                pos++; // unused bits of the BIT STRING
-                ReadHeader(der, ref pos, 0x30);
-            }
-            var modulus = ReadInteger(der, ref pos);
-            var exponent = ReadInteger(der, ref pos);
-            return new RSAParameters { Modulus = modulus, Exponent = exponent };
-        }
-
-        private static int ReadHeader(byte[] der, ref int pos, byte tag)
-        {
-            if (der[pos++] != tag) throw new FormatException($"DER tag {tag:x2} expected");
-            int length = der[pos++];
-            if (length >= 0x80)
-            {
-                int count = length & 0x7f;
-                length = 0;
-                while (count-- > 0) length = (length << 8) | der[pos++];
-            }
-            return length;
-        }
-
-        private static byte[] ReadInteger(byte[] der, ref int pos)
-        {
-            int length = ReadHeader(der, ref pos, 0x02);
-            var value = der.Skip(pos).Take(length).SkipWhile((b, i) => b == 0 && i < length - 1).ToArray();
-            pos += length;
-            return value;
         }
 
         private static string Hex(byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("x2")));

@@ -45,7 +45,7 @@ namespace UdcHost
             RSAParameters key;
             try
             {
-                key = ReadPublicKey((string)request["pubKey"]);
+                key = RsaPublicKey.Read((string)request["pubKey"]);
             }
             catch (Exception ex)
             {
@@ -109,52 +109,5 @@ namespace UdcHost
         }
 
         private static JObject Status(CommandContext context) => JObject.Parse(context.ReadState("udcStatus.json"));
-
-        /// <summary>Modulus and exponent of a DER SubjectPublicKeyInfo (or bare RSAPublicKey).</summary>
-        private static RSAParameters ReadPublicKey(string text)
-        {
-            var base64 = new StringBuilder();
-            foreach (var line in text.Split('\n'))
-            {
-                if (!line.StartsWith("-----")) base64.Append(line.Trim());
-            }
-            var der = Convert.FromBase64String(base64.ToString());
-            int pos = 0;
-            ReadHeader(der, ref pos, 0x30);
-            if (der[pos] == 0x30)
-            {
-                // SubjectPublicKeyInfo: skip the algorithm, open the BIT STRING.
-                int algorithmLength = ReadHeader(der, ref pos, 0x30);
-                pos += algorithmLength;
-                ReadHeader(der, ref pos, 0x03);
-                pos++;
-                ReadHeader(der, ref pos, 0x30);
-            }
-            return new RSAParameters { Modulus = ReadInteger(der, ref pos), Exponent = ReadInteger(der, ref pos) };
-        }
-
-        private static byte[] ReadInteger(byte[] der, ref int pos)
-        {
-            int length = ReadHeader(der, ref pos, 0x02);
-            int start = pos;
-            pos += length;
-            while (length > 1 && der[start] == 0) { start++; length--; }
-            var value = new byte[length];
-            Array.Copy(der, start, value, 0, length);
-            return value;
-        }
-
-        private static int ReadHeader(byte[] der, ref int pos, byte tag)
-        {
-            if (der[pos++] != tag) throw new FormatException($"expected tag {tag:x2} at {pos - 1}");
-            int length = der[pos++];
-            if (length >= 0x80)
-            {
-                int count = length & 0x7F;
-                length = 0;
-                for (int i = 0; i < count; i++) length = (length << 8) | der[pos++];
-            }
-            return length;
-        }
     }
 }
