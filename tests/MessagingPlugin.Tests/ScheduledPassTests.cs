@@ -124,7 +124,14 @@ namespace Evritra.MessagingPlugin.Tests
                 Tuple.Create("f4000000-0000-4000-8000-000000000004", "{'displayDateStop':'01/01/2020'}", (string)null),
                 Tuple.Create("f5000000-0000-4000-8000-000000000005", "{}", "revoked"),
             };
-            var digest = Digest(failing.Select(f => Toast(f.Item1, criteria: f.Item2)).Concat(new[] { Toast(low, priority: 2), Toast(high, priority: 7) }).ToArray());
+            // The higher one asks for tags of the antivirus products WMI lists: two of one vendor, then Defender.
+            var avFilter = "{'baseFilter':[{'device_manufacturer':'evritra','Device.Software.Av.Norton.Active':'true','Device.Software.Av.Defender.Active':'true'}]}";
+            var digest = Digest(failing.Select(f => Toast(f.Item1, criteria: f.Item2)).Concat(new[] { Toast(low, priority: 2), Toast(high, priority: 7, criteria: avFilter) }).ToArray());
+            var wmi = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(wmi, "root", "SecurityCenter2"));
+            File.WriteAllText(Path.Combine(wmi, "root", "SecurityCenter2", "AntivirusProduct.json"), @"{'properties':{'displayName':'string','productState':'uint32'},
+                'instances':[{'displayName':'Norton Security','productState':0},{'displayName':'Norton 360','productState':4096},{'displayName':'Windows Defender','productState':397568}]}");
+            Environment.SetEnvironmentVariable("EVRITRA_WMI_DIR", wmi);
             using (var host = HostWithCachedDigest(digest))
             {
                 host.Test.WriteState("deviceConfig.json", File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json"))
@@ -143,6 +150,7 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.DoesNotMatch(@"\[toast\] shown #\d+ tag " + low, host.Output);
                 Assert.Contains("Logging DelayedByPolicy for message " + low, host.Output);
             }
+            Environment.SetEnvironmentVariable("EVRITRA_WMI_DIR", null);
         }
 
         [Fact]
@@ -200,14 +208,19 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
-        public void ToastActions_ADeclineClickAnswersLcpWithItsAction_AndAnExpiredPromotionalToastGoesToVantage()
+        public void ToastActions_AProtocolClickOpensItsTargetAndAnswersLcp_AndAnExpiredPromotionalToastGoesToVantage()
         {
             const string id = "c1000000-0000-4000-8000-000000000001", promotional = "c2000000-0000-4000-8000-000000000002";
+            // The browser xdg-open hands an https target to: a script that writes it down.
+            var opened = Path.Combine(Path.GetTempPath(), "opened-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(opened + ".sh", "echo \"$1\" >> " + opened + "\n");
+            Environment.SetEnvironmentVariable("BROWSER", "sh " + opened + ".sh");
             using (var host = HostWithCachedDigest(Digest(Toast(id))))
             {
                 Pass(host);
-                host.Test.Host.Execute("toast-click " + id + " 2");
-                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[server] Notify-LCP received: {\"notify\":\"deviceactionstate\",\"param\":\"{\\\"action_cmd\\\":\\\"showmessage\\\",\\\"value\\\":\\\"no\\\""), 10000));
+                host.Test.Host.Execute("toast-click " + id + " 1");
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[server] Notify-LCP received: {\"notify\":\"deviceactionstate\",\"param\":\"{\\\"action_cmd\\\":\\\"showmessage\\\",\\\"value\\\":\\\"open\\\""), 10000));
+                Assert.Equal("https://www.evritra.example/open", File.ReadAllText(opened).Trim());
             }
             var promo = Toast(promotional, "promotional");
             promo["visualVariants"][0]["windowsToastXml"] = promo["visualVariants"][0]["windowsToastXml"].ToString().Replace("protocol=https://www.evritra.example/" + promotional, "protocol=evritra-vantage3:offers");
@@ -248,6 +261,30 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.Contains("[host] downloaded digest and etag deleted", host.Output);
                 Assert.False(File.Exists(MessagingHost.DownloadedDigest));
                 Assert.Contains("telemetryScope : full", host.Output);
+            }
+        }
+
+        [Fact]
+        public void NewBootSession_LogsAMessageLeftDisplayedBeforeTheBootAsCompletedWithTimeout()
+        {
+            const string leftDisplayed = "91000000-0000-4000-8000-000000000001", completed = "92000000-0000-4000-8000-000000000002";
+            var beforeBoot = DateTime.Now.AddSeconds(-double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture)).AddHours(-1);
+            // The host starts with no boot time recorded: its Init is the first of a new boot session.
+            using (var host = new MessagingHost())
+            {
+                var store = Evritra.Udc.TelemetrySdk.EventDataLogging.NewEventDataLogging();
+                foreach (var status in new[] { leftDisplayed + " Displayed", completed + " Displayed", completed + " Completed" })
+                {
+                    var ev = new Evritra.Udc.TelemetrySdk.datasets.ItemEvent
+                    {
+                        DatasetId = Guid.Parse("7C1F9721-2D5C-44F7-AB64-FA4545A7BA0B"), ItemTime = beforeBoot,
+                        ItemData = new System.Collections.Generic.Dictionary<string, object> { ["Id"] = status.Split(' ')[0], ["Status"] = status.Split(' ')[1] }
+                    };
+                    store.LogItemEvent(ref ev);
+                }
+                host.Init();
+                Assert.Contains(Events(leftDisplayed), l => l.Contains("\"Status\":\"Completed\"") && l.Contains("\"DisplayResult\":\"Timeout\""));
+                Assert.Single(Events(completed), l => l.Contains("\"Status\":\"Completed\""));
             }
         }
 

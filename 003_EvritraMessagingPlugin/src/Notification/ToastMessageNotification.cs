@@ -519,7 +519,7 @@ namespace Evritra.MessagingPlugin.Notification
             {
                 System.Diagnostics.ProcessStartInfo startInfo =
                     new System.Diagnostics.ProcessStartInfo(protocolToBeUsed) { UseShellExecute = true };
-                System.Diagnostics.Process.Start(startInfo);
+                ShellLauncher.Start(startInfo);
                 LogDebugAndSetAction(messageId, "Toast Shown", actionId);
                 _lcpResponse.SetValue(messageId, actionId);
                 _telemetryUtility.SetActionData(actionType, actionId);

@@ -23,7 +23,7 @@ namespace Evritra.MessagingPlugin.Utils
         internal static void LogTimeOutStatusForInCompleteMessages(DateTime lastBootTime, IEventDataLoggingProvider eventDataLoggingProvider)
         {
             var datasetId = Guid.Parse(_datasetIdForSmartMessage);
-            var itemEvents = eventDataLoggingProvider.GetItemEvents(datasetId,new Udc.Common.Date(lastBootTime));
+            var itemEvents = eventDataLoggingProvider.GetItemEvents(datasetId, stopDate: new Udc.Common.Date(lastBootTime));
 
             // Group by item id.
             Dictionary<string, List<ItemEvent>> itemEventsById = new Dictionary<string, List<ItemEvent>>();
