@@ -113,6 +113,27 @@ namespace Evritra.MessagingPlugin.Tests
         }
     
         [Fact]
+        public void PassPastCheckFrequency_WithTheEtagUnchanged_KeepsTheCachedDigest()
+        {
+            const string id = "d2000000-0000-4000-8000-000000000002";
+            using (var host = HostWithCachedDigest(Digest(Toast(id))))
+            {
+                var served = File.ReadAllText(Path.Combine(host.Test.StateDir, "digests", "messages.digest-host.example", "v2", "digest")).Trim();
+                var etag = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(served)).Select(b => b.ToString("x2")));
+                File.WriteAllText(EtagFile, new JObject { ["url"] = DigestUrl, ["etag"] = "\"" + etag + "\"" }.ToString());
+                using (var key = Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\MessageDigestStatus"))
+                {
+                    key.SetValue("LastMessageDigestTimeStamp", DateTime.Now.AddDays(-2).ToString("s", CultureInfo.InvariantCulture));
+                }
+                Pass(host);
+                Assert.Contains("[server] digest " + DigestUrl + " (geo us, lang ): etag \"" + etag + "\" unchanged", host.Output);
+                Assert.Contains("etag has changed False", host.Output);
+                Assert.Matches(@"\[toast\] shown #\d+ tag " + id, host.Output);
+                Assert.DoesNotContain("tag " + SampleDownloadedToastId, host.Output);
+            }
+        }
+
+        [Fact]
         public void Phase1_LeavesOutEachMessageFailingACriterion_AnswersLcp_AndQueuesTheEligibleByScore_Phase2ShowsTheFirstAndDelaysTheRest()
         {
             const string low = "e1000000-0000-4000-8000-000000000001", high = "e2000000-0000-4000-8000-000000000002";
@@ -179,9 +200,10 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
-        public void DisplayHistory_KeepsAMessageFromShowingPastItsCount_WithinItsSpacing_OrWithinItsCategorySpacing()
+        public void DisplayHistory_KeepsAMessageFromShowingPastItsCount_WithinItsSpacing_OrWithinItsCategorysSpacingOrWindowCount()
         {
-            const string counted = "b1000000-0000-4000-8000-000000000001", spaced = "b2000000-0000-4000-8000-000000000002", category = "b3000000-0000-4000-8000-000000000003";
+            const string counted = "b1000000-0000-4000-8000-000000000001", spaced = "b2000000-0000-4000-8000-000000000002", category = "b3000000-0000-4000-8000-000000000003",
+                windowed = "b4000000-0000-4000-8000-000000000004";
             var digest = Digest(Toast(counted), Toast(spaced, criteria: "{'minTimespanBetween':'PT1H'}"), Toast(category, "informational"));
             using (var host = HostWithCachedDigest(digest))
             {
@@ -205,23 +227,95 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.Contains("Logging NotDisplayReason categoryPolicy for message " + category, host.Output);
                 Assert.DoesNotContain("[toast] shown", host.Output);
             }
+            // Phase 2 re-evaluates the first queued item only: the window count gets a pass of its own.
+            using (var host = HostWithCachedDigest(Digest(Toast(windowed, "promotional"))))
+            {
+                // Promotional: shown twice within its 7-day window (its count), the last past its 1-day spacing.
+                using (var key = Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\ToastStatus\promotional"))
+                {
+                    key.SetValue("timeStamps", string.Join(";", new[] { -3, -2 }.Select(d => DateTime.Now.AddDays(d).ToString("s", CultureInfo.InvariantCulture))));
+                    key.SetValue("LastShownTime", DateTime.Now.AddDays(-2).ToString("s", CultureInfo.InvariantCulture));
+                }
+                Pass(host);
+                Assert.Contains("the limit was reached of messages for messageDigest.Category:promotional", host.Output);
+                Assert.Contains("Logging NotDisplayReason categoryPolicy for message " + windowed, host.Output);
+                Assert.DoesNotContain("[toast] shown", host.Output);
+            }
         }
 
         [Fact]
-        public void ToastActions_AProtocolClickOpensItsTargetAndAnswersLcp_AndAnExpiredPromotionalToastGoesToVantage()
+        public void InsideTheOobePeriod_TheOobeSpacingHoldsBackWhatTheCategorySpacingLetsThrough_WithAGlobalPolicyOrANullOne()
+        {
+            const string id = "b5000000-0000-4000-8000-000000000005", tagsKey = @"SOFTWARE\Evritra\UDC\Applicability\Tags";
+            Func<string, string> noGlobal = config =>
+            {
+                var json = JObject.Parse(config);
+                json.SelectToken("udc_config.config_policy.app_settings[0].settings.general.displayPolicy")["global"] = JValue.CreateNull();
+                return json.ToString();
+            };
+            using (var tags = Registry.LocalMachine.CreateSubKey(tagsKey)) tags.SetValue("OobeDate", DateTime.Now.AddDays(-5).ToString());
+            try
+            {
+                foreach (var config in new[] { null, noGlobal })
+                {
+                    using (var host = HostWithCachedDigest(Digest(Toast(id)), config))
+                    {
+                        // Functional spacing is a minute; the OOBE spacing (P6D, by default P4D) counts from 2 hours ago.
+                        using (var key = Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\ToastStatus\functional"))
+                        {
+                            key.SetValue("LastShownTime", DateTime.Now.AddHours(-2).ToString("s", CultureInfo.InvariantCulture));
+                        }
+                        Pass(host);
+                        Assert.Contains(config == null ? "Using OOBE display policy: MaxDisplayCount = 5, Spacing = P6D" : "Using default OOBE display policy", host.Output);
+                        Assert.Contains("Logging NotDisplayReason categoryPolicy for message " + id, host.Output);
+                        Assert.DoesNotContain("[toast] shown", host.Output);
+                    }
+                }
+            }
+            finally
+            {
+                using (var tags = Registry.LocalMachine.CreateSubKey(tagsKey)) tags.DeleteValue("OobeDate", false);
+            }
+        }
+
+        [Fact]
+        public void ToastActions_AProtocolClickOpensItsTargetWithTrackingParamsAndDeletesTheFetchedImage_AndAnExpiredPromotionalToastGoesToVantage()
         {
             const string id = "c1000000-0000-4000-8000-000000000001", promotional = "c2000000-0000-4000-8000-000000000002";
             // The browser xdg-open hands an https target to: a script that writes it down.
             var opened = Path.Combine(Path.GetTempPath(), "opened-" + Guid.NewGuid().ToString("N"));
             File.WriteAllText(opened + ".sh", "echo \"$1\" >> " + opened + "\n");
             Environment.SetEnvironmentVariable("BROWSER", "sh " + opened + ".sh");
-            using (var host = HostWithCachedDigest(Digest(Toast(id))))
+            // The toast's image, served once on this machine.
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var imageUrl = "http://localhost:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/hero.png";
+            port.Stop();
+            var server = new System.Net.HttpListener();
+            server.Prefixes.Add(imageUrl.Replace("hero.png", ""));
+            server.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                var context = server.GetContext();
+                context.Response.OutputStream.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, 0, 4);
+                context.Response.Close();
+            });
+            var toast = Toast(id);
+            toast["visualVariants"][0]["appendTrackingParams"] = true;
+            toast["visualVariants"][0]["windowsToastXml"] = toast["visualVariants"][0]["windowsToastXml"].ToString().Replace("<text>", "<image placement=\"hero\" src=\"" + imageUrl + "\"/><text>");
+            using (var host = HostWithCachedDigest(Digest(toast)))
             {
                 Pass(host);
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[toast] shown"), 10000));
+                var image = Regex.Match(host.Output, @"Saving image to temporary path (\S+)").Groups[1].Value;
+                Assert.True(File.Exists(image));
                 host.Test.Host.Execute("toast-click " + id + " 1");
                 Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[server] Notify-LCP received: {\"notify\":\"deviceactionstate\",\"param\":\"{\\\"action_cmd\\\":\\\"showmessage\\\",\\\"value\\\":\\\"open\\\""), 10000));
-                Assert.Equal("https://www.evritra.example/open", File.ReadAllText(opened).Trim());
+                Assert.StartsWith("https://www.evritra.example/open?messageId=" + id + "&variantId=", File.ReadAllText(opened).Trim());
+                Assert.EndsWith("&channelId=0F9C839C-B366-47FC-9251-97B675DC39BB", File.ReadAllText(opened).Trim());
+                Assert.False(File.Exists(image));
             }
+            server.Close();
             var promo = Toast(promotional, "promotional");
             promo["visualVariants"][0]["windowsToastXml"] = promo["visualVariants"][0]["windowsToastXml"].ToString().Replace("protocol=https://www.evritra.example/" + promotional, "protocol=evritra-vantage3:offers");
             Registry.ClassesRoot.CreateSubKey("evritra-vantage3").Dispose();
