@@ -73,6 +73,27 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
+        public void Toast_ClosedRepliesWithItsDeclineAction_AndOneThePlatformRefusesRepliesError()
+        {
+            const string closed = "c3000000-0000-4000-8000-000000000003", refused = "c4000000-0000-4000-8000-000000000004";
+            var broken = ScheduledPassTests.Toast(refused);
+            broken["visualVariants"][0]["windowsToastXml"] = "<toast><visual/></toast>";
+            using (var host = new MessagingHost())
+            {
+                MessagingHost.WriteDownloadedDigest(MessagingHost.Token(ScheduledPassTests.Digest(ScheduledPassTests.Toast(closed), broken)));
+                host.Init();
+                var reply = Show(host, Request(closed));
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[toast] shown"), 30000));
+                host.Test.Host.Execute("toast-close " + closed);
+                Assert.True(reply.Wait(30000));
+                Assert.Equal("{\"userAction\": \"no\"}", reply.Result);
+
+                Assert.Equal("{\"userAction\": \"error\"}", host.ShowMessage(refused));
+                Assert.Contains("Windows Failed to raise a toast notification", host.Output);
+            }
+        }
+
+        [Fact]
         public void SyncPopup_RepliesWithTheSecondButtonsAction_AndHideWhenTheUserClosesIt()
         {
             using (var host = new MessagingHost())

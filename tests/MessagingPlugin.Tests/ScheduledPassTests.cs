@@ -48,7 +48,7 @@ namespace Evritra.MessagingPlugin.Tests
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
         /// <summary>A toast message of the digest (automatic, any geo and language, for this maker).</summary>
-        private static JObject Toast(string id, string category = "functional", int priority = 5, string criteria = "{}")
+        internal static JObject Toast(string id, string category = "functional", int priority = 5, string criteria = "{}")
         {
             var message = JObject.Parse(@"{'id':'" + id + @"','name':'toast " + id + @"','category':'" + category + @"',
               'criteria':{'schemaVersion':'2.0','trigger':'Automatic','displayDateStart':'01/01/2024','displayDateStop':'12/31/2099',
@@ -62,7 +62,7 @@ namespace Evritra.MessagingPlugin.Tests
             return message;
         }
 
-        private static JObject Digest(params JObject[] messages) =>
+        internal static JObject Digest(params JObject[] messages) =>
             new JObject { ["count"] = messages.Length, ["globalConfig"] = new JObject { ["pauseAll"] = false }, ["messages"] = new JArray(messages) };
 
         /// <summary>
@@ -383,14 +383,23 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
-        public void PowerResume_MakesTheNextPassRecheckTheDigest_AndUnregisteredDeletesIt()
+        public void PowerResume_MakesTheNextPassRecheckTheDigest_InterruptsPhase2_AndUnregisteredDeletesIt()
         {
-            using (var host = HostWithCachedDigest(Digest(Toast("e0000000-0000-4000-8000-000000000001"))))
+            using (var host = HostWithCachedDigest(Digest(Toast("e0000000-0000-4000-8000-000000000001"), Toast("e0000000-0000-4000-8000-000000000002"))))
             {
                 host.Test.Host.Execute("power-resume");
+                var firstResume = DateTime.Now;
                 Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("power resume entry from"), 10000));
-                Pass(host);
+                // The pass re-checks the digest, shows the first toast and waits out the global spacing before the second.
+                PassUntil(host, "Waiting for global spacing");
                 Assert.Contains("System went to sleep/hibernate mode during 6 hr loop. checking digest expiry...", host.Output);
+
+                // The plug-in takes one resume in 5 s (one resume writes two entries).
+                Thread.Sleep(Math.Max(0, 5500 - (int)(DateTime.Now - firstResume).TotalMilliseconds));
+                host.Test.Host.Execute("power-resume");
+                Assert.True(_passes[0].Wait(10000));
+                Assert.Contains("Phase 2 execution cancelled during global spacing wait.", host.Output);
+                Assert.Contains("System went to sleep/hibernate mode. Checking digest expiry...", host.Output);
 
                 host.Test.Host.Execute("registration unregistered");
                 PassUntil(host, "device not registered or digest v2 url empty, deleting etag and cached digest");
