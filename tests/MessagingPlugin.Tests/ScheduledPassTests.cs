@@ -136,7 +136,7 @@ namespace Evritra.MessagingPlugin.Tests
         [Fact]
         public void Phase1_LeavesOutEachMessageFailingACriterion_AnswersLcp_AndQueuesTheEligibleByScore_Phase2ShowsTheFirstAndDelaysTheRest()
         {
-            const string low = "e1000000-0000-4000-8000-000000000001", high = "e2000000-0000-4000-8000-000000000002";
+            const string low = "e1000000-0000-4000-8000-000000000001", high = "e2000000-0000-4000-8000-000000000002", shown = "e3000000-0000-4000-8000-000000000003";
             var failing = new[]
             {
                 Tuple.Create("f1000000-0000-4000-8000-000000000001", "{'supportedGeos':['de']}", "supportedGeos"),
@@ -144,6 +144,10 @@ namespace Evritra.MessagingPlugin.Tests
                 Tuple.Create("f3000000-0000-4000-8000-000000000003", "{'baseFilter':[{'device_manufacturer':'othermaker'}]}", "baseFilter"),
                 Tuple.Create("f4000000-0000-4000-8000-000000000004", "{'displayDateStop':'01/01/2020'}", (string)null),
                 Tuple.Create("f5000000-0000-4000-8000-000000000005", "{}", "revoked"),
+                Tuple.Create("f6000000-0000-4000-8000-000000000006", "{'supportedLangs':['xx']}", "supportedLangs"),
+                Tuple.Create("f7000000-0000-4000-8000-000000000007", "{'customFilter':[{'device_manufacturer':'othermaker'}]}", "customFilter"),
+                Tuple.Create("f8000000-0000-4000-8000-000000000008", "{'trigger':'OnLogon'}", "triggerNotMatched"),
+                Tuple.Create("fa000000-0000-4000-8000-00000000000a", "{'associations':{'avoidIfShownMessage':['" + shown + "']}}", "associations.avoidIfShownMessage"),
             };
             // The higher one asks for tags of the antivirus products WMI lists: two of one vendor, then Defender.
             var avFilter = "{'baseFilter':[{'device_manufacturer':'evritra','Device.Software.Av.Norton.Active':'true','Device.Software.Av.Defender.Active':'true'}]}";
@@ -157,8 +161,8 @@ namespace Evritra.MessagingPlugin.Tests
             {
                 host.Test.WriteState("deviceConfig.json", File.ReadAllText(Path.Combine(host.Test.StateDir, "deviceConfig.json"))
                     .Replace("\"revokeList\": []", "\"revokeList\": [\"" + failing[4].Item1 + "\"]"));
+                using (var key = Registry.Users.CreateSubKey(MessagingHost.UserKey + @"\ToastStatus\" + shown)) key.SetValue("ToastDisplayCount", 1, RegistryValueKind.DWord);
                 PassUntil(host, "Waiting for global spacing");
-
                 foreach (var f in failing)
                 {
                     Assert.Contains("Message " + f.Item1 + " is not applicable", host.Output);
@@ -172,6 +176,35 @@ namespace Evritra.MessagingPlugin.Tests
                 Assert.Contains("Logging DelayedByPolicy for message " + low, host.Output);
             }
             Environment.SetEnvironmentVariable("EVRITRA_WMI_DIR", null);
+        }
+
+        [Fact]
+        public void APausedDigest_AndToastsTurnedOffByTheUser_KeepEveryMessageFromShowing()
+        {
+            const string id = "f9000000-0000-4000-8000-000000000009";
+            var paused = Digest(Toast(id));
+            paused["globalConfig"]["pauseAll"] = true;
+            using (var host = HostWithCachedDigest(paused))
+            {
+                Pass(host);
+                Assert.Contains("Logging NotDisplayReason paused for message " + id, host.Output);
+                Assert.DoesNotContain("[toast] shown", host.Output);
+            }
+            var pushNotifications = MessagingHost.UserKey.Replace(@"Evritra\UDC\Plugins\MessagingPlugin", @"Microsoft\Windows\CurrentVersion\PushNotifications");
+            using (var key = Registry.Users.CreateSubKey(pushNotifications)) key.SetValue("ToastEnabled", 0, RegistryValueKind.DWord);
+            try
+            {
+                using (var host = HostWithCachedDigest(Digest(Toast(id))))
+                {
+                    Pass(host);
+                    Assert.Contains("Logging NotDisplayReason globalSettingDisabled for message " + id, host.Output);
+                    Assert.DoesNotContain("[toast] shown", host.Output);
+                }
+            }
+            finally
+            {
+                using (var key = Registry.Users.CreateSubKey(pushNotifications)) key.DeleteValue("ToastEnabled", false);
+            }
         }
 
         [Fact]
