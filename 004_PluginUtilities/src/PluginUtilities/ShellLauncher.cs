@@ -16,7 +16,7 @@ namespace PluginUtilities
         /// </summary>
         public static void Start(ProcessStartInfo startInfo)
         {
-            if (!IsMono || !startInfo.UseShellExecute)
+            if (!IsMono)
             {
                 Process.Start(startInfo);
                 return;
