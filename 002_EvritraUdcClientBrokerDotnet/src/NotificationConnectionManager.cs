@@ -475,9 +475,17 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                     // After StopAppExtension this break leads to the outer loop, which disposes
                     // the connection and waits on _retryEvent. The handler has already set that
                     // auto-reset event, so the wait returns at once and reconnection starts
-                    // without needing a new command.
+                    // without needing a new command. A command already queued fails as a send
+                    // on the dead connection would, and its slot reopens.
                     if (needsReconnection)
                     {
+                        lock (_lock)
+                        {
+                            _pendingTcs?.TrySetResult(new ConnectionResult(false, (int)SdkError.Uninitialized, string.Format("Connection failed: {0}", _connectionError)));
+                            _persistentBusy = false;
+                            _pendingTcs = null;
+                            _pendingNotification = null;
+                        }
                         break;
                     }
 
@@ -1192,7 +1200,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             {
                 LogWithTimestamp("[Close] Waiting for worker thread to exit...");
                 // After 10000 ms the join gives up, and the rest of Close runs either way, except
-                // that the events stay for the thread that still runs.
+                // that the events, the connection and its details stay for the thread that still runs.
                 if (!_persistentThread.Join(10000))  // 10 second timeout in milliseconds
                 {
                     LogWithTimestamp("[Close] WARNING - persistent thread did not exit within timeout");
@@ -1217,8 +1225,9 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                 if (_connectionReadyEvent != null) { _connectionReadyEvent.Dispose(); _connectionReadyEvent = null; }
             }
 
-            // Cleanup any remaining connection (should be null if thread cleaned up properly)
-            if (_persistentConnection != null)
+            // Cleanup any remaining connection (should be null if thread cleaned up properly); a
+            // thread that still runs cleans up its own when it exits.
+            if (_persistentConnection != null && !_persistentThread.IsAlive)
             {
                 LogWithTimestamp("[Close] Cleaning up remaining connection...");
                 var connToCleanup = _persistentConnection;
@@ -1227,9 +1236,11 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                 connToCleanup = null;
             }
 
+            // A command still queued is answered, so its caller does not wait forever.
+            _pendingTcs?.TrySetResult(new ConnectionResult(false, -1, "NotificationConnectionManager is disposed"));
             _pendingNotification = null;
             _pendingTcs = null;
-            _persistentDetails = null;
+            if (!_persistentThread.IsAlive) _persistentDetails = null;
 
             // Force garbage collection to ensure native resources are cleaned up
             GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true, compacting: true);

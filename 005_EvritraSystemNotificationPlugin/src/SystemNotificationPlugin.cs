@@ -53,15 +53,17 @@ namespace Evritra.SystemNotificationPlugin
             {
                 try
                 {
-                    subKey = Registry.LocalMachine.OpenSubKey(currentPath, true);
+                    using (subKey = Registry.LocalMachine.OpenSubKey(currentPath, true))
                     {
                         if (subKey != null)
                         {
-                            if (subKey.OpenSubKey(folders[i], true) == null)
+                            RegistryKey folder = subKey.OpenSubKey(folders[i], true);
+                            if (folder == null)
                             {
                                 _pluginHost.LogMessage(LogSeverity.Error, "creating folder:" + folders[i]);
-                                subKey.CreateSubKey(folders[i]);
+                                folder = subKey.CreateSubKey(folders[i]);
                             }
+                            folder?.Close();
                             subKey.Close();
                             currentPath = currentPath + @"\" + folders[i];
                         }
@@ -88,6 +90,7 @@ namespace Evritra.SystemNotificationPlugin
                 _pluginHost.LogMessage(LogSeverity.Error, "Added first run date time for the plugin");
                 return true;
             }
+            subKey?.Close();
             return false;
         }
 

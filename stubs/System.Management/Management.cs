@@ -134,7 +134,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly string _className;
         private readonly Dictionary<string, object> _properties;
@@ -159,6 +159,10 @@ namespace System.Management
                 }
                 return value;
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -127,6 +127,7 @@ namespace CoreTelemetryPlugin.DeviceLocation
                 }
                 catch (FormatException) { EventTriggerMoveRadius = 0; }
                 catch (InvalidCastException) { EventTriggerMoveRadius = 0; }
+                catch (OverflowException) { EventTriggerMoveRadius = 0; }
             }
             else { EventTriggerMoveRadius = 0; }
 
@@ -143,6 +144,7 @@ namespace CoreTelemetryPlugin.DeviceLocation
                 }
                 catch (FormatException) { Precision = 0; }
                 catch (InvalidCastException) { Precision = 0; }
+                catch (OverflowException) { Precision = 0; }
             }
             else { Precision = 0; }
 

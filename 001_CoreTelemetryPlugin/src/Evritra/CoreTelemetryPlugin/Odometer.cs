@@ -33,8 +33,8 @@ namespace Evritra.CoreTelemetryPlugin
 
                 ObjectQuery query = new ObjectQuery(wmiClassQuery);
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectCollection evritraOdometerCollection = searcher.Get())
                 {
-                    ManagementObjectCollection evritraOdometerCollection = searcher.Get();
                     if (evritraOdometerCollection == null || evritraOdometerCollection.Count == 0)
                     {
                         return false;
@@ -150,6 +150,7 @@ namespace Evritra.CoreTelemetryPlugin
                         {
                             _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + received UDC stop? - collection wait error :{e.Message}");
                             // Any failure while waiting ends the loop; a later Start begins a new one.
+                            if (!cancellationTokenSource.Token.IsCancellationRequested) odometerStarted = false;
                             break;
                         }
 
@@ -208,8 +209,8 @@ namespace Evritra.CoreTelemetryPlugin
                 ObjectQuery query = new ObjectQuery(Odometer.wmiClassQuery);
 
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                using (var evritraOdometerCollection = searcher.Get())
                 {
-                    var evritraOdometerCollection = searcher.Get();
 
                     if (evritraOdometerCollection == null || evritraOdometerCollection.Count == 0)
                     {
@@ -233,6 +234,7 @@ namespace Evritra.CoreTelemetryPlugin
                         OdometerReadingItem item = ValidateOdometerItem(batteryCycles, cpuUptime, shockEvents, ssdReadWriteCount, thermalEvents, systemID);
                         if(item != null) driverTelemetryData.Add(item);
                         else _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + Odometer data could not be read");
+                        o.Dispose();
                     }
                 }
             }

@@ -19,13 +19,18 @@ namespace PluginUtilities.Helpers
         {
             var scope = new ManagementScope();
             var query = new ObjectQuery("SELECT Architecture FROM Win32_Processor");
-            var searcher = new ManagementObjectSearcher(scope, query);
-            var col = searcher.Get();
-            var enumerator = col.GetEnumerator();
-            enumerator.MoveNext();
+            using (var searcher = new ManagementObjectSearcher(scope, query))
+            using (var col = searcher.Get())
+            using (var enumerator = col.GetEnumerator())
+            {
+                enumerator.MoveNext();
 
-            var arch = (ushort) enumerator.Current["Architecture"];
-            return arch;
+                using (var processor = enumerator.Current)
+                {
+                    var arch = (ushort) processor["Architecture"];
+                    return arch;
+                }
+            }
         }
     }
 }
