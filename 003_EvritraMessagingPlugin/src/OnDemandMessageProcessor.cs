@@ -961,12 +961,12 @@ namespace Evritra.MessagingPlugin
                 // 2024-01-02T10:15:00+01:00 in local time rather than UTC; InvariantCulture keeps
                 // the digits and separators fixed whatever the user's locale is.
                 var formattedAt = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss%K", CultureInfo.InvariantCulture);
-                // The payload is built by hand, so requestId and failureReason are inserted
-                // verbatim; a quote or backslash in either breaks the JSON that Notify-LCP
-                // receives. The outer object is then serialized normally, so param travels as a
-                // JSON string holding this text.
+                // The payload is built by hand: requestId, which comes from the request, is
+                // written as an escaped JSON string; failureReason, one of the plug-in's own
+                // reasons, is inserted verbatim. The outer object is then serialized normally, so
+                // param travels as a JSON string holding this text.
                 notifyLcpData.param = "{\"action_cmd\": \"showmessage\", \"value\": \"error\"," +
-                                      "\"action_param\": \"" + requestId + "\"," +
+                                      "\"action_param\": " + JsonConvert.ToString(requestId) + "," +
                                       "\"failure_reason\": \"" + failureReason + "\"," +
                                       "\"at\": \"" + formattedAt + "\"}";
 

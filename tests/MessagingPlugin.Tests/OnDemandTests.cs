@@ -113,6 +113,23 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
+        public void SyncPopup_ActionWithQuotesAndBackslash_RepliesWithItAsAJsonString()
+        {
+            var digest = MessagingHost.PopupDigest();
+            digest["messages"][0]["visualVariants"][0]["expiration"] = "PT30S";
+            digest["messages"][0]["visualVariants"][0]["button1Action"] = "say \"ok\" \\ now";
+            using (var host = new MessagingHost())
+            {
+                MessagingHost.WriteDownloadedDigest(MessagingHost.Token(digest));
+                host.Init();
+                var reply = Show(host, Request(MessagingHost.PopupId));
+                OnPopup(popup => Click(popup, "OK"));
+                Assert.True(reply.Wait(30000));
+                Assert.Equal("say \"ok\" \\ now", (string)JObject.Parse(reply.Result)["userAction"]);
+            }
+        }
+
+        [Fact]
         public void AsyncPopup_RepliesAtOnce_SendsTheResultToTheSender_AndRefusesASecondOne()
         {
             using (var host = new MessagingHost())
@@ -156,6 +173,11 @@ namespace Evritra.MessagingPlugin.Tests
                 var request = new JObject { ["message_id"] = "aaaaaaaa-0000-4000-8000-0000000000ff", ["request_id"] = "req-9", ["isMqttNotification"] = "True" };
                 Assert.Equal("{\"userAction\": \"error\"}", Show(host, request).Result);
                 Assert.Contains("\\\"action_param\\\": \\\"req-9\\\",\\\"failure_reason\\\": \\\"unknown messageId\\\"", host.Output);
+                // A quote in the request id stays inside action_param.
+                request["request_id"] = "req \"9\"";
+                Assert.Equal("{\"userAction\": \"error\"}", Show(host, request).Result);
+                var lcp = host.Output.Split('\n').Last(l => l.Contains("[server] Notify-LCP received"));
+                Assert.Equal("req \"9\"", (string)JObject.Parse((string)JObject.Parse(lcp.Substring(lcp.IndexOf('{')))["param"])["action_param"]);
 
                 Assert.Equal("{\"userAction\": \"error\", \"reason\": \"applicability failed\"}", host.ShowMessage(NotEligibleId));
                 Assert.Contains("\\\"action_param\\\": \\\"req-1\\\",\\\"failure_reason\\\": \\\"applicability failed\\\"", host.Output);

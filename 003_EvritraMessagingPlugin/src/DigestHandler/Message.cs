@@ -76,7 +76,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         public VisualVariant GetVisualVariant(string id)
         {
-            return this.VisualVariants.Find(v => string.Equals(v.Id.ToString(), id, StringComparison.CurrentCultureIgnoreCase)).Copy();
+            return this.VisualVariants.Find(v => string.Equals(v.Id.ToString(), id, StringComparison.CurrentCultureIgnoreCase))?.Copy();
         }
 
         private (int minTarget, int maxTarget) GetMinimumMaximumRangeValues(int minTarget, int maxTarget, int minDefault = 0, int maxDefault = 100)

@@ -50,6 +50,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
                 var retval = new MessageDigestRoot();
                 retval.GlobalConfig = jObject.ParseValue<GlobalConfig>("globalConfig", new GlobalConfig());
+                retval.HashOfRevisions = jObject.ParseValue<string>("hashOfRevisions", "");
 
                 var messageArray = (JArray)jObject["messages"];
 

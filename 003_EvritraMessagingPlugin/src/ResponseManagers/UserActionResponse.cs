@@ -44,9 +44,9 @@ namespace Evritra.MessagingPlugin.ResponseManagers
 
         public string BuildCommandResponse()
         {
-            // The action is put into the JSON text as it is, with no escaping, so a quote or a
-            // backslash in it breaks the JSON.
-            var response = "{\"userAction\": \"" + _genericResponse + "\"}";
+            // The action is written as an escaped JSON string, so a quote or a backslash in it
+            // keeps the JSON whole.
+            var response = "{\"userAction\": " + Newtonsoft.Json.JsonConvert.ToString(_genericResponse) + "}";
             // Reading the answer also clears it, so a second call returns {"userAction": ""}.
             ResetGeneric();
             return response;
@@ -79,7 +79,7 @@ namespace Evritra.MessagingPlugin.ResponseManagers
             }
             // An unknown id gives an empty action instead of an error. The entry is removed
             // afterwards, so each answer is delivered once.
-            var response = "{\"userAction\": \"" + (_responses.ContainsKey(messageId) ? _responses[messageId] : "") + "\"}";
+            var response = "{\"userAction\": " + Newtonsoft.Json.JsonConvert.ToString(_responses.ContainsKey(messageId) ? _responses[messageId] : "") + "}";
             Reset(messageId);
             return response;
         }
