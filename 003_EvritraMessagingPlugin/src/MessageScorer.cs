@@ -51,7 +51,7 @@ namespace Evritra.MessagingPlugin
                 Category = message.Category ?? string.Empty,
                 Score = score,
                 DelayedByPolicyLogged = 0,
-                AddedToQueueTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                AddedToQueueTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)
             };
 
             PluginHostSingleton.LogDebug($"Scored message {message.Id}: Priority={priority}, DisplayCount={displayCount}, Score={score}", "CalculateScore");

@@ -284,8 +284,9 @@ namespace Evritra.MessagingPlugin
             _wasResumed = true;
             // Called from the event-log monitor on a power-mode change. It stops the current
             // orchestrator pass so ProcessMessages can re-check the digest.
-            // _messageProcessingOrchestrator is null if component setup failed.
-            _messageProcessingOrchestrator.Interrupt();
+            // _messageProcessingOrchestrator is null before components are built or if their
+            // setup failed; there is then no pass to stop.
+            _messageProcessingOrchestrator?.Interrupt();
         }
 
         private void ProcessMessages()

@@ -611,11 +611,17 @@ namespace Evritra.MessagingPlugin
                 // Record display time for toast, acquire display slot for popup
                 if (dialogType == MessageType.Toast)
                 {
-                    // The timestamp is written after the rejection check rather than atomically
-                    // with it, so two requests that arrive together can both pass the check before
-                    // either writes. The 2-second rule in ShouldRejectDueToTooManyRequests only
-                    // catches a repeat that comes after this write.
-                    _messageDisplayTimes[messageIdStr] = DateTime.Now;
+                    // The timestamp is written after the rejection check, so two requests that
+                    // arrive together can both pass the check. The write applies the check's
+                    // 2-second rule atomically, so only the first of them records its time and the
+                    // other is rejected here.
+                    bool simultaneous = false;
+                    _messageDisplayTimes.AddOrUpdate(messageIdStr, DateTime.Now,
+                        (key, shownAt) => (simultaneous = (DateTime.Now - shownAt).TotalSeconds < 2.0) ? shownAt : DateTime.Now);
+                    if (simultaneous)
+                    {
+                        return BuildErrorResponse("tooManyRequests", $"{dialogType} already displayed or shown too recently");
+                    }
                     PluginHostSingleton.LogDebug(
                         "Recorded display time for toast message " + messageIdStr + " (inside lock)",
                         nameof(HandleSyncDisplay));

@@ -28,11 +28,14 @@ namespace Evritra.MessagingPlugin.AVStatusChecker
             string scope = @"\\" + Environment.MachineName + @"\root\SecurityCenter2";
             try
             {
-                var searcher = new ManagementObjectSearcher(scope, "SELECT * FROM AntivirusProduct");
-                // Get runs the WMI query; wrapping each object lets the overload below be fed
-                // without WMI.
-                var managementObjectWrappers = searcher.Get().Cast<ManagementObject>().Select(mo => new ManagementObjectWrapper(mo));
-                UpdateAVStatus(managementObjectWrappers);
+                using (var searcher = new ManagementObjectSearcher(scope, "SELECT * FROM AntivirusProduct"))
+                using (var results = searcher.Get())
+                {
+                    // Get runs the WMI query; wrapping each object lets the overload below be fed
+                    // without WMI.
+                    var managementObjectWrappers = results.Cast<ManagementObject>().Select(mo => new ManagementObjectWrapper(mo));
+                    UpdateAVStatus(managementObjectWrappers);
+                }
             }
             catch (Exception e)
             {
@@ -84,11 +87,11 @@ namespace Evritra.MessagingPlugin.AVStatusChecker
                         avName.ToLower().Contains("panda")))
                     {
                         PluginHostSingleton.LogDebug(avName + " freeware is installed", "UpdateAVStatus");
-                        // Only the first freeware product found sets the tag, so a later active
-                        // one does not overwrite an inactive first one.
+                        // The tag tells that a freeware product is present, active or not; the
+                        // first one found sets it.
                         if (!_InstalledAVs.ContainsKey(AvFreewareInstalledTag))
                         {
-                            _InstalledAVs.Add(AvFreewareInstalledTag, isActive);
+                            _InstalledAVs.Add(AvFreewareInstalledTag, true);
                         }
                     }
                 }

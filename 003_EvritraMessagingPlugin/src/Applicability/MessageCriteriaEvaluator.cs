@@ -37,12 +37,12 @@ namespace Evritra.MessagingPlugin.Applicability
 
         /// <summary>
         /// Only automatic messages are held back by PauseAllAutomatic, and on-demand requests
-        /// bypass it. The trigger is compared ignoring case, and a null trigger throws here.
+        /// bypass it. The trigger is compared ignoring case, and a null trigger is not automatic.
         /// </summary>
         internal bool RequiresPauseForAutomaticMessages(DigestHandler.Message messageDigest, bool onDemand)
         {
             return IsPauseAllAutomatic() &&
-                messageDigest.Criteria.Trigger.Equals("Automatic", StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(messageDigest.Criteria.Trigger, "Automatic", StringComparison.OrdinalIgnoreCase) &&
                 !onDemand;
         }
 

@@ -193,7 +193,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
             if (this.Criteria.BaseFilter.Count > 0)
             {
-                isAvailable = this.Criteria.BaseFilter.Any(filter => filter.Count > 0);
+                isAvailable = this.Criteria.BaseFilter.Any(filter => filter != null && filter.Count > 0);
             }
 
             return isAvailable;

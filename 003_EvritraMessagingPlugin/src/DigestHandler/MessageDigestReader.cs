@@ -47,9 +47,8 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
         }
         /// <summary>
-        /// Returns the message_id field of a JSON payload, or null when the field is absent. On
-        /// malformed JSON it returns the parser's error text instead of an id, so callers cannot
-        /// tell the two apart by type.
+        /// Returns the message_id field of a JSON payload, or null when the field is absent or
+        /// the JSON is malformed.
         /// </summary>
         public static string GetMessageId(string messagePayload)
         {
@@ -58,9 +57,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
             {
                 messageJson = JObject.Parse(messagePayload);
             }
-            catch (JsonReaderException e)
+            catch (JsonReaderException)
             {
-                return e.Message;
+                return null;
             }
             string id = (string)messageJson["message_id"];
             return id;

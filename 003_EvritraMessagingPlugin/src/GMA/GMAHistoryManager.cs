@@ -93,7 +93,7 @@ namespace Evritra.MessagingPlugin.GMA
             return displayedCount;
         }
 
-        public virtual List<(string MessageId, string Occurrence)> GetDisplayedGMAMarketingMessages(int days)
+        public virtual List<(string MessageId, string Occurrence)> GetDisplayedGMAMarketingMessages(double days)
         {
             var gmaMessageIds = new List<(string, string)>();
 
@@ -202,8 +202,8 @@ namespace Evritra.MessagingPlugin.GMA
 
         public virtual List<DateTime> GetGMATimeStamps(TimeSpan windowPeriod)
         {
-            // Fractional days are truncated, e.g. 36 hours gives a 1-day window.
-            int days = (int)windowPeriod.TotalDays;
+            // Fractional days are kept, e.g. 36 hours gives a 1.5-day window.
+            double days = windowPeriod.TotalDays;
             var gmaMessageTimeStamps = GetDisplayedGMAMarketingMessages(days);
             var timeStamps = new List<DateTime>();
 
@@ -212,9 +212,10 @@ namespace Evritra.MessagingPlugin.GMA
                 PluginHostSingleton.LogDebug($"{MethodBase.GetCurrentMethod().Name}::GMA message Id: {messageIdAndTimeStamp.Item1}" +
                     $" time stamp : {messageIdAndTimeStamp.Item2}", nameof(GetGMATimeStamps));
 
-                // The occurrence strings are parsed a second time here with the invariant culture,
-                // so an entry kept by the current-culture parse can still be dropped.
-                if (DateTime.TryParse(messageIdAndTimeStamp.Item2, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
+                // The occurrence strings are parsed a second time here, as
+                // GetDisplayedGMAMarketingMessages parsed them, so every entry it kept is returned
+                // with the same date.
+                if (DateTime.TryParse(messageIdAndTimeStamp.Item2, out DateTime result))
                 {
                     timeStamps.Add(result);
                 }

@@ -251,6 +251,8 @@ namespace Evritra.MessagingPlugin.Notification
                 // only after the user clicked, dismissed or the popup timed out.
                 toastBuilder.ShowDialog();
                 toastBuilder.Focus();
+                // The closed form is released here; below only its fields are read.
+                toastBuilder.Dispose();
 
                 string actionParam;
                 if (!string.IsNullOrEmpty(requestId))
@@ -362,6 +364,16 @@ namespace Evritra.MessagingPlugin.Notification
             catch (System.Exception ex)
             {
                 PluginHostSingleton.LogError("Exception while showing/interacting popup: " + ex.Message);
+                _userActionResponse?.SetUserAction(message.Id.ToString(), "error");
+                _toastNotificationActionResponse?.Set();
+                if (IsAsyncRequest(data))
+                {
+                    string senderId = "", senderName = "";
+                    GetSenderInfo(data, ref senderId, ref senderName);
+                    PluginHostSingleton.SendToTarget("Receive-ShowMessageResult", _userActionResponse?.BuildCommandResponse(message.Id.ToString()) ?? "", senderId, senderName);
+                    _toastNotificationActionResponse?.Reset();
+                }
+                _popUpBeingShown.TryRemove(message.Id.ToString(), out _);
             }
             finally
             {

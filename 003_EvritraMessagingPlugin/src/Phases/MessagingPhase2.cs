@@ -120,8 +120,8 @@ namespace Evritra.MessagingPlugin.Phases
                 var variant = message.GetVisualVariant();
                 if (variant != null)
                 {
-                    // A message flagged as both is shown as a popup, since the popup branch is
-                    // tried first below.
+                    // A message flagged as both is shown as a popup when the popup slot is free,
+                    // else as a toast.
                     bool isPopupDialog = message.IsPopupMessage();
                     bool isToastDialog = message.IsToastMessage();
 
@@ -177,7 +177,7 @@ namespace Evritra.MessagingPlugin.Phases
                                 }
 
                                 // Actually show popup or toast
-                                if (isPopupDialog)
+                                if (canDisplayPopup)
                                 {
                                     PluginUtilities.PluginHostSingleton.LogDebug($"Showing popup notification for message {message.Id}");
                                     // Show is not awaited here; the busy check above and the show
@@ -476,9 +476,18 @@ namespace Evritra.MessagingPlugin.Phases
         public void Stop()
         {
             PluginUtilities.PluginHostSingleton.LogDebug("Stop called for MessagingPhase2.");
-            if (_cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested)
+            // Execute's finally may dispose and null the field on another thread, so it is read
+            // once; a source disposed after that belongs to a pass that has already ended.
+            var cancellationTokenSource = _cancellationTokenSource;
+            if (cancellationTokenSource != null && !cancellationTokenSource.IsCancellationRequested)
             {
-                _cancellationTokenSource.Cancel();
+                try
+                {
+                    cancellationTokenSource.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
                 PluginUtilities.PluginHostSingleton.LogDebug("CancellationTokenSource marked as canceled in Stop.");
             }
             else
@@ -493,7 +502,7 @@ namespace Evritra.MessagingPlugin.Phases
         /// </summary>
         public bool IsRunning()
         {
-            bool running = _cancellationTokenSource != null && !_cancellationTokenSource.IsCancellationRequested;
+            bool running = _cancellationTokenSource?.IsCancellationRequested == false;
             PluginUtilities.PluginHostSingleton.LogDebug($"IsRunning called, returning {running}.");
             return running;
         }        

@@ -179,7 +179,7 @@ namespace Evritra.MessagingPlugin.Providers
                                             // A missing time is filled with the current UTC time
                                             // as ISO 8601 with milliseconds and a trailing Z,
                                             // matching the TEXT column.
-                                            command.Parameters.AddWithValue("@AddedToQueueTime", item.AddedToQueueTime ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                                            command.Parameters.AddWithValue("@AddedToQueueTime", item.AddedToQueueTime ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
                                             command.ExecuteNonQuery();
                                         }
                                     }
@@ -250,7 +250,7 @@ namespace Evritra.MessagingPlugin.Providers
                             // A null AddedToQueueTime overwrites the stored time with now rather
                             // than keeping the old value, so callers must pass the original time
                             // back to preserve queue age.
-                            command.Parameters.AddWithValue("@AddedToQueueTime", item.AddedToQueueTime ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"));
+                            command.Parameters.AddWithValue("@AddedToQueueTime", item.AddedToQueueTime ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture));
 
                             var rowsAffected = command.ExecuteNonQuery();
                             if (rowsAffected > 0)

@@ -29,9 +29,7 @@ namespace Evritra.MessagingPlugin.ResponseManagers
         public string GetUserAction(string messageId)
         {
             PluginHostSingleton.LogDebug($"Getting user action for: {messageId}", nameof(GetUserAction));
-            // ContainsKey followed by the indexer is two separate lookups; a concurrent Reset
-            // between them makes the indexer throw KeyNotFoundException.
-            var action = _responses.ContainsKey(messageId) ? _responses[messageId] : "";
+            var action = _responses.TryGetValue(messageId, out string storedAction) ? storedAction : "";
             PluginHostSingleton.LogDebug($"User action for {messageId}: {action}", nameof(GetUserAction));
             return action;
         }
@@ -77,9 +75,9 @@ namespace Evritra.MessagingPlugin.ResponseManagers
             {
                 return BuildCommandResponse();
             }
-            // An unknown id gives an empty action instead of an error. The entry is removed
-            // afterwards, so each answer is delivered once.
-            var response = "{\"userAction\": \"" + (_responses.ContainsKey(messageId) ? _responses[messageId] : "") + "\"}";
+            // An unknown id gives an empty action instead of an error. The entry is taken out as
+            // it is read, so each answer is delivered once.
+            var response = "{\"userAction\": \"" + (_responses.TryRemove(messageId, out string action) ? action : "") + "\"}";
             Reset(messageId);
             return response;
         }

@@ -248,12 +248,12 @@ namespace Evritra.MessagingPlugin.Utils
                 if (regKey != null)
                 {
                     timeStampList = (string)regKey.GetValue("timeStamps", "");
-                    PluginHostSingleton.LogMessage(4, $" timeStamps for category $messageCategory from registryPath: {registryPath} is {timeStampList}");
+                    PluginHostSingleton.LogMessage(4, $" timeStamps for category {messageCategory} from registryPath: {registryPath} is {timeStampList}");
                 }
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogError("Exception while getting timeStamps for category $messageCategory with error:" + ex.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
+                PluginHostSingleton.LogError("Exception while getting timeStamps for category " + messageCategory + " with error:" + ex.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
             finally
             {
@@ -330,6 +330,7 @@ namespace Evritra.MessagingPlugin.Utils
                         var suppressedNotificationKey = suppressedNotificationsParentKey.OpenSubKey(messageId);
                         if (suppressedNotificationKey != null)
                         {
+                            suppressedNotificationKey.Close();
                             suppressedNotificationsParentKey.DeleteSubKeyTree(messageId);
                             PluginHostSingleton.LogMessage(4, $"Suppresed notification entry for '{messageId}' deleted successfully.");
                         }

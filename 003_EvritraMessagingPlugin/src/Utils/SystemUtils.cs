@@ -41,6 +41,7 @@ namespace Evritra.MessagingPlugin.Utils
                 
                 var currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
                 string userMessagingPluginRegistryPath = UserIdentity.GetSid(currentUser) + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
+                currentUser.Dispose();
                 RegistryUtility.SetKeyValueString("SystemBootTime", bootTime.ToUniversalTime().ToString("s"), userMessagingPluginRegistryPath, "USER");
                 return true;
             }
@@ -75,6 +76,7 @@ namespace Evritra.MessagingPlugin.Utils
             {
                 var currentUser = System.Security.Principal.WindowsIdentity.GetCurrent();
                 string userMessagingPluginRegistryPath = UserIdentity.GetSid(currentUser) + "\\SOFTWARE\\Evritra\\UDC\\Plugins\\MessagingPlugin";
+                currentUser.Dispose();
                 var timeValue = RegistryUtility.GetStringValue("SystemBootTime", userMessagingPluginRegistryPath, "USER");
                 if (!string.IsNullOrEmpty(timeValue) && DateTime.TryParse(timeValue, out DateTime storedTime))
                 {
