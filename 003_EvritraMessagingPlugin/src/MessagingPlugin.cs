@@ -124,7 +124,7 @@ namespace Evritra.MessagingPlugin
                 {
                     // The flag is set and the event signalled under _initLock. This makes a late
                     // showmessage either see _isInitialized and run inline, or queue and be picked
-                    // up by the drain started just below.
+                    // up by the drain started just below (or, queued after it, by its own).
                     _isInitialized = true;
                     _initCompletedEvent.Set(); // Signal all waiting threads
 
@@ -604,7 +604,7 @@ namespace Evritra.MessagingPlugin
 	            {
 					// On reconnect, toasts held back while offline are shown, then the digest
 					// manager reacts to the network change.
-					_messageProcessingOrchestrator.ShowSuppressedToastDueToDeviceOffline();
+					_messageProcessingOrchestrator?.ShowSuppressedToastDueToDeviceOffline();
 					_digestManager?.HandleNetworkChange();
 				}
             }
@@ -717,10 +717,17 @@ namespace Evritra.MessagingPlugin
         {
             var pendingRequest = new PendingShowMessageRequest(command, data);
 
+            lock (_initLock)
             lock (_queueLock)
             {
                 _pendingRequests.Enqueue(pendingRequest);
                 _pluginHost.LogMessage(LogSeverity.Debug, $"Queued show message request. Queue size: {_pendingRequests.Count}");
+                // Init may have set the flag and drained the queue since the caller's check; the
+                // request then needs a drain of its own.
+                if (_isInitialized)
+                {
+                    _ = Task.Run(ProcessQueuedRequests);
+                }
             }
 
             try

@@ -558,10 +558,6 @@ namespace Evritra.MessagingPlugin
                     PluginHostSingleton.LogError(
                         "Popup slot unavailable, returning tooManyRequests",
                         nameof(HandleAsyncPopup));
-                    // Wakes any thread blocked in WaitForToastResponseEvent, even though this
-                    // request never reset the event, so a rejected request does not leave a waiter
-                    // hanging until the 45 s timeout.
-                    SetToastActionResponseEvent();
                     return BuildErrorResponse("tooManyRequests");
                 }
             }

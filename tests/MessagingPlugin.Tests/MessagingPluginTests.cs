@@ -89,6 +89,16 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
+        public void NetworkConnected_BeforeInit_IsTakenWithoutAnError()
+        {
+            using (var host = new MessagingHost())
+            {
+                Assert.Equal("", host.Test.Notify("MessagingPlugin", "networkUDCStatusUpdate", "connected"));
+                Assert.DoesNotContain("OnNotification threw", host.Output);
+            }
+        }
+
+        [Fact]
         public void Init_ReadsTheDownloadedDigest_AndLeavesOutAMalformedToken()
         {
             using (var host = new MessagingHost())

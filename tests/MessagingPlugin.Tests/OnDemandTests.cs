@@ -140,6 +140,27 @@ namespace Evritra.MessagingPlugin.Tests
         }
 
         [Fact]
+        public void AsyncPopupRefused_LeavesAWaitingSyncToastWaitingForItsClick()
+        {
+            using (var host = new MessagingHost())
+            {
+                host.Init();
+                var request = Request(MessagingHost.SamplePopupId);
+                request["async"] = "true";
+                Assert.Equal("{\"userAction\": \"\"}", Show(host, request).Result);
+                var toast = Show(host, Request(MessagingHost.SampleToastId));
+                Assert.True(SpinWait.SpinUntil(() => host.Output.Contains("[toast] shown"), 30000));
+                Assert.Equal("{\"userAction\": \"tooManyRequests\"}", Show(host, request).Result);
+                Assert.False(toast.Wait(2000));
+
+                host.Test.Host.Execute("toast-click 1 2");
+                Assert.True(toast.Wait(30000));
+                Assert.Equal("{\"userAction\": \"notNow\"}", toast.Result);
+                OnPopup(popup => popup.Close());
+            }
+        }
+
+        [Fact]
         public void UnknownAndNotEligibleMessages_AnswerError_AndNotifyLcpWhenAsked()
         {
             using (var host = new MessagingHost())

@@ -27,10 +27,10 @@ namespace Evritra.MessagingPlugin.Mcafee
         private const uint LoadLibrarySearchDefaultDirs = 0x00001000;
 
         /// <summary>
-        /// SDK exports return HRESULTs as long; only exactly zero counts as success, so S_FALSE (1)
+        /// SDK exports return 32-bit HRESULTs (int); only exactly zero counts as success, so S_FALSE (1)
         /// is treated as a failure.
         /// </summary>
-        private const long HresultSOk = 0L;
+        private const int HresultSOk = 0;
 
         private readonly global::PluginUtilities.CVHelper _cvHelper;
 
@@ -135,13 +135,13 @@ namespace Evritra.MessagingPlugin.Mcafee
 
                 // Register and init results are logged but never abort; only the status call's
                 // HRESULT decides success.
-                long hrRegister = register("YOUR_MCAFEE_OEM_APP_ID");
+                int hrRegister = register("YOUR_MCAFEE_OEM_APP_ID");
                 if (hrRegister != HresultSOk)
                 {
                     PluginUtilities.PluginHostSingleton.LogDebug($"RegisterAppWithMcAfeeOEMKit returned 0x{hrRegister:X} (continuing).", nameof(TryReadMcafeeSdkTags));
                 }
 
-                long hrInit = init();
+                int hrInit = init();
                 if (hrInit != HresultSOk)
                 {
                     PluginUtilities.PluginHostSingleton.LogDebug($"InitSecurityFramework returned 0x{hrInit:X} (continuing).", nameof(TryReadMcafeeSdkTags));
@@ -149,7 +149,7 @@ namespace Evritra.MessagingPlugin.Mcafee
 
                 // Both out BSTRs are owned by this method after the call; the promotion statistics
                 // string is never read but still freed.
-                long hrGet = getStatus(out IntPtr protectionStatusBstr, out IntPtr promotionStatisticsBstr);
+                int hrGet = getStatus(out IntPtr protectionStatusBstr, out IntPtr promotionStatisticsBstr);
                 try
                 {
                     if (hrGet != HresultSOk)
@@ -232,13 +232,13 @@ namespace Evritra.MessagingPlugin.Mcafee
         private static extern IntPtr GetProcAddress(IntPtr hModule, string lpProcName);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate long PfnRegisterAppWithMcAfeeOemKit([MarshalAs(UnmanagedType.BStr)] string applicationId);
+        private delegate int PfnRegisterAppWithMcAfeeOemKit([MarshalAs(UnmanagedType.BStr)] string applicationId);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate long PfnInitSecurityFramework();
+        private delegate int PfnInitSecurityFramework();
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate long PfnGetMcAfeeProtectionStatusEx(out IntPtr protectionStatus, out IntPtr promotionStatistics);
+        private delegate int PfnGetMcAfeeProtectionStatusEx(out IntPtr protectionStatus, out IntPtr promotionStatistics);
     }
 
     /// <summary>

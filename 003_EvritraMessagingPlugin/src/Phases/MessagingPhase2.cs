@@ -45,8 +45,7 @@ namespace Evritra.MessagingPlugin.Phases
         }
 
         /// <summary>
-        /// Never throws; a null provider or read failure yields an empty sequence. ReadAllItems may
-        /// still return null, which callers turn into a list.
+        /// Never throws; a null provider, a read failure or a null read yields an empty sequence.
         /// </summary>
         private IEnumerable<DisplayQueueItem> GetItemsInQueue()
         {
@@ -59,7 +58,7 @@ namespace Evritra.MessagingPlugin.Phases
             {
                 var items = _dataProvider.ReadAllItems();
                 PluginUtilities.PluginHostSingleton.LogDebug($"GetItemsInQueue returned { (items != null ? items.Count() : 0)} items.");
-                return items;
+                return items ?? Enumerable.Empty<DisplayQueueItem>();
             }
             catch (Exception ex)
             {
