@@ -594,16 +594,6 @@ namespace Evritra.MessagingPlugin
                         $"{dialogType} already displayed or shown too recently");
                 }
 
-                // The shared event must be cleared before showing, or a Set left over from an
-                // earlier message or error path would let the wait below return at once with a
-                // stale or missing answer. This has to happen after the duplicate check, so a
-                // rejected request does not clear the event another request is waiting on.
-                ResetToastActionResponseEvent();
-                PluginHostSingleton.LogDebug(
-                    "Reset toast response event",
-                    nameof(HandleSyncDisplay));
-
-
                 // Record display time for toast, acquire display slot for popup
                 if (dialogType == MessageType.Toast)
                 {
@@ -634,6 +624,15 @@ namespace Evritra.MessagingPlugin
                     }
                     PluginHostSingleton.LogDebug("Popup display slot acquired for message " + messageIdStr, nameof(HandleSyncDisplay));
                 }
+
+                // The shared event must be cleared before showing, or a Set left over from an
+                // earlier message or error path would let the wait below return at once with a
+                // stale or missing answer. This has to happen after the duplicate checks, so a
+                // rejected request does not clear the event another request is waiting on.
+                ResetToastActionResponseEvent();
+                PluginHostSingleton.LogDebug(
+                    "Reset toast response event",
+                    nameof(HandleSyncDisplay));
 
                 // Display message asynchronously
                 await ShowMessage(
