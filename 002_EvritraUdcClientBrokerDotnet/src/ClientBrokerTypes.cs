@@ -69,7 +69,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         Uninitialized = NotificationBase.Uninitialized
     }
 
-    public static class Module1
+    public static class ClientBrokerSettings
     {
         /// <summary>Nonzero: the connection manager also writes its log to the console.</summary>
         public static int enableConsoleOutput;

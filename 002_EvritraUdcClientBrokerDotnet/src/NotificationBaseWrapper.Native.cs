@@ -118,7 +118,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         }
 
         /// <summary>The destructor body: callbacks off, the native instance stopped and freed, handles freed.</summary>
-        private unsafe void ait()
+        private unsafe void DestructorCleanup()
         {
             UnregisterAllCallbacks();
             if (notificationInstance != null)
@@ -138,19 +138,19 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             }
         }
 
-        private unsafe Evritra.Udc.ClientBroker.Result* OnNativeNotificationResult(Evritra.Udc.ClientBroker.Result* p0, Evritra.Udc.ClientBroker.Notification* item)
+        private unsafe Evritra.Udc.ClientBroker.Result* OnNativeNotificationResult(Evritra.Udc.ClientBroker.Result* nativeResult, Evritra.Udc.ClientBroker.Notification* item)
         {
             NotificationResultCallback callback = _callbackResult;
             Result result = callback != null ? callback(ToManaged(item)) : null;
             if (result != null)
             {
-                p0->isSuccess = (byte)(result.isSuccess ? 1 : 0);
-                p0->errorCode = result.cppCliMessage.errorCode.errorCode;
-                p0->data = NotificationBase.AllocString(result.cppCliMessage.response.data);
-                p0->errorMessage = NotificationBase.AllocString(result.cppCliMessage.errorCode.errorMessage);
-                p0->errorSource = NotificationBase.AllocString(result.cppCliMessage.errorCode.errorSource);
+                nativeResult->isSuccess = (byte)(result.isSuccess ? 1 : 0);
+                nativeResult->errorCode = result.cppCliMessage.errorCode.errorCode;
+                nativeResult->data = NotificationBase.AllocString(result.cppCliMessage.response.data);
+                nativeResult->errorMessage = NotificationBase.AllocString(result.cppCliMessage.errorCode.errorMessage);
+                nativeResult->errorSource = NotificationBase.AllocString(result.cppCliMessage.errorCode.errorSource);
             }
-            return p0;
+            return nativeResult;
         }
 
         private static unsafe Notification ToManaged(Evritra.Udc.ClientBroker.Notification* item)

@@ -6,7 +6,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
     public partial class NotificationBaseWrapper : IDisposable
     {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public unsafe delegate Evritra.Udc.ClientBroker.Result* InternalNotificationCallbackResult(Evritra.Udc.ClientBroker.Result* p0, Evritra.Udc.ClientBroker.Notification* item);
+        public unsafe delegate Evritra.Udc.ClientBroker.Result* InternalNotificationCallbackResult(Evritra.Udc.ClientBroker.Result* nativeResult, Evritra.Udc.ClientBroker.Notification* item);
 
         public delegate void NotificationCallback(Notification item);
 
@@ -69,15 +69,14 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         public Result SendAndWait(Notification item)
         {
             // The default timeout is 60000 milliseconds, one minute.
-            Result result = SendAndWait(item, 60000);
-            return result;
+            return SendAndWait(item, 60000);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
             {
-                ait();
+                DestructorCleanup();
             }
         }
 

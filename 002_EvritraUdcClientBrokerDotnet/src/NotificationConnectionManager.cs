@@ -77,9 +77,9 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         private static void LogWithTimestamp(string message)
         {
             // Debug.WriteLine is compiled only in builds that define DEBUG. The console line,
-            // using local time, is written only when Module1.enableConsoleOutput is nonzero.
+            // using local time, is written only when ClientBrokerSettings.enableConsoleOutput is nonzero.
             System.Diagnostics.Debug.WriteLine("ClientBroker: " + message);
-            if (Module1.enableConsoleOutput != 0)
+            if (ClientBrokerSettings.enableConsoleOutput != 0)
             {
                 DateTime now = DateTime.Now;
                 Console.WriteLine("[{0:yyyy-MM-dd HH:mm:ss}] {1}", now, message);
@@ -116,8 +116,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                 connection.Stop();
 
                 // Dispose the connection - native code will handle cleanup
-                var connectionToDispose = connection;
-                connectionToDispose?.Dispose();
+                connection.Dispose();
                 connection = null;
 
                 // Force garbage collection to clean up native resources
@@ -641,8 +640,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             get
             {
                 // For example, Tool.exe becomes Tool.
-                string name = System.IO.Path.GetFileNameWithoutExtension(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
-                return name;
+                return System.IO.Path.GetFileNameWithoutExtension(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             }
         }
 
@@ -861,8 +859,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         /// </summary>
         public Task<Result> SendCommandAsync(Notification notification)
         {
-            CancellationToken cancellationToken = CancellationToken.None;
-            return SendCommandAsync(notification, cancellationToken, 60000);  // Default 60 second timeout
+            return SendCommandAsync(notification, CancellationToken.None, 60000);  // Default 60 second timeout
         }
 
         /// <summary>
@@ -870,8 +867,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
         /// </summary>
         public Task<Result> SendCommandAsync(Notification notification, int timeoutMs)
         {
-            CancellationToken cancellationToken = CancellationToken.None;
-            return SendCommandAsync(notification, cancellationToken, timeoutMs);
+            return SendCommandAsync(notification, CancellationToken.None, timeoutMs);
         }
 
         /// <summary>
@@ -941,7 +937,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
             // call can take up to about 60 s to connect plus 60 s for SendAndWait.
             if (!WaitForConnectionReady(60000, cancellationToken))  // 60 second connection timeout
             {
-                LogWithTimestamp(string.Format("[SendCommandAsync] WaitForConnectionReady returned false"));
+                LogWithTimestamp("[SendCommandAsync] WaitForConnectionReady returned false");
                 
                 // Cancellation and disposal are reported before any connection failure.
                 if (cancellationToken.IsCancellationRequested || _disposed)
@@ -1080,7 +1076,7 @@ namespace Evritra.Udc.ClientBroker.Dotnet
                     details.extensionName = _manager._persistentDetails.extensionName;
                     details.extensionVersion = _manager._persistentDetails.extensionVersion;
 
-                    LogWithTimestamp(string.Format($"[CompositeCallback] WARNING: Execute..Using temp SDK instance "));
+                    LogWithTimestamp("[CompositeCallback] WARNING: Execute..Using temp SDK instance ");
                     var startResult = connection.Start(details);
                     if (startResult != SdkError.Success)
                     {

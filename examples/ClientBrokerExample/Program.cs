@@ -13,7 +13,7 @@ namespace ClientBrokerExample
     {
         public static int Main(string[] args)
         {
-            if (Array.IndexOf(args, "-v") >= 0) Module1.enableConsoleOutput = 1;
+            if (Array.IndexOf(args, "-v") >= 0) ClientBrokerSettings.enableConsoleOutput = 1;
             Elevation? elevation = null;
             var manager = new NotificationConnectionManager(OnNotification, ref elevation, "ClientBrokerExample", "ClientBrokerExample", "1.0.0.0");
             Send(manager, "Get-UdcStatus");
