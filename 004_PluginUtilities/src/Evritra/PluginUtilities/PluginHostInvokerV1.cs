@@ -18,12 +18,12 @@ namespace Evritra.PluginUtilities
             _pluginHost = pluginHost;
             // A null host leaves every MethodInfo null, and each call then does nothing, returning
             // null where a string is expected.
-            var hostInstance = _pluginHost?.GetType();
+            var hostType = _pluginHost?.GetType();
             // GetMethod by bare name throws AmbiguousMatchException if the host has overloads of
             // this name.
-            _sendMethod = hostInstance?.GetMethod("Send");
-            _sendToTargetMethod = hostInstance?.GetMethod("SendToTarget");
-            _logMessageMethod = hostInstance?.GetMethod("LogMessage");
+            _sendMethod = hostType?.GetMethod("Send");
+            _sendToTargetMethod = hostType?.GetMethod("SendToTarget");
+            _logMessageMethod = hostType?.GetMethod("LogMessage");
         }
         public void LogMessage(int logSeverity, string msg)
         {
@@ -42,15 +42,13 @@ namespace Evritra.PluginUtilities
         {
             var param = new[] { command, data };
             // A non-string return from the host becomes null through the "as" cast.
-            var retVal = _sendMethod?.Invoke(_pluginHost, param) as string;
-            return retVal;
+            return _sendMethod?.Invoke(_pluginHost, param) as string;
         }
 
-        public string SendToTarget(string send_command, string send_data, string targetId, string targetName)
+        public string SendToTarget(string command, string data, string targetId, string targetName)
         {
-            var param = new[] { send_command, send_data, targetId, targetName };
-            var retVal = _sendToTargetMethod?.Invoke(_pluginHost, param) as string;
-            return retVal;
+            var param = new[] { command, data, targetId, targetName };
+            return _sendToTargetMethod?.Invoke(_pluginHost, param) as string;
         }
 
     }

@@ -9,13 +9,13 @@ namespace PluginUtilities.Helpers
         /// </summary>
         public static bool IsArmArchitecture()
         {
-            return GetOsArchitecture() == 0xC;
+            return GetProcessorArchitecture() == 0xC;
         }
 
         /// <summary>
         /// Reads only the first Win32_Processor instance; with no instance, Current throws.
         /// </summary>
-        private static ushort GetOsArchitecture()
+        private static ushort GetProcessorArchitecture()
         {
             var scope = new ManagementScope();
             var query = new ObjectQuery("SELECT Architecture FROM Win32_Processor");
@@ -27,8 +27,7 @@ namespace PluginUtilities.Helpers
 
                 using (var processor = enumerator.Current)
                 {
-                    var arch = (ushort) processor["Architecture"];
-                    return arch;
+                    return (ushort) processor["Architecture"];
                 }
             }
         }

@@ -40,9 +40,9 @@ namespace PluginUtilities.Helpers
         /// True when now lies between the two timestamps inclusive; both comparisons use local
         /// time.
         /// </summary>
-        public static bool IsCurrentTimestampInRange(DateTime firstTimsstamp, DateTime secondTimestamp)
+        public static bool IsCurrentTimestampInRange(DateTime firstTimestamp, DateTime secondTimestamp)
         {
-            if (IsTimestampInFuture(firstTimsstamp) || IsTimestampInPast(secondTimestamp))
+            if (IsTimestampInFuture(firstTimestamp) || IsTimestampInPast(secondTimestamp))
             {
                 return false;
             }
