@@ -96,7 +96,7 @@ namespace PluginUtilities
         /// </summary>
         public DisplayCategory Copy()
         {
-            var displayCategory = new DisplayCategory
+            return new DisplayCategory
             {
                 windowPeriod = this.windowPeriod,
                 spacing = this.spacing,
@@ -104,7 +104,6 @@ namespace PluginUtilities
                 oobeDelay = this.oobeDelay,
                 disable = this.disable
             };
-            return displayCategory;
         }
     }
 

@@ -40,18 +40,18 @@ namespace PluginUtilities
 				var status = Convert.ToBoolean(response["isApplicable"]);
 				if (evaluateTestApplicabilityRequest.id == filterId)
 				{
-					_pluginHostInvoker.LogMessage((int)LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the applicability filter for filterId: " + evaluateTestApplicabilityRequest.id + " status: " + status);
+					_pluginHostInvoker.LogMessage(LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the applicability filter for filterId: " + evaluateTestApplicabilityRequest.id + " status: " + status);
 					return status;
 				}
 				else
 				{
-					_pluginHostInvoker.LogMessage((int)LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the filterId:" + evaluateTestApplicabilityRequest.id + " is not same with the commandId:" + filterId);
+					_pluginHostInvoker.LogMessage(LogSeverity.Info, MethodBase.GetCurrentMethod().Name + "::the filterId:" + evaluateTestApplicabilityRequest.id + " is not same with the commandId:" + filterId);
 				}
 
 			}
 			catch (Exception ex)
             {
-				_pluginHostInvoker.LogMessage((int)LogSeverity.Error, MethodBase.GetCurrentMethod().Name + "::Exception thrown " + ex.Message);
+				_pluginHostInvoker.LogMessage(LogSeverity.Error, MethodBase.GetCurrentMethod().Name + "::Exception thrown " + ex.Message);
 			}
 			return false;
         }
@@ -83,7 +83,7 @@ namespace PluginUtilities
                 // no host nothing is logged.
                 if (string.IsNullOrEmpty(configPolicy) || datasetID == Guid.Empty || _pluginHostInvoker == null)
                 {
-                    _pluginHostInvoker?.LogMessage((int) LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::empty configPolicy or datasetID");
+                    _pluginHostInvoker?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::empty configPolicy or datasetID");
                     return false;
                 }
 
@@ -94,11 +94,7 @@ namespace PluginUtilities
                     .Where(o =>
                         string.Equals(o["dataset_id"].ToString(), datasetID.ToString(), StringComparison.OrdinalIgnoreCase) &&
                         o["dataset_enable"].ToObject<bool>()
-                    ).Select(o =>
-                    {
-                        var datasetObject = (JObject)o;
-                        return datasetObject;
-                    }).FirstOrDefault();
+                    ).Select(o => (JObject)o).FirstOrDefault();
 
                 if (enabledDataset != null)
                 {
@@ -109,7 +105,7 @@ namespace PluginUtilities
             {
                 // Only reached with a non-null host, since the null case returns above before
                 // anything can throw.
-                _pluginHostInvoker.LogMessage((int) LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::exception thrown : " + ex.Message);
+                _pluginHostInvoker.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::exception thrown : " + ex.Message);
             }
 
             return false;
@@ -125,7 +121,7 @@ namespace PluginUtilities
             {
                 if (string.IsNullOrEmpty(configPolicy) || datasetID == Guid.Empty || _pluginHostInvoker == null)
                 {
-                    _pluginHostInvoker?.LogMessage((int)LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::empty configPolicy or datasetID");
+                    _pluginHostInvoker?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::empty configPolicy or datasetID");
                     return null;
                 }
 
@@ -134,11 +130,7 @@ namespace PluginUtilities
                     .Where(o =>
                         string.Equals(o["dataset_id"].ToString(), datasetID.ToString(), StringComparison.OrdinalIgnoreCase) &&
                         o["dataset_enable"].ToObject<bool>()
-                    ).Select(o =>
-                    {
-                        var datasetObject = (JObject)o;
-                        return datasetObject;
-                    }).FirstOrDefault();
+                    ).Select(o => (JObject)o).FirstOrDefault();
 
                 if (enabledDataset != null && ApplyApplicabilityFilter(enabledDataset, _pluginHostInvoker))
                 {
@@ -147,7 +139,7 @@ namespace PluginUtilities
             }
             catch (Exception ex)
             {
-                _pluginHostInvoker.LogMessage((int)LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::exception thrown : " + ex.Message);
+                _pluginHostInvoker.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + "::exception thrown : " + ex.Message);
             }
             return null;
         }
@@ -170,14 +162,14 @@ namespace PluginUtilities
                 }
                 catch (Exception ex)
                 {
-                    _pluginHostInvoker.LogMessage((int)LogSeverity.Warning,
+                    _pluginHostInvoker.LogMessage(LogSeverity.Warning,
                         "GetParsedConfigPolicy - Exception occured while parsing configPolicy. " + ex.Message);
                 }
                 
             }
             else
             {
-                _pluginHostInvoker.LogMessage((int) LogSeverity.Warning, "GetParsedConfigPolicy - ConfigPolicy is null or empty.");
+                _pluginHostInvoker.LogMessage(LogSeverity.Warning, "GetParsedConfigPolicy - ConfigPolicy is null or empty.");
             }
             return null;
         }
@@ -188,11 +180,11 @@ namespace PluginUtilities
         /// </summary>
         public static AppSetting GetAppSettingsFromConfig(string appID, PluginHostInvokerV1 _pluginHostInvoker, string configPolicy = null)
         {
-            _pluginHostInvoker.LogMessage((int)LogSeverity.Info, "GetAppSettingsFromConfig.");
+            _pluginHostInvoker.LogMessage(LogSeverity.Info, "GetAppSettingsFromConfig.");
 
             if (string.IsNullOrEmpty(configPolicy))
             {
-                _pluginHostInvoker.LogMessage((int)LogSeverity.Info, "GetAppSettingsFromConfig : Getting latest configPolicy.");
+                _pluginHostInvoker.LogMessage(LogSeverity.Info, "GetAppSettingsFromConfig : Getting latest configPolicy.");
                 configPolicy = GetParsedConfigPolicy(_pluginHostInvoker);
             }
           
@@ -215,7 +207,7 @@ namespace PluginUtilities
                 }
                 catch (Exception ex)
                 {
-                    _pluginHostInvoker.LogMessage((int)LogSeverity.Warning, "GetAppSettingsFromConfig: Exception occured on parsing appsetting. " + ex.Message);
+                    _pluginHostInvoker.LogMessage(LogSeverity.Warning, "GetAppSettingsFromConfig: Exception occured on parsing appsetting. " + ex.Message);
                 }
             }
             return null;

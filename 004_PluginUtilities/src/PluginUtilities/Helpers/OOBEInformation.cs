@@ -73,21 +73,21 @@ namespace PluginUtilities.Helpers
         private static string GetDefaultUserDocumentsPath()
         {
             var returnPath = string.Empty;
-            RegistryKey serviceKey = null;
-            RegistryKey serviceSubKey = null;
+            RegistryKey baseKey = null;
+            RegistryKey subKey = null;
             try
             {
-                serviceKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
-                serviceSubKey = serviceKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
+                subKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
 
                 var profilePathFromRegistry = string.Empty;
 
-                if (serviceSubKey != null)
+                if (subKey != null)
                 {
                     // A missing Default value throws here and is swallowed by the catch, leaving
                     // an empty path.
-                    profilePathFromRegistry = serviceSubKey.GetValue("Default").ToString();
+                    profilePathFromRegistry = subKey.GetValue("Default").ToString();
                 }
 
                 if (Environment.Is64BitOperatingSystem)
@@ -104,13 +104,13 @@ namespace PluginUtilities.Helpers
             }
             finally
             {
-                if (serviceSubKey != null)
+                if (subKey != null)
                 {
-                    serviceSubKey.Close();
+                    subKey.Close();
                 }
-                if (serviceKey != null)
+                if (baseKey != null)
                 {
-                    serviceKey.Close();
+                    baseKey.Close();
                 }
             }
 
@@ -120,37 +120,33 @@ namespace PluginUtilities.Helpers
         private static bool IsWindowsInAuditBoot()
         {
             int auditBootValue = 0;
-            RegistryKey serviceKey = null;
-            RegistryKey serviceSubKey = null;
+            RegistryKey baseKey = null;
+            RegistryKey subKey = null;
             try
             {
-                serviceKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
-                serviceSubKey = serviceKey.OpenSubKey(@"SYSTEM\\Setup\\Status");
+                subKey = baseKey.OpenSubKey(@"SYSTEM\\Setup\\Status");
 
-                var value = 0;
-
-                if (serviceSubKey != null)
+                if (subKey != null)
                 {
                   // The cast assumes a DWORD value; any other type throws and the result stays
                   // false.
-                  value = (int) serviceSubKey.GetValue("AuditBoot", 0);
+                  auditBootValue = (int) subKey.GetValue("AuditBoot", 0);
                 }
-
-                auditBootValue = value;
             }
             catch (Exception)
             {
             }
             finally
             {
-                if (serviceSubKey != null)
+                if (subKey != null)
                 {
-                    serviceSubKey.Close();
+                    subKey.Close();
                 }
-                if (serviceKey != null)
+                if (baseKey != null)
                 {
-                    serviceKey.Close();
+                    baseKey.Close();
                 }
             }
 
