@@ -82,10 +82,9 @@ namespace Evritra.SystemNotificationPlugin
             // the first run's time.
             if (subKey != null && subKey.GetValue("FirstRunDate") == null)
             {
-                DateTime installedDate = DateTime.Now;
                 // Stored with the current culture's format, so reading it back relies on
                 // DateTime.TryParse under a compatible culture.
-                subKey.SetValue("FirstRunDate", installedDate.ToString(), RegistryValueKind.String);
+                subKey.SetValue("FirstRunDate", DateTime.Now.ToString(), RegistryValueKind.String);
                 subKey.Close();
                 _pluginHost.LogMessage(LogSeverity.Error, "Added first run date time for the plugin");
                 return true;
