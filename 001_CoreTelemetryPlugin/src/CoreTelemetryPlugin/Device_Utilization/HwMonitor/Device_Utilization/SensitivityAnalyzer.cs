@@ -20,8 +20,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
 
         public float GetAvgForMetricName(string metricName)
         {
-            var retVal = MetricsBaselineCache.GetBaseline(metricName);
-            return retVal;
+            return MetricsBaselineCache.GetBaseline(metricName);
         }
 
         /// <summary>
@@ -38,8 +37,8 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
                 {
                     return itemEvent;
                 }
-                var dict = string.Join(", ", filterDict.Select(kvp => $"[{kvp.Key}: MinimumValue={kvp.Value.MinimumValue}, SensitivityPercentage={kvp.Value.SensitivityPercentage}]"));
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"MetricsFilter from config :: {dict.ToString()}");
+                var filtersText = string.Join(", ", filterDict.Select(kvp => $"[{kvp.Key}: MinimumValue={kvp.Value.MinimumValue}, SensitivityPercentage={kvp.Value.SensitivityPercentage}]"));
+                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"MetricsFilter from config :: {filtersText.ToString()}");
                 List<UtilizationMetric> metricsToRemove = new List<UtilizationMetric>();
                 foreach (var metric in itemEvent.Metrics)
                 {
