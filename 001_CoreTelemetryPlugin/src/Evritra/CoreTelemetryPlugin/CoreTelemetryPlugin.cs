@@ -737,7 +737,7 @@ namespace Evritra.CoreTelemetryPlugin
                                 if (rawMetrics != null)
                                 {
                                     MetricValueOperator._pluginHost = _pluginHost;
-                                    var newDel = MetricValueOperator.ConvertFromHwMonitorMetrics(requirementsProvider.GetRequirements(), rawMetrics);
+                                    var utilizationEvent = MetricValueOperator.ConvertFromHwMonitorMetrics(requirementsProvider.GetRequirements(), rawMetrics);
 
                                     // If this is the first telemetry after config change, log it directly and update cache
                                     if (isFirstTelemetryAfterConfigChange)
@@ -745,17 +745,17 @@ namespace Evritra.CoreTelemetryPlugin
                                         _pluginHost.LogMessage(LogSeverity.Error, "Logging FIRST telemetry after config change");
                                      
                                         // Update cache with the first reading
-                                        if (newDel != null && newDel.Metrics != null)
+                                        if (utilizationEvent != null && utilizationEvent.Metrics != null)
                                         {
-                                            foreach (var del in newDel.Metrics.Where(m => !float.IsNaN(m.Avg)))
+                                            foreach (var metric in utilizationEvent.Metrics.Where(m => !float.IsNaN(m.Avg)))
                                             {
                                                 _pluginHost.LogMessage(LogSeverity.Error, "Updating Cache with the latest avg values");
-                                                sensitivityAnalyzer.UpdateCache(del.Name, del.Avg);
+                                                sensitivityAnalyzer.UpdateCache(metric.Name, metric.Avg);
                                             }
                                         }
                                         
                                         // Log telemetry directly without sensitivity filter
-                                        if (newDel != null) _telemetryLogger.LogTelemetry(newDel);
+                                        if (utilizationEvent != null) _telemetryLogger.LogTelemetry(utilizationEvent);
 
                                         // No longer the first telemetry
                                         isFirstTelemetryAfterConfigChange = false;
@@ -764,8 +764,8 @@ namespace Evritra.CoreTelemetryPlugin
                                     {
                                         // Normal telemetry collection with sensitivity filter
                                         Dictionary<string, MetricFilterConfig> filterByMetricsFromConfig = MetricFilterConfig.GetMetricsFilterDict(configPolicy);
-                                        newDel = sensitivityAnalyzer.GetEventsApplicableToLog(newDel, filterByMetricsFromConfig);
-                                        if (newDel != null) _telemetryLogger.LogTelemetry(newDel);
+                                        utilizationEvent = sensitivityAnalyzer.GetEventsApplicableToLog(utilizationEvent, filterByMetricsFromConfig);
+                                        if (utilizationEvent != null) _telemetryLogger.LogTelemetry(utilizationEvent);
                                     }
                                 }
                             }
