@@ -150,9 +150,9 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
 
             if (_logSensorValues)
             {
-                foreach (var lib in sensor.Values)
+                foreach (var sensorValue in sensor.Values)
                 {
-                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Sensor {sensor.Name} Value {lib.Value.ToString()}");
+                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Sensor {sensor.Name} Value {sensorValue.Value.ToString()}");
                 }
 
                 foreach (var val in nonNullValues)

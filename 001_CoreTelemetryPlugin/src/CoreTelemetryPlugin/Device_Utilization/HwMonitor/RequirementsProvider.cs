@@ -92,17 +92,17 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             {
                 JObject jsonPolicyObject = JObject.Parse(configPolicy);
                 JArray jArrayObject = jsonPolicyObject["udc_config"]["telemetry_policy"]["datasets"].ToObject<JArray>();
-                foreach (JObject i in jArrayObject)
+                foreach (JObject dataset in jArrayObject)
                 {
-                    if (i["dataset_id"].ToString() == "0F9D8876-4808-42C0-A508-150E828D0AA5" && i["dataset_enable"].ToObject<bool>())
+                    if (dataset["dataset_id"].ToString() == "0F9D8876-4808-42C0-A508-150E828D0AA5" && dataset["dataset_enable"].ToObject<bool>())
                     {
-                        JArray ar = i["applicability_filter"].ToObject<JArray>();
+                        JArray filterArray = dataset["applicability_filter"].ToObject<JArray>();
                         List<Dictionary<string, string>> applicability_filter = new List<Dictionary<string, string>>();
-                        if (ar != null)
+                        if (filterArray != null)
                         {
-                            foreach (JObject j in ar)
+                            foreach (JObject filter in filterArray)
                             {
-                                Dictionary<string, string> dict = j.ToObject<Dictionary<string, string>>();
+                                Dictionary<string, string> dict = filter.ToObject<Dictionary<string, string>>();
                                 applicability_filter.Add(dict);
                             }
                         }
