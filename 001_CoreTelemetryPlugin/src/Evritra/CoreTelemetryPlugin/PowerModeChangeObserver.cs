@@ -11,7 +11,7 @@ namespace Evritra.CoreTelemetryPlugin
     /// </summary>
     public class PowerModeChangeObserver
     {
-        private readonly object _poweModeChangeLock = new object();
+        private readonly object _powerModeChangeLock = new object();
         private bool _isPowerModeChangedToResume;
         PluginHostInvokerV1 _pluginHost;
         EventLogMonitor _eventLogMonitor;
@@ -43,7 +43,7 @@ namespace Evritra.CoreTelemetryPlugin
         private void OnPowerModeChanged()
         {
             _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: enter ");
-            lock (_poweModeChangeLock)
+            lock (_powerModeChangeLock)
             {
                 _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: PowerMode resumed ");
                 _isPowerModeChangedToResume = true;
@@ -56,7 +56,7 @@ namespace Evritra.CoreTelemetryPlugin
         {
             // Reads take the same lock as the callback and the reset, so a check never sees a
             // half-applied update.
-            lock (_poweModeChangeLock)
+            lock (_powerModeChangeLock)
             {
                 return _isPowerModeChangedToResume;
             }
@@ -64,7 +64,7 @@ namespace Evritra.CoreTelemetryPlugin
 
         public void ResetPowerModeChange()
         {
-            lock (_poweModeChangeLock)
+            lock (_powerModeChangeLock)
             {
                 _isPowerModeChangedToResume = false;
             }
