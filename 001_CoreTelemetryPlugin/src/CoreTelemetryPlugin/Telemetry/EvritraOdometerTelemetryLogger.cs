@@ -45,7 +45,7 @@ namespace CoreTelemetryPlugin.Telemetry
             // A null event is logged at level 2 and dropped, so nothing is written to the store.
             if (odometerEvent == null)
             {
-                _pluginHost?.LogMessage(2, MethodBase.GetCurrentMethod().Name + ":: empty data");
+                _pluginHost?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + ":: empty data");
                 return; 
             }
 

@@ -79,19 +79,19 @@ namespace CoreTelemetryPlugin.Telemetry
                             }
                             else
                             {
-                                _pluginHost?.LogMessage(2, MethodBase.GetCurrentMethod().Name + ":: Discarding the sensor value (NaN) " + value + " for " + property.Name + " of " + metric.Name);
+                                _pluginHost?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + ":: Discarding the sensor value (NaN) " + value + " for " + property.Name + " of " + metric.Name);
                             }
                         }
                         else
                         {
-                            _pluginHost?.LogMessage(2, MethodBase.GetCurrentMethod().Name + ":: Not able parse the sensor value " + property.Name + " of " + metric.Name);
+                            _pluginHost?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + ":: Not able parse the sensor value " + property.Name + " of " + metric.Name);
                         }
                     }
                     payLoad.Add(metricDataset);
                 }
                 else
                 {
-                    _pluginHost?.LogMessage(2, MethodBase.GetCurrentMethod().Name + ":: Not able collect the metric " + metric.Name + " all properties returned NaN.");
+                    _pluginHost?.LogMessage(LogSeverity.Warning, MethodBase.GetCurrentMethod().Name + ":: Not able collect the metric " + metric.Name + " all properties returned NaN.");
                 }
             }
             // Metrics is always added, even as an empty list when no metric passed.

@@ -47,7 +47,7 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
                 return false;
             }
             return true;
@@ -64,13 +64,13 @@ namespace Evritra.CoreTelemetryPlugin
                 }
                 else
                 {
-                    _pluginHost?.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
+                    _pluginHost?.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
                 }
             }
             else if(odometerHandler != null)
             {
                 odometerHandler.Stop();
-                _pluginHost.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name}::OdometerDataset not enabled in conf. ");
+                _pluginHost.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name}::OdometerDataset not enabled in conf. ");
             }
         }
     }
@@ -94,14 +94,14 @@ namespace Evritra.CoreTelemetryPlugin
             if (!odometerStarted)
             {
                 odometerStarted = true;
-                _pluginHost?.LogMessage(3, MethodBase.GetCurrentMethod().Name);
+                _pluginHost?.LogMessage(LogSeverity.Info, MethodBase.GetCurrentMethod().Name);
                 // After Stop cancelled the token source, a later Start needs a new one.
                 if (cancellationTokenSource.IsCancellationRequested) cancellationTokenSource = new CancellationTokenSource();
                 CollectAndSendTelemetryData(cancellationTokenSource);
             }
             else
             {
-                _pluginHost?.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name}:: Odometer collection already started");
+                _pluginHost?.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name}:: Odometer collection already started");
             }
         }
 
@@ -109,7 +109,7 @@ namespace Evritra.CoreTelemetryPlugin
         {
             if (odometerStarted)
             {
-                _pluginHost?.LogMessage(3, MethodBase.GetCurrentMethod().Name);
+                _pluginHost?.LogMessage(LogSeverity.Info, MethodBase.GetCurrentMethod().Name);
                 // Only signals the loop; a collection already in progress finishes and may still
                 // log before the loop sees the cancellation.
                 cancellationTokenSource.Cancel(false);
@@ -148,7 +148,7 @@ namespace Evritra.CoreTelemetryPlugin
                         }
                         catch (Exception e)
                         {
-                            _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + received UDC stop? - collection wait error :{e.Message}");
+                            _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + received UDC stop? - collection wait error :{e.Message}");
                             // Any failure while waiting ends the loop; a later Start begins a new one.
                             if (!cancellationTokenSource.Token.IsCancellationRequested) odometerStarted = false;
                             break;
@@ -174,12 +174,12 @@ namespace Evritra.CoreTelemetryPlugin
                             }
                             else
                             {
-                                _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + Odometer data is empty, nothing to sent");
+                                _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + Odometer data is empty, nothing to sent");
                             }
                         }
                         catch (Exception e)
                         {
-                            _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + OdometerData pull&log exception e :{e.Message}");
+                            _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + OdometerData pull&log exception e :{e.Message}");
                         }
                         // Nothing logged: wait the interval before collecting again, as after a reading.
                         if (!logged && cancellationTokenSource.Token.WaitHandle.WaitOne(TimeSpan.FromDays(1))) break;
@@ -188,7 +188,7 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(1, $"{MethodBase.GetCurrentMethod().Name} + Task.Run exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Error, $"{MethodBase.GetCurrentMethod().Name} + Task.Run exception e :{e.Message}");
             }
         }
 
@@ -198,7 +198,7 @@ namespace Evritra.CoreTelemetryPlugin
         /// </summary>
         public List<OdometerReadingItem> CollectOdometerData()
         {
-            _pluginHost?.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name} + Start collecting");
+            _pluginHost?.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name} + Start collecting");
             List<OdometerReadingItem> driverTelemetryData = new List<OdometerReadingItem>();
 
             try
@@ -214,7 +214,7 @@ namespace Evritra.CoreTelemetryPlugin
 
                     if (evritraOdometerCollection == null || evritraOdometerCollection.Count == 0)
                     {
-                        _pluginHost?.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
+                        _pluginHost?.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
                         return driverTelemetryData;
                     }
 
@@ -233,19 +233,19 @@ namespace Evritra.CoreTelemetryPlugin
 
                         OdometerReadingItem item = ValidateOdometerItem(batteryCycles, cpuUptime, shockEvents, ssdReadWriteCount, thermalEvents, systemID);
                         if(item != null) driverTelemetryData.Add(item);
-                        else _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + Odometer data could not be read");
+                        else _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + Odometer data could not be read");
                         o.Dispose();
                     }
                 }
             }
             catch(ManagementException)
             {
-                _pluginHost?.LogMessage(3, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
+                _pluginHost?.LogMessage(LogSeverity.Info, $"{MethodBase.GetCurrentMethod().Name} + Evritra_Odometer WMI instance cannot be accessed or not available");
                 return driverTelemetryData;
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
                 return driverTelemetryData;
             }
             return driverTelemetryData;
@@ -284,18 +284,18 @@ namespace Evritra.CoreTelemetryPlugin
                         }
                         else
                         {
-                            _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles reading failed");
+                            _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles reading failed");
                         }
                     }
                 }
                 else
                 {
-                    _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles not found");
+                    _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles not found");
                 }
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + batteryCycles exception e :{e.Message}");
             }
             JArray ssdJArray = new JArray();
             try
@@ -316,18 +316,18 @@ namespace Evritra.CoreTelemetryPlugin
                         }
                         else
                         {
-                            _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + SSD data reading failed");
+                            _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + SSD data reading failed");
                         }
                     }
                 }
                 else
                 {
-                    _pluginHost?.LogMessage(2, $"{MethodBase.GetCurrentMethod().Name} + SSD data not found");
+                    _pluginHost?.LogMessage(LogSeverity.Warning, $"{MethodBase.GetCurrentMethod().Name} + SSD data not found");
                 }
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + SSD data exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + SSD data exception e :{e.Message}");
             }
 
             try
@@ -347,7 +347,7 @@ namespace Evritra.CoreTelemetryPlugin
             }
             catch (Exception e)
             {
-                _pluginHost?.LogMessage(4, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
+                _pluginHost?.LogMessage(LogSeverity.Debug, $"{MethodBase.GetCurrentMethod().Name} + Exception e :{e.Message}");
                 return null;
             }
         }

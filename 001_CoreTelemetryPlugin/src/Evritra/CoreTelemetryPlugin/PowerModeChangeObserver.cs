@@ -22,7 +22,7 @@ namespace Evritra.CoreTelemetryPlugin
 
         public void Initialize()
         {
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: Register to PowerModeChanged event : ");            
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: Register to PowerModeChanged event : ");            
             // Passed to the monitor to throttle its log messages to one every 5000 ms.
             int logThresholdIntervalMs = 5000;
             _eventLogMonitor = new EventLogMonitor(_pluginHost, OnPowerModeChanged, logThresholdIntervalMs);
@@ -42,14 +42,14 @@ namespace Evritra.CoreTelemetryPlugin
         /// </summary>
         private void OnPowerModeChanged()
         {
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: enter ");
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: enter ");
             lock (_powerModeChangeLock)
             {
-                _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: PowerMode resumed ");
+                _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: PowerMode resumed ");
                 _isPowerModeChangedToResume = true;
             }
 
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: exit ");
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: exit ");
         }
 
         public bool IsPowerModeChangedToResume()
