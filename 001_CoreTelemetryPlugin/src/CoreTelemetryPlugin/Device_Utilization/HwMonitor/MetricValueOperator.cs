@@ -47,7 +47,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             };
             foreach (var req in toAggregateIsFalse)
             {
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Aggregating false for {req.HardwareType} {req.SensorType} {req.SensorName} ");
+                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Aggregating false for {req.HardwareType} {req.SensorType} {req.SensorName} ");
                 // A requirement with no matching sensor adds nothing, and one that matches several
                 // sensors adds one entry per sensor.
                 foreach (var m in metrics.Where(m => m.HardwareType == req.HardwareType && m.SensorType == req.SensorType && m.SensorName.Equals(req.SensorName, StringComparison.InvariantCultureIgnoreCase)))
@@ -58,7 +58,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             
             foreach(var req in toAggregateIsTrue)
             {
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Aggregating true for {req.HardwareType} {req.SensorType} {req.SensorName} ");
+                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Aggregating true for {req.HardwareType} {req.SensorType} {req.SensorName} ");
                 var matchingMetrics = metrics.Where(m => m.HardwareType == req.HardwareType && m.SensorType == req.SensorType && m.SensorName.Equals(req.SensorName, StringComparison.InvariantCultureIgnoreCase));
                 if (matchingMetrics.Any())
                 {
@@ -152,16 +152,16 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             {
                 foreach (var sensorValue in sensor.Values)
                 {
-                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Sensor {sensor.Name} Value {sensorValue.Value.ToString()}");
+                    _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Sensor {sensor.Name} Value {sensorValue.Value.ToString()}");
                 }
 
                 foreach (var val in nonNullValues)
                 {
-                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Non Null Values Sensor {sensor.Name} Value {val.ToString()}");
+                    _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Non Null Values Sensor {sensor.Name} Value {val.ToString()}");
                 }
 
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Sensor {sensor.Name} Min {sensor.Min.ToString()}");
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $" Sensor {sensor.Name} Max {sensor.Max.ToString()}");
+                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Sensor {sensor.Name} Min {sensor.Min.ToString()}");
+                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $" Sensor {sensor.Name} Max {sensor.Max.ToString()}");
 
             }
 

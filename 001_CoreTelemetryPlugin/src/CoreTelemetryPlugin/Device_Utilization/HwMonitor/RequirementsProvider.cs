@@ -131,23 +131,23 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
                                 {
                                     if (msg != "true")
                                     {
-                                        _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter not match: {msg}");
+                                        _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter not match: {msg}");
                                         return false;
                                     }
                                     else if (msg == "true")
                                     {
-                                        _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter matched!!: {msg}");
+                                        _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter matched!!: {msg}");
                                         return true;
                                     }
                                 }
                                 else
                                 {
-                                    _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the filterId:{testFiltersId} is not same with the commandId:{returnId}");
+                                    _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the filterId:{testFiltersId} is not same with the commandId:{returnId}");
                                 }
                             }
                             catch(Exception ex)
                             {
-                                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
+                                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
                             }
 
                         }
@@ -156,7 +156,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             }
             catch (Exception ex)
             {
-                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
             return false;
         }
@@ -190,7 +190,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             }
             catch(Exception ex)
             {
-                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
             
             return "Intel";
@@ -212,17 +212,17 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
                 if(sampleWindowAndRate != TimeSpan.MinValue)
                 {
                     _sampleWindow = sampleWindowAndRate;
-                    pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"{MethodInfo.GetCurrentMethod().Name}::SampleWindow loaded from custom settings: {_sampleWindow.ToString()}");
+                    pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Debug, $"{MethodInfo.GetCurrentMethod().Name}::SampleWindow loaded from custom settings: {_sampleWindow.ToString()}");
                 }
                 else
                 {
-                    pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"{MethodInfo.GetCurrentMethod().Name}::No SampleWindow found in CustomSettings");
+                    pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Debug, $"{MethodInfo.GetCurrentMethod().Name}::No SampleWindow found in CustomSettings");
                 }
                 
             }
             catch(Exception ex)
             {
-                pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
+                pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
             }
         }
     }

@@ -38,7 +38,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
                     return itemEvent;
                 }
                 var filtersText = string.Join(", ", filterDict.Select(kvp => $"[{kvp.Key}: MinimumValue={kvp.Value.MinimumValue}, SensitivityPercentage={kvp.Value.SensitivityPercentage}]"));
-                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"MetricsFilter from config :: {filtersText.ToString()}");
+                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Debug, $"MetricsFilter from config :: {filtersText.ToString()}");
                 List<UtilizationMetric> metricsToRemove = new List<UtilizationMetric>();
                 foreach (var metric in itemEvent.Metrics)
                 {
@@ -69,7 +69,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
                                 float minValue = config?.MinimumValue ?? 0;
                                 float sensitivity = config?.SensitivityPercentage ?? -1f;
                                 float lastAvg = GetAvgForMetricName(metricName);
-                                _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"lastavg for {metricName} :: {lastAvg}");
+                                _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"lastavg for {metricName} :: {lastAvg}");
                                 var avg = metric.Avg;
                                 if (float.IsNaN(avg))
                                 {
@@ -80,7 +80,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
                                 // yet.
                                 if (lastAvg == -1f)
                                 {
-                                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"first value of metric :: {metricName} ");
+                                    _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"first value of metric :: {metricName} ");
                                     UpdateCache(metricName, avg);
                                     continue;
                                 }
@@ -88,20 +88,20 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
                                 bool shouldReport = ShouldReportMetric(avg, minValue, sensitivity, lastAvg);
                                 if (shouldReport)
                                 {
-                                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"reporting :: {metricName} with value {avg}");
+                                    _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"reporting :: {metricName} with value {avg}");
                                     UpdateCache(metricName, avg);
                                 }
                                 else
                                 {
                                     metricsToRemove.Add(metric);
-                                    _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $" not reporting ::{metricName} with value {avg}");
+                                    _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $" not reporting ::{metricName} with value {avg}");
                                 }
                             }
                         }
                     }
                     catch (System.Exception ex)
                     {
-                        _pluginHost?.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"Exception  {ex}");
+                        _pluginHost?.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"Exception  {ex}");
                     }
 
                 }
@@ -112,7 +112,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor.Device_Utilization
             }
             catch (System.Exception)
             {
-                _pluginHost.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), System.Reflection.MethodBase.GetCurrentMethod().Name + " :: exception ");
+                _pluginHost.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, System.Reflection.MethodBase.GetCurrentMethod().Name + " :: exception ");
                 return itemEvent; // in case of any exception returning the whole event
             }
         }
