@@ -11,7 +11,7 @@ namespace Evritra.CoreTelemetryPlugin
     /// </summary>
     public class PowerModeChangeObserver
     {
-        private readonly object _poweModeChangeLock = new object();
+        private readonly object _powerModeChangeLock = new object();
         private bool _isPowerModeChangedToResume;
         PluginHostInvokerV1 _pluginHost;
         EventLogMonitor _eventLogMonitor;
@@ -22,7 +22,7 @@ namespace Evritra.CoreTelemetryPlugin
 
         public void Initialize()
         {
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: Register to PowerModeChanged event : ");            
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: Register to PowerModeChanged event : ");            
             // Passed to the monitor to throttle its log messages to one every 5000 ms.
             int logThresholdIntervalMs = 5000;
             _eventLogMonitor = new EventLogMonitor(_pluginHost, OnPowerModeChanged, logThresholdIntervalMs);
@@ -42,21 +42,21 @@ namespace Evritra.CoreTelemetryPlugin
         /// </summary>
         private void OnPowerModeChanged()
         {
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: enter ");
-            lock (_poweModeChangeLock)
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: enter ");
+            lock (_powerModeChangeLock)
             {
-                _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: PowerMode resumed ");
+                _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: PowerMode resumed ");
                 _isPowerModeChangedToResume = true;
             }
 
-            _pluginHost?.LogMessage(4, MethodBase.GetCurrentMethod().Name + ":: exit ");
+            _pluginHost?.LogMessage(LogSeverity.Debug, MethodBase.GetCurrentMethod().Name + ":: exit ");
         }
 
         public bool IsPowerModeChangedToResume()
         {
             // Reads take the same lock as the callback and the reset, so a check never sees a
             // half-applied update.
-            lock (_poweModeChangeLock)
+            lock (_powerModeChangeLock)
             {
                 return _isPowerModeChangedToResume;
             }
@@ -64,7 +64,7 @@ namespace Evritra.CoreTelemetryPlugin
 
         public void ResetPowerModeChange()
         {
-            lock (_poweModeChangeLock)
+            lock (_powerModeChangeLock)
             {
                 _isPowerModeChangedToResume = false;
             }

@@ -92,17 +92,17 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             {
                 JObject jsonPolicyObject = JObject.Parse(configPolicy);
                 JArray jArrayObject = jsonPolicyObject["udc_config"]["telemetry_policy"]["datasets"].ToObject<JArray>();
-                foreach (JObject i in jArrayObject)
+                foreach (JObject dataset in jArrayObject)
                 {
-                    if (i["dataset_id"].ToString() == "0F9D8876-4808-42C0-A508-150E828D0AA5" && i["dataset_enable"].ToObject<bool>())
+                    if (dataset["dataset_id"].ToString() == "0F9D8876-4808-42C0-A508-150E828D0AA5" && dataset["dataset_enable"].ToObject<bool>())
                     {
-                        JArray ar = i["applicability_filter"].ToObject<JArray>();
+                        JArray filterArray = dataset["applicability_filter"].ToObject<JArray>();
                         List<Dictionary<string, string>> applicability_filter = new List<Dictionary<string, string>>();
-                        if (ar != null)
+                        if (filterArray != null)
                         {
-                            foreach (JObject j in ar)
+                            foreach (JObject filter in filterArray)
                             {
-                                Dictionary<string, string> dict = j.ToObject<Dictionary<string, string>>();
+                                Dictionary<string, string> dict = filter.ToObject<Dictionary<string, string>>();
                                 applicability_filter.Add(dict);
                             }
                         }
@@ -131,23 +131,23 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
                                 {
                                     if (msg != "true")
                                     {
-                                        _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter not match: {msg}");
+                                        _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter not match: {msg}");
                                         return false;
                                     }
                                     else if (msg == "true")
                                     {
-                                        _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter matched!!: {msg}");
+                                        _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the applicability filter matched!!: {msg}");
                                         return true;
                                     }
                                 }
                                 else
                                 {
-                                    _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Info), $"{MethodInfo.GetCurrentMethod().Name}::the filterId:{testFiltersId} is not same with the commandId:{returnId}");
+                                    _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Info, $"{MethodInfo.GetCurrentMethod().Name}::the filterId:{testFiltersId} is not same with the commandId:{returnId}");
                                 }
                             }
                             catch(Exception ex)
                             {
-                                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
+                                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
                             }
 
                         }
@@ -156,7 +156,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             }
             catch (Exception ex)
             {
-                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
             return false;
         }
@@ -190,7 +190,7 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
             }
             catch(Exception ex)
             {
-                _pluginHostInvoker.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
+                _pluginHostInvoker.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown : {ex.Message}");
             }
             
             return "Intel";
@@ -212,17 +212,17 @@ namespace CoreTelemetryPlugin.Device_Utilization.HwMonitor
                 if(sampleWindowAndRate != TimeSpan.MinValue)
                 {
                     _sampleWindow = sampleWindowAndRate;
-                    pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"{MethodInfo.GetCurrentMethod().Name}::SampleWindow loaded from custom settings: {_sampleWindow.ToString()}");
+                    pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Debug, $"{MethodInfo.GetCurrentMethod().Name}::SampleWindow loaded from custom settings: {_sampleWindow.ToString()}");
                 }
                 else
                 {
-                    pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Debug), $"{MethodInfo.GetCurrentMethod().Name}::No SampleWindow found in CustomSettings");
+                    pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Debug, $"{MethodInfo.GetCurrentMethod().Name}::No SampleWindow found in CustomSettings");
                 }
                 
             }
             catch(Exception ex)
             {
-                pluginHostInvokerV1.LogMessage((int)(Evritra.PluginUtilities.LogSeverity.Error), $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
+                pluginHostInvokerV1.LogMessage(Evritra.PluginUtilities.LogSeverity.Error, $"{MethodInfo.GetCurrentMethod().Name}::exception thrown  : {ex.Message}");
             }
         }
     }
