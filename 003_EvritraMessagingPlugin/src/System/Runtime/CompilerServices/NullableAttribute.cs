@@ -11,16 +11,16 @@ internal sealed partial class NullableAttribute : Attribute
     /// <summary>
     /// Single flag shorthand, stored as a one-element array.
     /// </summary>
-    public NullableAttribute(byte a)
+    public NullableAttribute(byte flag)
     {
-        NullableFlags = new[] { a };
+        NullableFlags = new[] { flag };
     }
 
     /// <summary>
     /// One flag per type position.
     /// </summary>
-    public NullableAttribute(byte[] a)
+    public NullableAttribute(byte[] flags)
     {
-        NullableFlags = a;
+        NullableFlags = flags;
     }
 }

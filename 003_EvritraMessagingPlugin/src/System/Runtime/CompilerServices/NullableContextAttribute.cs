@@ -11,8 +11,8 @@ internal sealed partial class NullableContextAttribute : Attribute
     /// <summary>
     /// Default nullability flag for the annotated scope.
     /// </summary>
-    public NullableContextAttribute(byte a)
+    public NullableContextAttribute(byte flag)
     {
-        Flag = a;
+        Flag = flag;
     }
 }
