@@ -136,19 +136,19 @@ namespace Evritra.MessagingPlugin.DigestHandler
         /// </summary>
         internal static Criteria Deserialize(JToken criteria)
         {
-            var digest = new Criteria();
+            var parsedCriteria = new Criteria();
             if (criteria != null && criteria.Type != JTokenType.Null)
             {    
                 // Schema version and trigger default to empty strings here, but to null in the
                 // constructor.
-                digest.SchemaVersion = Utils.Utils.ParseValue(criteria, "schemaVersion", "");
-                digest.Trigger = Utils.Utils.ParseValue(criteria, "trigger", "");
+                parsedCriteria.SchemaVersion = Utils.Utils.ParseValue(criteria, "schemaVersion", "");
+                parsedCriteria.Trigger = Utils.Utils.ParseValue(criteria, "trigger", "");
                 // Dates must use the MM/dd/yyyy format, for example "03/15/2024".
-                digest.DisplayDateStart = Utils.Utils.ParseDate(criteria["displayDateStart"]?.ToString(), "MM/dd/yyyy", new DateTime(2018, 1, 1));
-                digest.DisplayDateStop = Utils.Utils.ParseDate(criteria["displayDateStop"] ?.ToString(), "MM/dd/yyyy", new DateTime(2050, 1, 1));
-                digest.Priority = Utils.Utils.ParseValue(criteria, "priority", 1);
-                digest.MaxDisplayCount = Utils.Utils.ParseValue(criteria, "maxDisplayCount", DefaultMaxDisplayCount);
-                digest.MinTimespanBetween = Utils.Utils.ParseValue(criteria, "minTimespanBetween", DefaultMinTimeSpanBetween);
+                parsedCriteria.DisplayDateStart = Utils.Utils.ParseDate(criteria["displayDateStart"]?.ToString(), "MM/dd/yyyy", new DateTime(2018, 1, 1));
+                parsedCriteria.DisplayDateStop = Utils.Utils.ParseDate(criteria["displayDateStop"] ?.ToString(), "MM/dd/yyyy", new DateTime(2050, 1, 1));
+                parsedCriteria.Priority = Utils.Utils.ParseValue(criteria, "priority", 1);
+                parsedCriteria.MaxDisplayCount = Utils.Utils.ParseValue(criteria, "maxDisplayCount", DefaultMaxDisplayCount);
+                parsedCriteria.MinTimespanBetween = Utils.Utils.ParseValue(criteria, "minTimespanBetween", DefaultMinTimeSpanBetween);
 
                 var geosArrayToken = criteria["supportedGeos"];
                 if (geosArrayToken != null && geosArrayToken.Type != JTokenType.Null)
@@ -157,7 +157,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         try
                         {
-                            digest.SupportedGeos.Add((string)s);
+                            parsedCriteria.SupportedGeos.Add((string)s);
                         }
                         catch (System.Exception)
                         {
@@ -173,7 +173,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         try
                         {
-                            digest.SupportedLanguages.Add((string)s);
+                            parsedCriteria.SupportedLanguages.Add((string)s);
                         }
                         catch (System.Exception)
                         {
@@ -181,11 +181,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                     }
                 }
-                digest.Associations = Associations.Deserialize(criteria, "associations");
-                digest.BaseFilter = DeserializeFilter(criteria, "baseFilter");
-                digest.CustomFilter = DeserializeFilter(criteria, "customFilter");
+                parsedCriteria.Associations = Associations.Deserialize(criteria, "associations");
+                parsedCriteria.BaseFilter = DeserializeFilter(criteria, "baseFilter");
+                parsedCriteria.CustomFilter = DeserializeFilter(criteria, "customFilter");
             }
-            return digest;
+            return parsedCriteria;
         }
     }
 }

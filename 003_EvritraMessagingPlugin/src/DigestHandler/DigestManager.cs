@@ -123,8 +123,8 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 Message msg = reader.GetMessageForId(messageId);
                 if (msg != null)
                 {
-                    string a_id = _pluginDigests.FirstOrDefault(kv => kv.Value == reader).Key;
-                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Found message in plugin : " + a_id.ToString());
+                    string readerPluginId = _pluginDigests.FirstOrDefault(kv => kv.Value == reader).Key;
+                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Found message in plugin : " + readerPluginId.ToString());
                     return msg;
                 }
             }

@@ -48,9 +48,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
             {
                 var jObject = JObject.Parse(json);
 
-                var retval = new MessageDigestRoot();
-                retval.GlobalConfig = jObject.ParseValue<GlobalConfig>("globalConfig", new GlobalConfig());
-                retval.HashOfRevisions = jObject.ParseValue<string>("hashOfRevisions", "");
+                var digestRoot = new MessageDigestRoot();
+                digestRoot.GlobalConfig = jObject.ParseValue<GlobalConfig>("globalConfig", new GlobalConfig());
+                digestRoot.HashOfRevisions = jObject.ParseValue<string>("hashOfRevisions", "");
 
                 var messageArray = (JArray)jObject["messages"];
 
@@ -102,15 +102,15 @@ namespace Evritra.MessagingPlugin.DigestHandler
                             }
                         }
 
-                        retval.Messages.Add(newMessage.Copy());
+                        digestRoot.Messages.Add(newMessage.Copy());
                     }
                     catch (Exception ex)
                     {
                         PluginHostSingleton.LogError($"Error parsing message id: {message["id"]?.ToString()} error: {ex.Message}", "Deserialize");
                     }
                 }
-                retval.Count = retval.Messages.Count;
-                return retval.Copy();
+                digestRoot.Count = digestRoot.Messages.Count;
+                return digestRoot.Copy();
             }
             catch (Exception ex)
             {

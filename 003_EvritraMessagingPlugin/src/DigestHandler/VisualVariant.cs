@@ -107,25 +107,25 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         internal static VisualVariant Deserialize(JToken visualVariant)
         {
-            var retVal = new VisualVariant();
+            var variant = new VisualVariant();
             try
             {
-                retVal.Id = Guid.Parse((string)visualVariant["id"]);
-                retVal.Name = visualVariant.ParseValue<string>("name", string.Empty);
-                retVal.TargetRangeMin = visualVariant.ParseValue<int>("targetRangeMin", 0);
-                retVal.TargetRangeMax = visualVariant.ParseValue<int>("targetRangeMax", 0);
-                retVal.AppendTrackingParams = visualVariant.ParseValue<bool>("appendTrackingParams", false);
-                retVal.NotifyWithMqtt = visualVariant.ParseValue<bool>("notifyWithMqtt", false);
-                retVal.Expiration = visualVariant.ParseValue<string>("expiration", "");
-                retVal.Type = visualVariant.ParseValue<string>("type", "");
-                retVal.TemplateName = visualVariant.ParseValue<string>("templateName", "");
-                retVal.WindowsToastXml = visualVariant.ParseValue<string>("windowsToastXml", "");
-                retVal.Title = visualVariant.ParseValue<string>("title", "");
-                retVal.Text = visualVariant.ParseValue<string>("text", "");
-                retVal.Button1Text = visualVariant.ParseValue<string>("button1Text", "");
-                retVal.Button1Action = visualVariant.ParseValue<string>("button1Action", "");
-                retVal.Button2Text = visualVariant.ParseValue<string>("button2Text", "");
-                retVal.Button2Action = visualVariant.ParseValue<string>("button2Action", "");
+                variant.Id = Guid.Parse((string)visualVariant["id"]);
+                variant.Name = visualVariant.ParseValue<string>("name", string.Empty);
+                variant.TargetRangeMin = visualVariant.ParseValue<int>("targetRangeMin", 0);
+                variant.TargetRangeMax = visualVariant.ParseValue<int>("targetRangeMax", 0);
+                variant.AppendTrackingParams = visualVariant.ParseValue<bool>("appendTrackingParams", false);
+                variant.NotifyWithMqtt = visualVariant.ParseValue<bool>("notifyWithMqtt", false);
+                variant.Expiration = visualVariant.ParseValue<string>("expiration", "");
+                variant.Type = visualVariant.ParseValue<string>("type", "");
+                variant.TemplateName = visualVariant.ParseValue<string>("templateName", "");
+                variant.WindowsToastXml = visualVariant.ParseValue<string>("windowsToastXml", "");
+                variant.Title = visualVariant.ParseValue<string>("title", "");
+                variant.Text = visualVariant.ParseValue<string>("text", "");
+                variant.Button1Text = visualVariant.ParseValue<string>("button1Text", "");
+                variant.Button1Action = visualVariant.ParseValue<string>("button1Action", "");
+                variant.Button2Text = visualVariant.ParseValue<string>("button2Text", "");
+                variant.Button2Action = visualVariant.ParseValue<string>("button2Action", "");
 
                 // Parse resources (translations)
                 var resources = (JArray)visualVariant["resources"];
@@ -152,7 +152,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                             }
                         }
 
-                        retVal.Resources.Add(translationResource);
+                        variant.Resources.Add(translationResource);
                     }
                 }
             }
@@ -162,7 +162,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 return new VisualVariant().Copy();
             }
 
-            return retVal.Copy();
+            return variant.Copy();
         }
     }
 }
