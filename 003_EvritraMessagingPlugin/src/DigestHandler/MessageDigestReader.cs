@@ -17,20 +17,20 @@ namespace Evritra.MessagingPlugin.DigestHandler
     {
         private PluginHostInvokerV1 _host;
         private MessageDigestRoot _rootObject;
-        private string _digestPath = "";
+        private string _digestJson = "";
         private object _lockObj = new object();
-        public MessageDigestReader(PluginHostInvokerV1 host, string digestFile)
+        public MessageDigestReader(PluginHostInvokerV1 host, string digestJson)
         {
             _host = host;
-            _digestPath = digestFile;
-            UpdateDigestObj(digestFile);
+            _digestJson = digestJson;
+            UpdateDigestObj(digestJson);
         }
 
         /// <summary>
         /// On any parse failure the exception is only logged and the previously loaded root stays
         /// in place; if the very first load fails, _rootObject stays null.
         /// </summary>
-        public void UpdateDigestObj(string digestFile)
+        public void UpdateDigestObj(string digestJson)
         {
             try
             {
@@ -38,7 +38,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     // The new root is built inside the lock, so readers see either the whole old
                     // digest or the whole new one.
-                    _rootObject = MessageDigestRoot.Deserialize(digestFile);
+                    _rootObject = MessageDigestRoot.Deserialize(digestJson);
                 }
             }
             catch (Exception ex)
@@ -61,8 +61,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             {
                 return null;
             }
-            string id = (string)messageJson["message_id"];
-            return id;
+            return (string)messageJson["message_id"];
         }
 
         /// <summary>
@@ -228,8 +227,8 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     string title;
                     // A title whose key has no translation keeps its placeholder and does not fail
                     // the call, unlike text and button fields.
-                    var ismatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Title, matchedCulture, out title);
-                    if (ismatchPresent)
+                    var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Title, matchedCulture, out title);
+                    if (isMatchPresent)
                     {
                         PluginHostSingleton.LogMessage(4, $"replaced title with : " + title);
                         messageDigest.VisualVariants[index].Title = title;
@@ -351,8 +350,8 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     var languageList = new List<string>();
                     // First() throws on an empty table; the catch then returns an empty string.
                     // With no resources at all, the earlier loops also leave the result empty.
-                    var firstResourseItem = resourceTable.First();
-                    foreach (var languageItem in firstResourseItem.Value)
+                    var firstResourceItem = resourceTable.First();
+                    foreach (var languageItem in firstResourceItem.Value)
                     {
                         var itemLanguage = languageItem.Key;
                         // Candidates come only from the first key's languages. StartsWith does not
@@ -442,7 +441,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         /// around a placeholder stays in the key and the lookup misses.
         /// </summary>
         private static bool MatchLanguagesWithResourceTable(ref Dictionary<string, Dictionary<string, string>> resourceTable,
-            string key, string macthedCulture, out string matchedValue)
+            string key, string matchedCulture, out string matchedValue)
         {
             string trimmedKey;
             if (key.Contains("${"))
@@ -462,7 +461,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
 
             var languageTable = resourceTable[trimmedKey];
-            return GetMatchedCultureValueFromLanguageTable(macthedCulture, ref languageTable, out matchedValue);
+            return GetMatchedCultureValueFromLanguageTable(matchedCulture, ref languageTable, out matchedValue);
         }
         /// <summary>
         /// Looks up the exact language code only; the fallback chain has already been resolved by
