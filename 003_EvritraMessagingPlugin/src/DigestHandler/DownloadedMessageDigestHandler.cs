@@ -49,29 +49,29 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         public virtual string GetCurrentLanguageCulture()
         {
-            string ret = "en"; // default to en if we're unable to get default language for the thread
+            string culture = "en"; // default to en if we're unable to get default language for the thread
             try
             {
-                ret = Thread.CurrentThread.CurrentUICulture.Name;
+                culture = Thread.CurrentThread.CurrentUICulture.Name;
             }
             catch (System.Exception e)
             {
                 this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception while getting current culture: " + e.Message);
             }
-            return ret;
+            return culture;
         }
 
         public async Task<MessageDigestResultStatus> CheckEtagNGetDigestNSaveIfValid(DigestConfig digestDetails, RetryInfo retryInfo, TelemetryUtils telemetryUtils)
         {
             //check whether frequency is elapsed
-            string messageDigestLaskChecked = GetLastMessageDigestTimeStamp();
-            MessageDigestResultStatus ret = new MessageDigestResultStatus();
+            string messageDigestLastChecked = GetLastMessageDigestTimeStamp();
+            MessageDigestResultStatus resultStatus = new MessageDigestResultStatus();
             bool checkFrequencyElapsed = false;
             if (retryInfo == RetryInfo.None)
             {
-                if (!string.IsNullOrEmpty(messageDigestLaskChecked))
+                if (!string.IsNullOrEmpty(messageDigestLastChecked))
                 {
-                    DateTime laskCheckedTime = DateTime.Parse(messageDigestLaskChecked);
+                    DateTime lastCheckedTime = DateTime.Parse(messageDigestLastChecked);
                     TimeSpan checkFrequency = TimeSpan.Zero;
                     try
                     {
@@ -83,7 +83,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         checkFrequency = XmlConvert.ToTimeSpan("P1D");
                     }
 
-                    if (DateTime.Now.CompareTo(laskCheckedTime.Add(checkFrequency)) != -1)
+                    if (DateTime.Now.CompareTo(lastCheckedTime.Add(checkFrequency)) != -1)
                     {
                         checkFrequencyElapsed = true;
                     }
@@ -130,17 +130,17 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         {
                             bool messageDownloadedStatus = httpResponseCode >= 200 && httpResponseCode < 300;
                             SetLastMessageDigestTimeStamp(messageDownloadedStatus);
-                            ret.isMessageDownloadedSuccess = messageDownloadedStatus;
-                            ret.needToUpdateMessageDigest = true;
-                            ret.isMessageDigestSigned = checkEtagNGetDigestNSaveIfValidCommandResponse.isMessageDigestSigned;
+                            resultStatus.isMessageDownloadedSuccess = messageDownloadedStatus;
+                            resultStatus.needToUpdateMessageDigest = true;
+                            resultStatus.isMessageDigestSigned = checkEtagNGetDigestNSaveIfValidCommandResponse.isMessageDigestSigned;
                         }
-                        ret.isEtagSuccess = retryInfo == RetryInfo.Download || (httpEtagResponseCode >= 200 && httpEtagResponseCode < 300);
-                        ret.needToRetry = retryInfo == RetryInfo.None;
+                        resultStatus.isEtagSuccess = retryInfo == RetryInfo.Download || (httpEtagResponseCode >= 200 && httpEtagResponseCode < 300);
+                        resultStatus.needToRetry = retryInfo == RetryInfo.None;
                     }
                     else
                     {
-                        ret.isEtagSuccess = httpEtagResponseCode >= 200 && httpEtagResponseCode < 300;
-                        ret.needToRetry = !ret.isEtagSuccess;
+                        resultStatus.isEtagSuccess = httpEtagResponseCode >= 200 && httpEtagResponseCode < 300;
+                        resultStatus.needToRetry = !resultStatus.isEtagSuccess;
                     }
                 }
                 else
@@ -152,7 +152,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             {
                 this._pluginHost.LogMessage((int)LogSeverity.Debug, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
             }
-            return ret;
+            return resultStatus;
         }
 
         public class MessageDigestResultStatus
@@ -189,23 +189,23 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
                 lock (this._lockObj)
                 {
-                    MessageDigestResultStatus ret = new MessageDigestResultStatus();
+                    MessageDigestResultStatus resultStatus = new MessageDigestResultStatus();
                     foreach (int retryTime in this.retries)
                     {
                         this._isRetryInProgress = true;
                         Thread.Sleep(retryTime * this.millisecondsInAMinute);
                         this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry times for download of the messageDigest :" + retryTime.ToString());
-                        ret = Task.Run(() => this._downloadedMessageDigestHandler.CheckEtagNGetDigestNSaveIfValid(digestDetails, retryInfo, telemetryUtils)).Result;
-                        if ((retryInfo == RetryInfo.Etag && ret.isEtagSuccess == true) || (retryInfo == RetryInfo.Download && ret.isMessageDownloadedSuccess))
+                        resultStatus = Task.Run(() => this._downloadedMessageDigestHandler.CheckEtagNGetDigestNSaveIfValid(digestDetails, retryInfo, telemetryUtils)).Result;
+                        if ((retryInfo == RetryInfo.Etag && resultStatus.isEtagSuccess == true) || (retryInfo == RetryInfo.Download && resultStatus.isMessageDownloadedSuccess))
                         {
                             this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry succeeded to download messageDigest. stop retrying :");
                             this._isRetryInProgress = false;
-                            return ret;
+                            return resultStatus;
                         }
                     }
                     this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry limit exceded to download messageDigest. stop retrying :");
                     this._isRetryInProgress = false;
-                    return ret;
+                    return resultStatus;
                 }
             }
 
@@ -333,28 +333,28 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     if (digestDetails != null && ValidateDigestUrl(digestDetails.digestUrlv2) && digestDetails.publicKeys.Count != 0)
                     {
                         this._pluginHost.LogMessage((int)LogSeverity.Debug, " called  CheckEtagNGetDigestNSaveIfValid command");
-                        MessageDigestResultStatus ret = Task.Run(() => CheckEtagNGetDigestNSaveIfValid(digestDetails, RetryInfo.None, telemetryUtils)).Result;
+                        MessageDigestResultStatus resultStatus = Task.Run(() => CheckEtagNGetDigestNSaveIfValid(digestDetails, RetryInfo.None, telemetryUtils)).Result;
                         this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
-                        if (ret.needToRetry == true && ret.isMessageDownloadedSuccess == false && this._retry.IsRetryInProgress() == false)
+                        if (resultStatus.needToRetry == true && resultStatus.isMessageDownloadedSuccess == false && this._retry.IsRetryInProgress() == false)
                         {
                             RetryInfo retryInfo = RetryInfo.Download;
 
-                            if (ret.isEtagSuccess == false)
+                            if (resultStatus.isEtagSuccess == false)
                             {
                                 retryInfo = RetryInfo.Etag;
                             }
-                            ret = Task.Run(() => this._retry.RetryNow(digestDetails, retryInfo, telemetryUtils)).Result;
+                            resultStatus = Task.Run(() => this._retry.RetryNow(digestDetails, retryInfo, telemetryUtils)).Result;
                         }
-                        if (ret.needToUpdateMessageDigest == true)
+                        if (resultStatus.needToUpdateMessageDigest == true)
                         {
-                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + ret.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + ret.isMessageDigestSigned.ToString());
+                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + resultStatus.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + resultStatus.isMessageDigestSigned.ToString());
                         }
                         else
                         {
                             this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
                         }
 
-                        downloadedDigestStatus = ret.isMessageDownloadedSuccess && ret.isMessageDigestSigned;
+                        downloadedDigestStatus = resultStatus.isMessageDownloadedSuccess && resultStatus.isMessageDigestSigned;
                         if (downloadedDigestStatus == true)
                         {
                             HandleMessageDigestChange();
