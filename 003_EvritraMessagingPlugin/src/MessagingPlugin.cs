@@ -81,7 +81,7 @@ namespace Evritra.MessagingPlugin
             }
             catch (Exception ex)
             {
-                _pluginHost?.LogMessage(1, "Exception occurred: " + ex.Message);
+                _pluginHost?.LogMessage(LogSeverity.Error, "Exception occurred: " + ex.Message);
             }
         }
 

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System.Collections.Generic;
 
@@ -67,7 +68,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid Message id: {msg}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid Message id: {msg}");
                         }
                     }
                 }
@@ -84,7 +85,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid Message id: {msg}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid Message id: {msg}");
                         }
                     }
                 }
@@ -101,7 +102,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid Message id: {msg}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid Message id: {msg}");
                         }
                     }
                 }
@@ -118,7 +119,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid Message id: {msg}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid Message id: {msg}");
                         }
                     }
                 }

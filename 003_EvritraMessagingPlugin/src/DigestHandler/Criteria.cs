@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Evritra.MessagingPlugin.Utils;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;
@@ -117,14 +118,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid filter pair: {entry}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid filter pair: {entry}");
                         }
                     }
                     filter.Add(fDict);
                 }
                 catch (System.Exception)
                 {
-                    PluginHostSingleton.LogMessage(1, $"Invalid filter: {f}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid filter: {f}");
                 }
             }
 
@@ -161,7 +162,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid geo location: {s}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid geo location: {s}");
                         }
                     }
                 }
@@ -177,7 +178,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid language: {s}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid language: {s}");
                         }
                     }
                 }

@@ -43,7 +43,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in json parse " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in json parse " + ex.Message);
             }
         }
         /// <summary>
@@ -96,11 +96,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                 }
                 // Reached only when the loop finished without a match.
-                PluginHostSingleton.LogMessage(4, $"Id not found in digest :" + Id);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Id not found in digest :" + Id);
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in json deserialize for " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in json deserialize for " + ex.Message);
             }
             return null;
         }
@@ -114,7 +114,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             if (xmlDocument == null || resourceTable == null)
             {
-                PluginHostSingleton.LogMessage(4, $"xmldoc or resourcetable null");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"xmldoc or resourcetable null");
                 return false;
             }
 
@@ -169,7 +169,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             // A single culture is chosen for the whole variant, so every string in it comes out in
             // the same language.
             var matchedCulture = GetMatchedCultureInResourceTable(ref resourceTable, currentCulture);
-            PluginHostSingleton.LogMessage(4, $"Matched culture is : " + matchedCulture);
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Matched culture is : " + matchedCulture);
             var isCultureNotMatched = string.IsNullOrEmpty(matchedCulture);
             // The index comes from the variant's id; the variant passed in is only read, and all
             // writes go to messageDigest.VisualVariants.
@@ -187,7 +187,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     catch (XmlException)
                     {
-                        PluginHostSingleton.LogMessage(4, $"invalid xml format");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"invalid xml format");
                         return false;
                     }
                     
@@ -195,18 +195,18 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     // first.
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     var isReplaced = ReplacePlaceholdersInToastXml(ref xmlDoc, ref resourceTable, matchedCulture);
                     if (isReplaced)
                     {
-                        PluginHostSingleton.LogMessage(4, "replaced xml is : " + xmlDoc.OuterXml);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, "replaced xml is : " + xmlDoc.OuterXml);
                         messageDigest.VisualVariants[index].WindowsToastXml = xmlDoc.OuterXml;
                     }
                     else
                     {
-                        PluginHostSingleton.LogMessage(4, $"replacing xml values failed");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replacing xml values failed");
                         return false;
                     }
                 }
@@ -221,7 +221,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string title;
@@ -230,7 +230,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Title, matchedCulture, out title);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced title with : " + title);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced title with : " + title);
                         messageDigest.VisualVariants[index].Title = title;
                     }
                 }
@@ -238,14 +238,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced text with : " + text);
                         messageDigest.VisualVariants[index].Text = text;
                     }
                     else
@@ -257,14 +257,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Button1Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced Button1Text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced Button1Text with : " + text);
                         messageDigest.VisualVariants[index].Button1Text = text;
                     }
                     else
@@ -276,14 +276,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Button2Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced Button2Text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced Button2Text with : " + text);
                         messageDigest.VisualVariants[index].Button2Text = text;
                     }
                     else
@@ -294,7 +294,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             else
             {
-                PluginHostSingleton.LogMessage(4, $"visual variant type is invalid");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"visual variant type is invalid");
                 return false;
             }
 
@@ -405,7 +405,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch(Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in GetMatchedCultureInResourceTable: " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in GetMatchedCultureInResourceTable: " + ex.Message);
             }
 
             return matchedLanguage;
@@ -456,7 +456,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             matchedValue = "";
             if (!resourceTable.ContainsKey(trimmedKey))
             {
-                PluginHostSingleton.LogMessage(1, $"Key {trimmedKey} was not found in the resource table");
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Key {trimmedKey} was not found in the resource table");
                 return false;
             }
 
@@ -471,7 +471,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             if (languageTable.ContainsKey(matchedCulture))
             {
-                PluginHostSingleton.LogMessage(4, $"Matched culture {matchedCulture} in the resource table");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Matched culture {matchedCulture} in the resource table");
                 matchedValue = languageTable[matchedCulture];
                 return true;
             }
