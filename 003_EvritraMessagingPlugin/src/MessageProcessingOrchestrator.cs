@@ -197,51 +197,51 @@ namespace Evritra.MessagingPlugin
         /// </summary>
         public class Builder
         {
-            private MessageProcessingOrchestrator _orchestartor;
+            private MessageProcessingOrchestrator _orchestrator;
 
             public Builder()
             {
                 // Each builder owns one orchestrator instance and hands back that same instance
                 // when built.
-                _orchestartor = new MessageProcessingOrchestrator();
+                _orchestrator = new MessageProcessingOrchestrator();
                 // The evaluator aggregate is created here, so AddEvaluator can be called before
                 // any other step.
-                _orchestartor._eligibilityEvaluators = new MessageAggregateEvaluator();
+                _orchestrator._eligibilityEvaluators = new MessageAggregateEvaluator();
             }
 
             public Builder AttachMessageScorer(MessageScorer scorer)
             {
-                _orchestartor._messageScorer = scorer;
+                _orchestrator._messageScorer = scorer;
                 return this;
             }
 
             public Builder AttachDataProvider(MessageDataProvider dataProvider)
             {
-                _orchestartor._dataProvider = dataProvider;
+                _orchestrator._dataProvider = dataProvider;
                 return this;
             }
             
             public Builder AddEvaluator(IMessageEvaluator evaluator)
             {
-                _orchestartor._eligibilityEvaluators.AddEvaluator(evaluator);                
+                _orchestrator._eligibilityEvaluators.AddEvaluator(evaluator);                
                 return this;    
             }
 
             public Builder AttachTelemetryUtils(TelemetryUtils telemetryUtils)
             {
-                _orchestartor._telemetryUtils = telemetryUtils;
+                _orchestrator._telemetryUtils = telemetryUtils;
                 return this;
             }
             public Builder AttachLcpResponse(LcpResponse lcpResponse)
             {
-                _orchestartor._lcpResponse = lcpResponse;
+                _orchestrator._lcpResponse = lcpResponse;
                 return this;
             }
 
             public Builder AttachMessage(INotification toastNotification, INotification popupNotification)
             {
-                _orchestartor._popupNotification = popupNotification;
-                _orchestartor._toastNotification = toastNotification;
+                _orchestrator._popupNotification = popupNotification;
+                _orchestrator._toastNotification = toastNotification;
                 return this;
             }
 
@@ -251,19 +251,19 @@ namespace Evritra.MessagingPlugin
             /// </summary>
             public Builder AttachPhases()
             {
-                _orchestartor._phase1 = new MessagingPhase1(
-                    _orchestartor._dataProvider,
-                    _orchestartor._eligibilityEvaluators,
-                    _orchestartor._lcpResponse,
-                    _orchestartor._messageScorer
+                _orchestrator._phase1 = new MessagingPhase1(
+                    _orchestrator._dataProvider,
+                    _orchestrator._eligibilityEvaluators,
+                    _orchestrator._lcpResponse,
+                    _orchestrator._messageScorer
                 );
 
-                _orchestartor._phase2 = new MessagingPhase2(
-                    _orchestartor._dataProvider,
-                    _orchestartor._eligibilityEvaluators,
-                    _orchestartor._lcpResponse,
-                    _orchestartor._popupNotification,
-                    _orchestartor._toastNotification
+                _orchestrator._phase2 = new MessagingPhase2(
+                    _orchestrator._dataProvider,
+                    _orchestrator._eligibilityEvaluators,
+                    _orchestrator._lcpResponse,
+                    _orchestrator._popupNotification,
+                    _orchestrator._toastNotification
                 );
 
                 return this;
@@ -273,9 +273,9 @@ namespace Evritra.MessagingPlugin
             {
                 // Every dependency, at least one evaluator and both phases must be set, or
                 // building throws.
-                if (IsValid(_orchestartor))
+                if (IsValid(_orchestrator))
                 {
-                    return _orchestartor;
+                    return _orchestrator;
                 }
                 else
                 {
@@ -283,49 +283,49 @@ namespace Evritra.MessagingPlugin
                 }                
             }            
 
-            private bool IsValid(MessageProcessingOrchestrator orchestartor)
+            private bool IsValid(MessageProcessingOrchestrator orchestrator)
             {              
-                if(orchestartor._messageScorer == null)
+                if(orchestrator._messageScorer == null)
                 {
                     PluginHostSingleton.LogError("MessageScorer is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._dataProvider == null)
+                if(orchestrator._dataProvider == null)
                 {
                     PluginHostSingleton.LogError("MessageDataProvider is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._lcpResponse == null)
+                if(orchestrator._lcpResponse == null)
                 {
                     PluginHostSingleton.LogError("LCP Response is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._phase1 == null)
+                if(orchestrator._phase1 == null)
                 {
                     PluginHostSingleton.LogError("Phase 1 is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._phase2 == null)
+                if(orchestrator._phase2 == null)
                 {
                     PluginHostSingleton.LogError("Phase 2 is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._popupNotification == null)
+                if(orchestrator._popupNotification == null)
                 {
                     PluginHostSingleton.LogError("Popup notification is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._toastNotification == null)
+                if(orchestrator._toastNotification == null)
                 {
                     PluginHostSingleton.LogError("Toast notification is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._eligibilityEvaluators == null || !orchestartor._eligibilityEvaluators.HasEvaluators())
+                if(orchestrator._eligibilityEvaluators == null || !orchestrator._eligibilityEvaluators.HasEvaluators())
                 {
                     PluginHostSingleton.LogError("No IMessageEvaluator added to MessageAggregateEvaluator in MessageProcessingOrchestrator", "IsValid");
                     return false;
                 }
-                if(orchestartor._telemetryUtils == null)
+                if(orchestrator._telemetryUtils == null)
                 {
                     PluginHostSingleton.LogError("TelemetryUtils is not set in MessageProcessingOrchestrator", "IsValid");
                     return false;
