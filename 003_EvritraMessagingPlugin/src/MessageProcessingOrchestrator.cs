@@ -9,6 +9,7 @@ using Evritra.MessagingPlugin.Phases;
 using Evritra.MessagingPlugin.ResponseManagers;
 using Evritra.MessagingPlugin.Notification;
 using Evritra.MessagingPlugin.Applicability;
+using Evritra.MessagingPlugin.Common;
 using System.Xml;
 
 namespace Evritra.MessagingPlugin
@@ -169,8 +170,8 @@ namespace Evritra.MessagingPlugin
             // A missing policy or a null spacing falls back to one minute.
             string globalSpacing = globalDisplayPolicy?.spacing ?? "PT1M";
 
-            TimeSpan minimum = XmlConvert.ToTimeSpan("PT1M");   // minimum = 1 minute
-            TimeSpan maximum = XmlConvert.ToTimeSpan("PT1H");   // maximum = 60 minutes (1 hour)
+            TimeSpan minimum = XmlConvert.ToTimeSpan(Constants.DefaultMinGlobalSpacing);   // minimum = 1 minute
+            TimeSpan maximum = XmlConvert.ToTimeSpan(Constants.DefaultMaxGlobalSpacing);   // maximum = 60 minutes (1 hour)
 
             // The configured spacing is held between one minute and one hour, with one minute as
             // the fallback value.
