@@ -302,8 +302,8 @@ namespace Evritra.MessagingPlugin.Applicability
             }
             else
             {
-                string catspaceDateTime = messageHistoryProvider.GetLastShownTime(category, windowPeriodTimespan);
-                spacingEligible = IsCategoryMessageSpacingValid(category, spacing, windowPeriodTimespan, catspaceDateTime);
+                string categoryLastShownTime = messageHistoryProvider.GetLastShownTime(category, windowPeriodTimespan);
+                spacingEligible = IsCategoryMessageSpacingValid(category, spacing, windowPeriodTimespan, categoryLastShownTime);
             }
 
             if (!spacingEligible)

@@ -123,7 +123,7 @@ namespace Evritra.MessagingPlugin.GMA
                             // The cutoff is UTC, but TryParse below uses the current culture and
                             // leaves the stored text's kind unchanged, so a local timestamp is
                             // compared as is.
-                            DateTime utcDays = DateTime.UtcNow.AddDays(-days);
+                            DateTime utcCutoff = DateTime.UtcNow.AddDays(-days);
                             if (!reader.HasRows)
                             {
                                 PluginHostSingleton.LogDebug("Query returned no rows.", nameof(GetDisplayedGMAMarketingMessages));
@@ -137,7 +137,7 @@ namespace Evritra.MessagingPlugin.GMA
                                 // Rows whose timestamp does not parse are dropped rather than
                                 // failing the whole read.
                                 if (DateTime.TryParse(occurrence, out DateTime occurrenceTime)
-                                    && occurrenceTime >= utcDays)
+                                    && occurrenceTime >= utcCutoff)
                                 {
                                     gmaMessageIds.Add((messageId, occurrence));
                                 }

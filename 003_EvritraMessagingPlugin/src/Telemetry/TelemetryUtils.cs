@@ -500,15 +500,15 @@ namespace Evritra.MessagingPlugin.Telemetry
 
                 messagingActionItemData.initiative = ProcessInitiativeData(messageDigest);
                 
-                int num = UtilityProvider.Instance.Get<IMessageHistoryProvider>().GetToastDisplayCount(messageDigest.Id.ToString(), messageDigest.Category, messageDigest.Criteria.Associations.OnlyShowAfterRevokedInVantage);
+                int displayCount = UtilityProvider.Instance.Get<IMessageHistoryProvider>().GetToastDisplayCount(messageDigest.Id.ToString(), messageDigest.Category, messageDigest.Criteria.Associations.OnlyShowAfterRevokedInVantage);
                 // The history provider's -1 is reported as "0".
-                if (num == -1)
+                if (displayCount == -1)
                 {
                     messagingActionItemData.totalDisplayCount = "0";
                 }
                 else
                 {
-                    messagingActionItemData.totalDisplayCount = num.ToString();
+                    messagingActionItemData.totalDisplayCount = displayCount.ToString();
                 }
 
                 messagingActionItemData.status = GetMessageStatusAsString(_messageStatus);
