@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Evritra.MessagingPlugin.Utils;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;
@@ -117,14 +118,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid filter pair: {entry}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid filter pair: {entry}");
                         }
                     }
                     filter.Add(fDict);
                 }
                 catch (System.Exception)
                 {
-                    PluginHostSingleton.LogMessage(1, $"Invalid filter: {f}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid filter: {f}");
                 }
             }
 
@@ -136,19 +137,19 @@ namespace Evritra.MessagingPlugin.DigestHandler
         /// </summary>
         internal static Criteria Deserialize(JToken criteria)
         {
-            var digest = new Criteria();
+            var parsedCriteria = new Criteria();
             if (criteria != null && criteria.Type != JTokenType.Null)
             {    
                 // Schema version and trigger default to empty strings here, but to null in the
                 // constructor.
-                digest.SchemaVersion = Utils.Utils.ParseValue(criteria, "schemaVersion", "");
-                digest.Trigger = Utils.Utils.ParseValue(criteria, "trigger", "");
+                parsedCriteria.SchemaVersion = Utils.Utils.ParseValue(criteria, "schemaVersion", "");
+                parsedCriteria.Trigger = Utils.Utils.ParseValue(criteria, "trigger", "");
                 // Dates must use the MM/dd/yyyy format, for example "03/15/2024".
-                digest.DisplayDateStart = Utils.Utils.ParseDate(criteria["displayDateStart"]?.ToString(), "MM/dd/yyyy", new DateTime(2018, 1, 1));
-                digest.DisplayDateStop = Utils.Utils.ParseDate(criteria["displayDateStop"] ?.ToString(), "MM/dd/yyyy", new DateTime(2050, 1, 1));
-                digest.Priority = Utils.Utils.ParseValue(criteria, "priority", 1);
-                digest.MaxDisplayCount = Utils.Utils.ParseValue(criteria, "maxDisplayCount", DefaultMaxDisplayCount);
-                digest.MinTimespanBetween = Utils.Utils.ParseValue(criteria, "minTimespanBetween", DefaultMinTimeSpanBetween);
+                parsedCriteria.DisplayDateStart = Utils.Utils.ParseDate(criteria["displayDateStart"]?.ToString(), "MM/dd/yyyy", new DateTime(2018, 1, 1));
+                parsedCriteria.DisplayDateStop = Utils.Utils.ParseDate(criteria["displayDateStop"] ?.ToString(), "MM/dd/yyyy", new DateTime(2050, 1, 1));
+                parsedCriteria.Priority = Utils.Utils.ParseValue(criteria, "priority", 1);
+                parsedCriteria.MaxDisplayCount = Utils.Utils.ParseValue(criteria, "maxDisplayCount", DefaultMaxDisplayCount);
+                parsedCriteria.MinTimespanBetween = Utils.Utils.ParseValue(criteria, "minTimespanBetween", DefaultMinTimeSpanBetween);
 
                 var geosArrayToken = criteria["supportedGeos"];
                 if (geosArrayToken != null && geosArrayToken.Type != JTokenType.Null)
@@ -157,11 +158,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         try
                         {
-                            digest.SupportedGeos.Add((string)s);
+                            parsedCriteria.SupportedGeos.Add((string)s);
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid geo location: {s}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid geo location: {s}");
                         }
                     }
                 }
@@ -173,19 +174,19 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         try
                         {
-                            digest.SupportedLanguages.Add((string)s);
+                            parsedCriteria.SupportedLanguages.Add((string)s);
                         }
                         catch (System.Exception)
                         {
-                            PluginHostSingleton.LogMessage(1, $"Invalid language: {s}");
+                            PluginHostSingleton.LogMessage(LogSeverity.Error, $"Invalid language: {s}");
                         }
                     }
                 }
-                digest.Associations = Associations.Deserialize(criteria, "associations");
-                digest.BaseFilter = DeserializeFilter(criteria, "baseFilter");
-                digest.CustomFilter = DeserializeFilter(criteria, "customFilter");
+                parsedCriteria.Associations = Associations.Deserialize(criteria, "associations");
+                parsedCriteria.BaseFilter = DeserializeFilter(criteria, "baseFilter");
+                parsedCriteria.CustomFilter = DeserializeFilter(criteria, "customFilter");
             }
-            return digest;
+            return parsedCriteria;
         }
     }
 }

@@ -17,20 +17,20 @@ namespace Evritra.MessagingPlugin.DigestHandler
     {
         private PluginHostInvokerV1 _host;
         private MessageDigestRoot _rootObject;
-        private string _digestPath = "";
+        private string _digestJson = "";
         private object _lockObj = new object();
-        public MessageDigestReader(PluginHostInvokerV1 host, string digestFile)
+        public MessageDigestReader(PluginHostInvokerV1 host, string digestJson)
         {
             _host = host;
-            _digestPath = digestFile;
-            UpdateDigestObj(digestFile);
+            _digestJson = digestJson;
+            UpdateDigestObj(digestJson);
         }
 
         /// <summary>
         /// On any parse failure the exception is only logged and the previously loaded root stays
         /// in place; if the very first load fails, _rootObject stays null.
         /// </summary>
-        public void UpdateDigestObj(string digestFile)
+        public void UpdateDigestObj(string digestJson)
         {
             try
             {
@@ -38,12 +38,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     // The new root is built inside the lock, so readers see either the whole old
                     // digest or the whole new one.
-                    _rootObject = MessageDigestRoot.Deserialize(digestFile);
+                    _rootObject = MessageDigestRoot.Deserialize(digestJson);
                 }
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in json parse " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in json parse " + ex.Message);
             }
         }
         /// <summary>
@@ -61,8 +61,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             {
                 return null;
             }
-            string id = (string)messageJson["message_id"];
-            return id;
+            return (string)messageJson["message_id"];
         }
 
         /// <summary>
@@ -97,11 +96,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                 }
                 // Reached only when the loop finished without a match.
-                PluginHostSingleton.LogMessage(4, $"Id not found in digest :" + Id);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Id not found in digest :" + Id);
             }
             catch (Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in json deserialize for " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in json deserialize for " + ex.Message);
             }
             return null;
         }
@@ -115,7 +114,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             if (xmlDocument == null || resourceTable == null)
             {
-                PluginHostSingleton.LogMessage(4, $"xmldoc or resourcetable null");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"xmldoc or resourcetable null");
                 return false;
             }
 
@@ -170,7 +169,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             // A single culture is chosen for the whole variant, so every string in it comes out in
             // the same language.
             var matchedCulture = GetMatchedCultureInResourceTable(ref resourceTable, currentCulture);
-            PluginHostSingleton.LogMessage(4, $"Matched culture is : " + matchedCulture);
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Matched culture is : " + matchedCulture);
             var isCultureNotMatched = string.IsNullOrEmpty(matchedCulture);
             // The index comes from the variant's id; the variant passed in is only read, and all
             // writes go to messageDigest.VisualVariants.
@@ -188,7 +187,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     catch (XmlException)
                     {
-                        PluginHostSingleton.LogMessage(4, $"invalid xml format");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"invalid xml format");
                         return false;
                     }
                     
@@ -196,18 +195,18 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     // first.
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     var isReplaced = ReplacePlaceholdersInToastXml(ref xmlDoc, ref resourceTable, matchedCulture);
                     if (isReplaced)
                     {
-                        PluginHostSingleton.LogMessage(4, "replaced xml is : " + xmlDoc.OuterXml);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, "replaced xml is : " + xmlDoc.OuterXml);
                         messageDigest.VisualVariants[index].WindowsToastXml = xmlDoc.OuterXml;
                     }
                     else
                     {
-                        PluginHostSingleton.LogMessage(4, $"replacing xml values failed");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replacing xml values failed");
                         return false;
                     }
                 }
@@ -222,16 +221,16 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string title;
                     // A title whose key has no translation keeps its placeholder and does not fail
                     // the call, unlike text and button fields.
-                    var ismatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Title, matchedCulture, out title);
-                    if (ismatchPresent)
+                    var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Title, matchedCulture, out title);
+                    if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced title with : " + title);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced title with : " + title);
                         messageDigest.VisualVariants[index].Title = title;
                     }
                 }
@@ -239,14 +238,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced text with : " + text);
                         messageDigest.VisualVariants[index].Text = text;
                     }
                     else
@@ -258,14 +257,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Button1Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced Button1Text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced Button1Text with : " + text);
                         messageDigest.VisualVariants[index].Button1Text = text;
                     }
                     else
@@ -277,14 +276,14 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 {
                     if (isCultureNotMatched)
                     {
-                        PluginHostSingleton.LogMessage(4, $"no culture is matched");
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"no culture is matched");
                         return false;
                     }
                     string text;
                     var isMatchPresent = MatchLanguagesWithResourceTable(ref resourceTable, visualVariant.Button2Text, matchedCulture, out text);
                     if (isMatchPresent)
                     {
-                        PluginHostSingleton.LogMessage(4, $"replaced Button2Text with : " + text);
+                        PluginHostSingleton.LogMessage(LogSeverity.Debug, $"replaced Button2Text with : " + text);
                         messageDigest.VisualVariants[index].Button2Text = text;
                     }
                     else
@@ -295,7 +294,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             else
             {
-                PluginHostSingleton.LogMessage(4, $"visual variant type is invalid");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"visual variant type is invalid");
                 return false;
             }
 
@@ -351,8 +350,8 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     var languageList = new List<string>();
                     // First() throws on an empty table; the catch then returns an empty string.
                     // With no resources at all, the earlier loops also leave the result empty.
-                    var firstResourseItem = resourceTable.First();
-                    foreach (var languageItem in firstResourseItem.Value)
+                    var firstResourceItem = resourceTable.First();
+                    foreach (var languageItem in firstResourceItem.Value)
                     {
                         var itemLanguage = languageItem.Key;
                         // Candidates come only from the first key's languages. StartsWith does not
@@ -406,7 +405,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch(Exception ex)
             {
-                PluginHostSingleton.LogMessage(1, $"Exception thrown in GetMatchedCultureInResourceTable: " + ex.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Exception thrown in GetMatchedCultureInResourceTable: " + ex.Message);
             }
 
             return matchedLanguage;
@@ -442,7 +441,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         /// around a placeholder stays in the key and the lookup misses.
         /// </summary>
         private static bool MatchLanguagesWithResourceTable(ref Dictionary<string, Dictionary<string, string>> resourceTable,
-            string key, string macthedCulture, out string matchedValue)
+            string key, string matchedCulture, out string matchedValue)
         {
             string trimmedKey;
             if (key.Contains("${"))
@@ -457,12 +456,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
             matchedValue = "";
             if (!resourceTable.ContainsKey(trimmedKey))
             {
-                PluginHostSingleton.LogMessage(1, $"Key {trimmedKey} was not found in the resource table");
+                PluginHostSingleton.LogMessage(LogSeverity.Error, $"Key {trimmedKey} was not found in the resource table");
                 return false;
             }
 
             var languageTable = resourceTable[trimmedKey];
-            return GetMatchedCultureValueFromLanguageTable(macthedCulture, ref languageTable, out matchedValue);
+            return GetMatchedCultureValueFromLanguageTable(matchedCulture, ref languageTable, out matchedValue);
         }
         /// <summary>
         /// Looks up the exact language code only; the fallback chain has already been resolved by
@@ -472,7 +471,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             if (languageTable.ContainsKey(matchedCulture))
             {
-                PluginHostSingleton.LogMessage(4, $"Matched culture {matchedCulture} in the resource table");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Matched culture {matchedCulture} in the resource table");
                 matchedValue = languageTable[matchedCulture];
                 return true;
             }
