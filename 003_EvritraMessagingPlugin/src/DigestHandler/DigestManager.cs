@@ -59,16 +59,16 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         public void Init()
         {
-            _pluginHost.LogMessage((int)LogSeverity.Debug, "DigestManager::Init Enter");
+            _pluginHost.LogMessage(LogSeverity.Debug, "DigestManager::Init Enter");
             _downloadedMessageDigestHandler.Init();
             if (!Directory.Exists(_pluginRepositoryPath))
                 return;
             LoadMessagesFromRepository();
             foreach (KeyValuePair<string, MessageDigestReader> kv in _pluginDigests)
             {
-				_pluginHost.LogMessage((int)LogSeverity.Debug, "DigestManager::Init plugin id : "+ kv.Key.ToString() + " message digest : "+ kv.Value.GetMessages().ToString());
+				_pluginHost.LogMessage(LogSeverity.Debug, "DigestManager::Init plugin id : "+ kv.Key.ToString() + " message digest : "+ kv.Value.GetMessages().ToString());
             }
-			_pluginHost.LogMessage((int)LogSeverity.Debug, "DigestManager::Init exit");
+			_pluginHost.LogMessage(LogSeverity.Debug, "DigestManager::Init exit");
         }
         /// <summary>
         /// Loads message digest from all the plugins in plugin-repository folder based on the format(.json.signed/.json).
@@ -79,7 +79,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             lock (this._loadMessagesLockObj)
             {
-                _pluginHost.LogMessage((int)LogSeverity.Debug, "LoadMessagesFromRepository Enter");
+                _pluginHost.LogMessage(LogSeverity.Debug, "LoadMessagesFromRepository Enter");
                 _pluginDigests.Clear();
 
                 foreach (string file in Directory.GetFiles(_pluginRepositoryPath, "messages.json.signed", SearchOption.AllDirectories))
@@ -98,22 +98,22 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     catch (Exception ex)
                     {
-                        _pluginHost.LogMessage((int)LogSeverity.Debug, "Error loading digest from " + file + ": " + ex.Message);
+                        _pluginHost.LogMessage(LogSeverity.Debug, "Error loading digest from " + file + ": " + ex.Message);
                     }
                 }
             }
-            _pluginHost.LogMessage((int)LogSeverity.Debug, "LoadMessagesFromRepository Exit");
+            _pluginHost.LogMessage(LogSeverity.Debug, "LoadMessagesFromRepository Exit");
         }
         
         public virtual Message FindMessage(string messageId, string pluginId = null)
         {
-            _pluginHost.LogMessage((int)LogSeverity.Debug, "FindMessage Enter");
+            _pluginHost.LogMessage(LogSeverity.Debug, "FindMessage Enter");
             if (pluginId != null && _pluginDigests.TryGetValue(pluginId, out var pluginReader))
             {
                 Message msg = pluginReader.GetMessageForId(messageId);
                 if (msg != null)
                 {
-                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Found message in requested plugin : " + pluginId.ToString());
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Found message in requested plugin : " + pluginId.ToString());
                     return msg;
                 }
             }
@@ -124,11 +124,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 if (msg != null)
                 {
                     string readerPluginId = _pluginDigests.FirstOrDefault(kv => kv.Value == reader).Key;
-                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Found message in plugin : " + readerPluginId.ToString());
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Found message in plugin : " + readerPluginId.ToString());
                     return msg;
                 }
             }
-            _pluginHost.LogMessage((int)LogSeverity.Debug, "Message not found in any plugin digests switch to download digest, FindMessage Exit ");
+            _pluginHost.LogMessage(LogSeverity.Debug, "Message not found in any plugin digests switch to download digest, FindMessage Exit ");
             return _downloadedMessageDigestHandler?.GetDigestReader()?.GetMessageForId(messageId);
         }
         /// <summary>
@@ -153,7 +153,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             MessageDigestReader reader = null;
             try
             {
-                _pluginHost.LogMessage((int)LogSeverity.Debug, "VerifyPluginDigest Enter");
+                _pluginHost.LogMessage(LogSeverity.Debug, "VerifyPluginDigest Enter");
                 var messagingPluginDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly()?.Location);
                 var plainTextPath = Path.Combine(messagingPluginDirectory, PlaintextMessageDigest);
                 CustomSettingsHelper._pluginHost = _pluginHost;
@@ -176,20 +176,20 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         else
                         {
-                            _pluginHost.LogMessage((int)LogSeverity.Debug, "Jwt validation failed.");
+                            _pluginHost.LogMessage(LogSeverity.Debug, "Jwt validation failed.");
                         }
                     }
                 }
                 else
                 {
-					_pluginHost.LogMessage((int)LogSeverity.Debug, "Signed message digest does not exist");
+					_pluginHost.LogMessage(LogSeverity.Debug, "Signed message digest does not exist");
                 }
             }
             catch (Exception e)
             {
-                _pluginHost.LogMessage((int)LogSeverity.Debug, "Exception during decoding " + e.Message);
+                _pluginHost.LogMessage(LogSeverity.Debug, "Exception during decoding " + e.Message);
             }
-            _pluginHost.LogMessage((int)LogSeverity.Debug, "VerifyPluginDigest Exit");
+            _pluginHost.LogMessage(LogSeverity.Debug, "VerifyPluginDigest Exit");
             return reader;
         }
         public void HandleNetworkChange()

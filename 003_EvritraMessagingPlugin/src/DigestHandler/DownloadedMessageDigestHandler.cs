@@ -56,7 +56,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception while getting current culture: " + e.Message);
+                this._pluginHost.LogMessage(LogSeverity.Error, "Exception while getting current culture: " + e.Message);
             }
             return culture;
         }
@@ -79,7 +79,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     catch (Exception ex)
                     {
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while converting checkFrequency to timeSpan set to default value " + ex?.ToString());
+                        this._pluginHost.LogMessage(LogSeverity.Debug, "Exception while converting checkFrequency to timeSpan set to default value " + ex?.ToString());
                         checkFrequency = XmlConvert.ToTimeSpan("P1D");
                     }
 
@@ -95,7 +95,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             if (checkFrequencyElapsed == true || retryInfo != RetryInfo.None)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Handle CheckEtagNGetDigestNSaveIfValid command checkFrequencyElapsed: " + checkFrequencyElapsed.ToString());
+                this._pluginHost.LogMessage(LogSeverity.Debug, "Handle CheckEtagNGetDigestNSaveIfValid command checkFrequencyElapsed: " + checkFrequencyElapsed.ToString());
                 //if elapsed, check etag & download digest if required.
                 CheckEtagNGetDigestNSaveIfValidData data = new CheckEtagNGetDigestNSaveIfValidData()
                 {
@@ -113,10 +113,10 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 CheckEtagNGetDigestNSaveIfValidCommandResponse checkEtagNGetDigestNSaveIfValidCommandResponse = JsonConvert.DeserializeObject<CheckEtagNGetDigestNSaveIfValidCommandResponse>(result.cppCliMessage.response.data);
                 if (checkEtagNGetDigestNSaveIfValidCommandResponse != null)
                 {
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "etag has changed " + checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged.ToString());
+                    this._pluginHost.LogMessage(LogSeverity.Debug, "etag has changed " + checkEtagNGetDigestNSaveIfValidCommandResponse.etagChanged.ToString());
                     int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpResponseCode, out var httpResponseCode);
                     int.TryParse(checkEtagNGetDigestNSaveIfValidCommandResponse.httpEtagResponseCode, out var httpEtagResponseCode);
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "Response codes" + httpResponseCode.ToString() + " " + httpEtagResponseCode.ToString());
+                    this._pluginHost.LogMessage(LogSeverity.Debug, "Response codes" + httpResponseCode.ToString() + " " + httpEtagResponseCode.ToString());
                     if (httpResponseCode == 404 || httpEtagResponseCode == 404)
                     {
                         if (telemetryUtils != null)
@@ -145,12 +145,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 }
                 else
                 {
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "checkEtagNGetDigestNSaveIfValidCommandResponse is null ");
+                    this._pluginHost.LogMessage(LogSeverity.Debug, "checkEtagNGetDigestNSaveIfValidCommandResponse is null ");
                 }
             }
             else
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
+                this._pluginHost.LogMessage(LogSeverity.Debug, "messsage is not updated checkFrequencyElapsed:" + checkFrequencyElapsed.ToString() + " retryInfo:" + retryInfo.ToString());
             }
             return resultStatus;
         }
@@ -194,16 +194,16 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     {
                         this._isRetryInProgress = true;
                         Thread.Sleep(retryTime * this.millisecondsInAMinute);
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry times for download of the messageDigest :" + retryTime.ToString());
+                        this._pluginHost.LogMessage(LogSeverity.Debug, "Retry times for download of the messageDigest :" + retryTime.ToString());
                         resultStatus = Task.Run(() => this._downloadedMessageDigestHandler.CheckEtagNGetDigestNSaveIfValid(digestDetails, retryInfo, telemetryUtils)).Result;
                         if ((retryInfo == RetryInfo.Etag && resultStatus.isEtagSuccess == true) || (retryInfo == RetryInfo.Download && resultStatus.isMessageDownloadedSuccess))
                         {
-                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry succeeded to download messageDigest. stop retrying :");
+                            this._pluginHost.LogMessage(LogSeverity.Debug, "Retry succeeded to download messageDigest. stop retrying :");
                             this._isRetryInProgress = false;
                             return resultStatus;
                         }
                     }
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, "Retry limit exceded to download messageDigest. stop retrying :");
+                    this._pluginHost.LogMessage(LogSeverity.Debug, "Retry limit exceded to download messageDigest. stop retrying :");
                     this._isRetryInProgress = false;
                     return resultStatus;
                 }
@@ -227,7 +227,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
 
         public void Init()
         {
-            _pluginHost.LogMessage((int)LogSeverity.Debug, " Handle download digest Init");
+            _pluginHost.LogMessage(LogSeverity.Debug, " Handle download digest Init");
             this.LoadDownloadedDigest();
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
             this._userRegistryPath = $@"{UserIdentity.GetSid(currentIdentity)}\{this.RegistryPath}";
@@ -247,7 +247,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 key = Registry.Users.OpenSubKey(regPath, true);
                 if (key != null)
                 {
-                    _pluginHost.LogMessage((int)LogSeverity.Debug, "Recording MessageDigestStatusKey for " + regPath);
+                    _pluginHost.LogMessage(LogSeverity.Debug, "Recording MessageDigestStatusKey for " + regPath);
                     int value = messageDigestDownloadStatus ? 1 : 0;
                     key.SetValue(this.MessageDigestStatusKey, value, RegistryValueKind.DWord);
                     if (messageDigestDownloadStatus)
@@ -256,7 +256,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while recording MessageDigestStatusKey " + e?.ToString());
+                this._pluginHost.LogMessage(LogSeverity.Debug, "Exception while recording MessageDigestStatusKey " + e?.ToString());
             }
             finally
             {
@@ -278,12 +278,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 if (key != null)
                 {
                     lastMessageDigestTimestamp = key.GetValue("LastMessageDigestTimeStamp", "") as string;
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " LastMessageDigestTimeStamp for " + regPath + " is " + lastMessageDigestTimestamp);
+                    this._pluginHost.LogMessage(LogSeverity.Debug, " LastMessageDigestTimeStamp for " + regPath + " is " + lastMessageDigestTimestamp);
                 }
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Exception while getting LastEtagCheckTime " + e?.ToString());
+                this._pluginHost.LogMessage(LogSeverity.Debug, "Exception while getting LastEtagCheckTime " + e?.ToString());
             }
             finally
             {
@@ -314,7 +314,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             bool downloadedDigestStatus = false;
             lock (this._downloadLockObj)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, "Handle download of digest");
+                this._pluginHost.LogMessage(LogSeverity.Debug, "Handle download of digest");
                 try
                 {
                     if (CustomSettingsHelper.ShouldUsePlaintextMessageDigest() &&
@@ -332,9 +332,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     if (digestDetails != null && ValidateDigestUrl(digestDetails.digestUrlv2) && digestDetails.publicKeys.Count != 0)
                     {
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " called  CheckEtagNGetDigestNSaveIfValid command");
+                        this._pluginHost.LogMessage(LogSeverity.Debug, " called  CheckEtagNGetDigestNSaveIfValid command");
                         MessageDigestResultStatus resultStatus = Task.Run(() => CheckEtagNGetDigestNSaveIfValid(digestDetails, RetryInfo.None, telemetryUtils)).Result;
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
+                        this._pluginHost.LogMessage(LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid command result:" + downloadedDigestStatus.ToString());
                         if (resultStatus.needToRetry == true && resultStatus.isMessageDownloadedSuccess == false && this._retry.IsRetryInProgress() == false)
                         {
                             RetryInfo retryInfo = RetryInfo.Download;
@@ -347,11 +347,11 @@ namespace Evritra.MessagingPlugin.DigestHandler
                         }
                         if (resultStatus.needToUpdateMessageDigest == true)
                         {
-                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + resultStatus.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + resultStatus.isMessageDigestSigned.ToString());
+                            this._pluginHost.LogMessage(LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid result with isMessageDownloadedSuccess:" + resultStatus.isMessageDownloadedSuccess.ToString() + " and isMessageDigestSigned:" + resultStatus.isMessageDigestSigned.ToString());
                         }
                         else
                         {
-                            this._pluginHost.LogMessage((int)LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
+                            this._pluginHost.LogMessage(LogSeverity.Debug, "CheckEtagNGetDigestNSaveIfValid needToUpdateMessageDigest is false");
                         }
 
                         downloadedDigestStatus = resultStatus.isMessageDownloadedSuccess && resultStatus.isMessageDigestSigned;
@@ -363,7 +363,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
                 }
                 catch (System.Exception ex)
                 {
-                    this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception occured during download of digest " + ex.Message);
+                    this._pluginHost.LogMessage(LogSeverity.Error, "Exception occured during download of digest " + ex.Message);
                 }
             }
             return downloadedDigestStatus;
@@ -372,12 +372,12 @@ namespace Evritra.MessagingPlugin.DigestHandler
         {
             try
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Debug, " HandleMessageDigestChange: Enter");
+                this._pluginHost.LogMessage(LogSeverity.Debug, " HandleMessageDigestChange: Enter");
 
                 string messageDigest = this.GetDownloadedMessageDigest();
                 if (messageDigest == null)
                 {
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " HandleMessageDigestChange: Downloaded digest doesnot exists, continue with cached or empty digest");
+                    this._pluginHost.LogMessage(LogSeverity.Debug, " HandleMessageDigestChange: Downloaded digest doesnot exists, continue with cached or empty digest");
                     this._isDownloadedDigest = false;
                 }
                 if (messageDigest != null)
@@ -388,24 +388,24 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     }
                     else
                     {
-						this._pluginHost.LogMessage((int)LogSeverity.Debug, " digest object is not set in Init, create now ");
+						this._pluginHost.LogMessage(LogSeverity.Debug, " digest object is not set in Init, create now ");
                         this._messageDigestReader = new MessageDigestReader(this._pluginHost, messageDigest);
                     }
                 }
                 else
                 {
-                    this._pluginHost.LogMessage((int)LogSeverity.Debug, " Digest file is empty ");
+                    this._pluginHost.LogMessage(LogSeverity.Debug, " Digest file is empty ");
                 }
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Error, "exception occured : " + e?.Message);
+                this._pluginHost.LogMessage(LogSeverity.Error, "exception occured : " + e?.Message);
             }
         }
 
         public string GetDownloadedMessageDigest()
         {
-            this._pluginHost.LogMessage((int)LogSeverity.Debug, " GetDownloadedMessageDigest: Enter");
+            this._pluginHost.LogMessage(LogSeverity.Debug, " GetDownloadedMessageDigest: Enter");
             try
             {
                 CustomSettingsHelper._pluginHost = _pluginHost;
@@ -422,9 +422,9 @@ namespace Evritra.MessagingPlugin.DigestHandler
                     else if (fileWrapper.Exists(DownloadedDigestPath))
                     {
                         string downloadedDigest = fileWrapper.ReadAllText(DownloadedDigestPath);
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " validation of digest success");
+                        this._pluginHost.LogMessage(LogSeverity.Debug, " validation of digest success");
                         string messageDigest = JObject.Parse(Decoder.DecodeToken(downloadedDigest)).ToString();
-                        this._pluginHost.LogMessage((int)LogSeverity.Debug, " Decoded token success");
+                        this._pluginHost.LogMessage(LogSeverity.Debug, " Decoded token success");
                         this._isDownloadedDigest = true;
                         return messageDigest;
                     }
@@ -432,7 +432,7 @@ namespace Evritra.MessagingPlugin.DigestHandler
             }
             catch (System.Exception e)
             {
-                this._pluginHost.LogMessage((int)LogSeverity.Error, "Exception occured getting the digest : " + e?.Message);
+                this._pluginHost.LogMessage(LogSeverity.Error, "Exception occured getting the digest : " + e?.Message);
             }
             return null;
         }
