@@ -250,8 +250,8 @@ namespace Evritra.MessagingPlugin.Phases
             }
            
             //find message content by Message ID from digest received from DUA
-            var digest = UtilityProvider.Instance.Get<DigestManager>();
-            Message message = digest.FindMessage(item.MessageId);
+            var digestManager = UtilityProvider.Instance.Get<DigestManager>();
+            Message message = digestManager.FindMessage(item.MessageId);
             if (message == null)
             {
                 PluginUtilities.PluginHostSingleton.LogDebug("Message " + item.MessageId + " not found in digest");
@@ -261,19 +261,19 @@ namespace Evritra.MessagingPlugin.Phases
             PluginUtilities.PluginHostSingleton.LogDebug(string.Format("Processing message: {0} (ID: {1})", message.Id, item.MessageId));
 
             // Validate criteria within condition of the message
-            MessageEvaluationResult isValid = _evaluator.EvaluateMessage(message, new EvaluateParams(false));
+            MessageEvaluationResult evaluationResult = _evaluator.EvaluateMessage(message, new EvaluateParams(false));
 
             var telemetryUtils = UtilityProvider.Instance.Get<TelemetryUtils>();
-            if (telemetryUtils != null && !isValid.IsEligible) 
+            if (telemetryUtils != null && !evaluationResult.IsEligible) 
             { 
-                telemetryUtils.LogTelemetryForMessage(message, isValid); 
+                telemetryUtils.LogTelemetryForMessage(message, evaluationResult); 
             }
 
-            if (!isValid.IsEligible)
+            if (!evaluationResult.IsEligible)
             {
                 PluginUtilities.PluginHostSingleton.LogDebug("Message " + item.MessageId + " is not applicable");
                 //we need to notify LCP so that it can move to the next applicable message, if any
-                _lcpResponse.NotifyLcpOnMessageInapplicability(message, isValid);
+                _lcpResponse.NotifyLcpOnMessageInapplicability(message, evaluationResult);
 
                 return true; // Message is not applicable, but the processing is done
             }
@@ -317,7 +317,7 @@ namespace Evritra.MessagingPlugin.Phases
         private void LogDelayedByPolicy()
         {
             var telemetryUtils = UtilityProvider.Instance.Get<TelemetryUtils>();
-            var digest = UtilityProvider.Instance.Get<DigestManager>();
+            var digestManager = UtilityProvider.Instance.Get<DigestManager>();
 
             var queueItems = GetItemsInQueue().ToList();
             PluginUtilities.PluginHostSingleton.LogDebug($"Number of messages in queue: {queueItems.Count}");
@@ -334,7 +334,7 @@ namespace Evritra.MessagingPlugin.Phases
                 if (queueItem.DelayedByPolicyLogged != 1)   // Check if DelayedByPolicy has already been logged
                 {
                     PluginUtilities.PluginHostSingleton.LogDebug("Logging DelayedByPolicy for message " + queueItem.MessageId + ".");
-                    var message = digest.FindMessage(queueItem.MessageId);
+                    var message = digestManager.FindMessage(queueItem.MessageId);
                     if (message != null)
                     {
                         telemetryUtils.CheckAndLogTelemetry(TelemetryUtils.MessageStatusType.DelayedByPolicy, message, false, true);
