@@ -296,9 +296,9 @@ namespace Evritra.MessagingPlugin.Notification
             {
                 // Each toast's clean-up deletes its own image.
                 string temporaryFilePath = null;
-                XmlDocument toastXmlString = new XmlDocument();
-                toastXmlString.LoadXml(visualVariant.WindowsToastXml);
-                var imageElements = toastXmlString.GetElementsByTagName("image");
+                XmlDocument toastXmlDocument = new XmlDocument();
+                toastXmlDocument.LoadXml(visualVariant.WindowsToastXml);
+                var imageElements = toastXmlDocument.GetElementsByTagName("image");
                 var imageElement = imageElements.Item(0);
                 if (imageElement != null)
                 {
@@ -344,10 +344,10 @@ namespace Evritra.MessagingPlugin.Notification
                     }
                 }
 
-                UpdateToastArguments(toastXmlString, digest, visualVariant);
-                UpdateLaunchArguments(toastXmlString, digest, visualVariant);
-                PluginHostSingleton.LogDebug("replaced xml is : " + toastXmlString.GetXml(), "BuildToast");
-                ToastNotification toast = new ToastNotification(toastXmlString)
+                UpdateToastArguments(toastXmlDocument, digest, visualVariant);
+                UpdateLaunchArguments(toastXmlDocument, digest, visualVariant);
+                PluginHostSingleton.LogDebug("replaced xml is : " + toastXmlDocument.GetXml(), "BuildToast");
+                ToastNotification toast = new ToastNotification(toastXmlDocument)
                 {
                     Tag = digest.Id.ToString(),
                     Group = digest.Id.ToString()
