@@ -57,9 +57,7 @@ namespace Evritra.MessagingPlugin.Providers
                     nameof(globalDisplayPolicy.oobeObservationPeriod));
 
                 // If OOBE duration is still within the specified observation period
-                bool isWithinOobe = daysSinceOobe <= globalOobePeriod.Days;
-
-                return isWithinOobe;
+                return daysSinceOobe <= globalOobePeriod.Days;
             }
             catch (Exception ex)
             {
