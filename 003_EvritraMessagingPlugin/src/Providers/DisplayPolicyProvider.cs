@@ -71,18 +71,18 @@ namespace Evritra.MessagingPlugin.Providers
         /// </summary>
         public bool IsValidDisplayCategory(string category, out DisplayCategory displayCategory)
         {
-            var appSettingProvider = UtilityProvider.Instance.Get<AppSetting>();
+            var appSetting = UtilityProvider.Instance.Get<AppSetting>();
             if (string.Equals(category, "informational", StringComparison.OrdinalIgnoreCase))
             {
-                displayCategory = appSettingProvider.Settings.General.DisplayPolicy.Informational;
+                displayCategory = appSetting.Settings.General.DisplayPolicy.Informational;
             }
             else if (string.Equals(category, "promotional", StringComparison.OrdinalIgnoreCase))
             {
-                displayCategory = appSettingProvider.Settings.General.DisplayPolicy.Promotional;
+                displayCategory = appSetting.Settings.General.DisplayPolicy.Promotional;
             }
             else if (string.Equals(category, "functional", StringComparison.OrdinalIgnoreCase))
             {
-                displayCategory = appSettingProvider.Settings.General.DisplayPolicy.Functional;
+                displayCategory = appSetting.Settings.General.DisplayPolicy.Functional;
             }
             else
             {
