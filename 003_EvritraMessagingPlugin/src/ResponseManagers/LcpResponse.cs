@@ -346,8 +346,8 @@ namespace Evritra.MessagingPlugin.ResponseManagers
             {
                 // ToArray takes a snapshot. Entries added after this point are not updated, and it
                 // never returns null, so the empty case simply runs zero loop passes.
-                var keys = _responses.ToArray();
-                if (keys == null)
+                var entries = _responses.ToArray();
+                if (entries == null)
                 {
                     PluginHostSingleton.LogDebug("No entries found to update in SetAllValue", nameof(SetAllValue));
                     return;
@@ -356,14 +356,14 @@ namespace Evritra.MessagingPlugin.ResponseManagers
                 int updatedCount = 0;
                 int failedCount = 0;
 
-                foreach (var key in keys)
+                foreach (var entry in entries)
                 {
                     try
                     {
                         // TryUpdate compares against the snapshot value. If another thread
                         // replaced the entry in the meantime, the update is skipped and counted as
                         // failed, so a newer write is not overwritten.
-                        if (_responses.TryUpdate(key.Key, key.Value.WithValue(value), key.Value))
+                        if (_responses.TryUpdate(entry.Key, entry.Value.WithValue(value), entry.Value))
                         {
                             updatedCount++;
                         }
@@ -374,7 +374,7 @@ namespace Evritra.MessagingPlugin.ResponseManagers
                     }
                     catch (Exception ex)
                     {
-                        PluginHostSingleton.LogError($"Error updating entry {key.Key} in SetAllValue: {ex.Message}", nameof(SetAllValue));
+                        PluginHostSingleton.LogError($"Error updating entry {entry.Key} in SetAllValue: {ex.Message}", nameof(SetAllValue));
                         failedCount++;
                     }
                 }
