@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Evritra.PluginUtilities;
 using PluginUtilities;
 using System;
 using System.Collections.Generic;
@@ -53,7 +54,7 @@ namespace Evritra.MessagingPlugin.Utils
                 regKey = Registry.Users.OpenSubKey(registryPath, true);
                 if (regKey != null)
                 {
-                    PluginHostSingleton.LogMessage(4, $"Recording ToastDisplayCount for {registryPath}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Recording ToastDisplayCount for {registryPath}");
                     // -1 is the sentinel for "no value yet". A first show stores 1, and a later
                     // show with a stored 3 writes 4. The cast assumes the value is a DWORD, and
                     // any other kind throws into the catch block below.
@@ -124,7 +125,7 @@ namespace Evritra.MessagingPlugin.Utils
                 regKey = Registry.Users.OpenSubKey(registryPath, true);
                 if (regKey != null)
                 {
-                    PluginHostSingleton.LogMessage(4, $"Recording timeStamps for {registryPath}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Recording timeStamps for {registryPath}");
                     // The list grows by one entry on every call, and only
                     // UpdateTimeStampsListForShownToast replaces it.
                     string timeStampList = (string)regKey.GetValue("timeStamps", "");
@@ -164,7 +165,7 @@ namespace Evritra.MessagingPlugin.Utils
                 regKey = Registry.Users.OpenSubKey(registryPath, true);
                 if (regKey != null)
                 {
-                    PluginHostSingleton.LogMessage(4, $"Recording timeStamps for {registryPath}" + "with timeStampList:" + timeStampList);
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Recording timeStamps for {registryPath}" + "with timeStampList:" + timeStampList);
                     regKey.SetValue("timeStamps", timeStampList, RegistryValueKind.String);
                 }
             }
@@ -194,7 +195,7 @@ namespace Evritra.MessagingPlugin.Utils
                 if (regKey != null)
                 {
                     lastShownTime = (string)regKey.GetValue("LastShownTime", "");
-                    PluginHostSingleton.LogMessage(4, $" LastShownTime for {registryPath} is {lastShownTime}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $" LastShownTime for {registryPath} is {lastShownTime}");
                 }
             }
             catch (Exception ex)
@@ -248,7 +249,7 @@ namespace Evritra.MessagingPlugin.Utils
                 if (regKey != null)
                 {
                     timeStampList = (string)regKey.GetValue("timeStamps", "");
-                    PluginHostSingleton.LogMessage(4, $" timeStamps for category {messageCategory} from registryPath: {registryPath} is {timeStampList}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $" timeStamps for category {messageCategory} from registryPath: {registryPath} is {timeStampList}");
                 }
             }
             catch (Exception ex)
@@ -281,7 +282,7 @@ namespace Evritra.MessagingPlugin.Utils
                 {
                     PluginHostSingleton.LogDebug("base key is not empty");
                     displayCount = (int)regKey.GetValue("ToastDisplayCount", -1);
-                    PluginHostSingleton.LogMessage(4, $"ToastDisplayCount for {registryPath} is {displayCount}");
+                    PluginHostSingleton.LogMessage(LogSeverity.Debug, $"ToastDisplayCount for {registryPath} is {displayCount}");
                 }
             }
             catch (Exception ex)
@@ -332,14 +333,14 @@ namespace Evritra.MessagingPlugin.Utils
                         {
                             suppressedNotificationKey.Close();
                             suppressedNotificationsParentKey.DeleteSubKeyTree(messageId);
-                            PluginHostSingleton.LogMessage(4, $"Suppresed notification entry for '{messageId}' deleted successfully.");
+                            PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Suppresed notification entry for '{messageId}' deleted successfully.");
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                PluginHostSingleton.LogMessage(1, "Exception while deleting suprressed toast: " + e.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, "Exception while deleting suprressed toast: " + e.Message);
             }
         }
 
@@ -350,7 +351,7 @@ namespace Evritra.MessagingPlugin.Utils
         internal void AddToSuppressedNotifications(string id)
         {
             var suppressedNotificationsPath = _userMessagingPluginRegistryPath + @"\" + SuppressedNotifications;
-            PluginHostSingleton.LogMessage(4, $"'{suppressedNotificationsPath}' : adding suppressed toast");
+            PluginHostSingleton.LogMessage(LogSeverity.Debug, $"'{suppressedNotificationsPath}' : adding suppressed toast");
             try
             {
                 using (var suppressedNotificationsParentKey = Registry.Users.CreateSubKey(suppressedNotificationsPath, true))
@@ -358,11 +359,11 @@ namespace Evritra.MessagingPlugin.Utils
                 {
                     securedToastSubFolder?.SetValue("SuppressedToast", 1, RegistryValueKind.DWord); // using something unique so that easily deletable
                 }
-                PluginHostSingleton.LogMessage(4, $"Device is offline : '{id}' added successfully to suppressed ids.");
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, $"Device is offline : '{id}' added successfully to suppressed ids.");
             }
             catch (Exception e)
             {
-                PluginHostSingleton.LogMessage(1, "Exception : " + e.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Error, "Exception : " + e.Message);
             }
         }
 
@@ -385,7 +386,7 @@ namespace Evritra.MessagingPlugin.Utils
             }
             catch (Exception e)
             {
-                PluginHostSingleton.LogMessage(4, " Exception while accessing suppressed notifications registry: " + e.Message);
+                PluginHostSingleton.LogMessage(LogSeverity.Debug, " Exception while accessing suppressed notifications registry: " + e.Message);
             }
             return new string[0];
         }
